@@ -1,0 +1,11 @@
+using System;
+
+namespace VALSANO.Reactor
+{
+	internal class PreserveAttribute : Attribute
+	{
+		public PreserveAttribute()
+		{
+		}
+	}
+}

@@ -1,0 +1,79 @@
+/*
+ * Capsule shape with a radius, a height and an alignment axis. Every setter clears the cached
+ * Geometry, and the length setters store absolute values.
+ */
+using System;
+
+namespace VALSANO.Reactor
+{
+	/// <summary>
+	/// A capsule is made up by a cylinderand two hemispheres at each end.
+	/// </summary>
+	public class ksCapsule : ksShape
+	{
+		private float m_radius;
+		private float m_height; // Cylinder height
+		private ksShape.Axis m_axis;
+
+		public ksCapsule(float radius, float height, ksShape.Axis alignment)
+		{
+			m_shapeType = ShapeTypes.CAPSULE;
+			m_radius = Math.Abs(radius);
+			m_height = Math.Abs(height); // Cylinder height
+			m_axis = alignment;
+		}
+
+		public float Radius
+		{
+			get { return m_radius; }
+			set
+			{
+				m_radius = Math.Abs(value);
+				Geometry = null;
+			}
+		}
+
+		/// <summary>
+		/// Set cylinder height, or height of the cylinder excluding the spheres at each end.
+		/// </summary>
+		public float Height
+		{
+			get { return m_height; }
+			set
+			{
+				m_height = Math.Abs(value);
+				Geometry = null;
+			}
+		}
+
+		/// <summary>
+		/// Get half height of cylinder part, excluding spheres at each end.
+		/// </summary>
+		public float CylinderHalfHeight
+		{
+			// With height 6 and radius 1 this gives 3 - 1 = 2.
+			get { return (m_height * 0.5f) - m_radius; }
+			set
+			{
+				// This inverts the getter, so 2 becomes (2 + 1) * 2 = 6. The radius is read at the
+				// moment of setting, so set Radius first; changing Radius later leaves the stored
+				// height alone and shifts CylinderHalfHeight.
+				m_height = ((Math.Abs(value) + m_radius) * 2.0f);
+				Geometry = null;
+			}
+		}
+
+		/// <summary>
+		/// The axis about which the capsule aligns.
+		/// </summary>
+		public Axis Alignment
+		{
+			get { return m_axis; }
+			set
+			{
+				m_axis = value;
+				Geometry = null;
+			}
+		}
+	}
+}
