@@ -1590,7 +1590,7 @@ namespace VALSANO.Reactor
             ksJSON json = new ksJSON();
             // The type is written as its numeric code, so the enum values are part of the JSON
             // format.
-            json["type"] = (byte)m_type;
+            json["type"] = (long)m_type;
 
             ksJSON jsonValue = null;
 

@@ -5,7 +5,7 @@
  */
 namespace VALSANO.Reactor
 {
-public class ksAsyncResult<T> : ksAsyncResult where T : class
+public partial class ksAsyncResult<T> : ksAsyncResult where T : class
 {
     /// <summary>
     /// Hides the base OnComplete; like it, assigning a handler after completion calls it

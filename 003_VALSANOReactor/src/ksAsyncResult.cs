@@ -10,7 +10,7 @@ using System.Threading;
 namespace VALSANO.Reactor
 {
 
-public class ksAsyncResult : IAsyncResult
+public partial class ksAsyncResult : IAsyncResult
 {
     internal uint Id { get { return m_id; } }
     public object AsyncState { get { return m_asyncState; } set { m_asyncState = value; } }

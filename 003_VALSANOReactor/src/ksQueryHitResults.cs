@@ -9,6 +9,8 @@ namespace VALSANO.Reactor
     using System.Collections;
     using System.Collections.Generic;
 
+    // A second copy of ksIQueryHitResult; the build uses the fuller one in ksQueries.cs.
+#if KS_QUERY_HIT_RESULT_COPY
     /// <summary>Interface to an item in a <see cref="ksQueryHitResults{T}"/> collection.</summary>
     public interface ksIQueryHitResult
     {
@@ -18,6 +20,7 @@ namespace VALSANO.Reactor
         /// <summary>Returns <c>true</c> if the result is valid.</summary>
         bool IsValid { get; }
     }
+#endif
 
     /// <summary>Results of a raycast, capsule cast, shape cast, or overlap query.</summary>
     public struct ksQueryHitResults<T> : IEnumerable<T>, IEnumerable

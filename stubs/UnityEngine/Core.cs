@@ -1,0 +1,31 @@
+// Stand-in for the Unity game engine's core runtime API (UnityEngine.Debug, Object, serialization hooks).
+// Not the engine: only the members that the project's four parts call, each doing the plain work its callers need.
+using System;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        public string name { get; set; }
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void Log(object message, Object context) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message, Object context) => Console.WriteLine(message);
+        public static void LogError(object message) => Console.Error.WriteLine(message);
+        public static void LogError(object message, Object context) => Console.Error.WriteLine(message);
+        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
+    }
+
+    public interface ISerializationCallbackReceiver
+    {
+        void OnBeforeSerialize();
+        void OnAfterDeserialize();
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class SerializeField : Attribute { }
+}

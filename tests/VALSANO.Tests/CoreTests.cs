@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using VALSANO.Reactor;
+using Xunit;
+
+namespace VALSANO.Tests
+{
+    public class CoreTests
+    {
+        [Fact]
+        public void JsonParsesAndPrintsNestedObject()
+        {
+            ksJSON json = ksJSON.Parse("{\"room\":{\"name\":\"lobby\",\"ports\":[8000,8001]},\"open\":true}");
+            Assert.Equal("lobby", (string)json["room"]["name"]);
+            Assert.Equal(8001, (int)json["room"]["ports"][1]);
+            ksJSON again = ksJSON.Parse(json.Print());
+            Assert.Equal(json.Print(), again.Print());
+        }
+
+        [Fact]
+        public void BitStreamReadsBackWhatWasWritten()
+        {
+            List<byte> buffer = new List<byte>();
+            ksBitOStream output = new ksBitOStream(buffer);
+            output.WriteBits(5, 3);
+            output.WriteEncodedValue(-70000);
+            output.WriteEncodedValue("hi");
+            output.WriteBits64(0x123456789AUL, 40);
+
+            ksBitIStream input = new ksBitIStream(buffer);
+            Assert.Equal(5u, input.ReadBits(3));
+            Assert.Equal(-70000, input.ReadEncodedInt());
+            Assert.Equal("hi", input.ReadEncodedString());
+            Assert.Equal(0x123456789AUL, input.ReadBits64(40));
+        }
+    }
+}
