@@ -29,3 +29,12 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class SerializeField : Attribute { }
 }
+
+namespace UnityEngine
+{
+    /// <summary>Base of attributes that an editor drawer shows a field with.</summary>
+    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
+    public abstract class PropertyAttribute : Attribute
+    {
+    }
+}

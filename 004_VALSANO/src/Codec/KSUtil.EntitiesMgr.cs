@@ -1,4 +1,3 @@
-using KS;
 using VALSANO.Reactor;
 
 namespace Codec
@@ -31,15 +30,15 @@ namespace Codec
             set { model = value; }
         }
 
-        public abstract void Encode(byte[] flags, int ent, uint enc, SyncBatch ubits);
+        public abstract void DecodePlayerController(byte[] flags, int ent, uint enc, SyncBatch ubits);
         /// <summary>
-        /// The WithIds variants take an IdPool for id mapping alongside the batch.
+        /// The ServerEvents and WithIds variants take an IdPool for id mapping alongside the batch.
         /// </summary>
-        public abstract void EncodeWithIds(byte[] flags, int ent, uint enc, SyncBatch ubits, uint ncomp, IdPool nprops);
-        public abstract void EncodeFlagged(byte[] flags, int ent, uint enc, bool trans, SyncBatch ubits);
+        public abstract void DecodeServerEvents(byte[] flags, int ent, uint enc, SyncBatch ubits, uint ncomp, IdPool nprops);
+        public abstract void DecodeClientProperties(byte[] flags, int ent, uint enc, bool trans, SyncBatch ubits);
         public abstract void Decode(byte[] flags, int ent, uint enc, SyncBatch ubits);
         public abstract void Skip(byte[] flags, int ent, uint enc, SyncBatch ubits);
         public abstract void DecodeWithIds(byte[] flags, int ent, uint enc, SyncBatch ubits, uint ncomp, IdPool nprops);
-        public abstract void EncodeFull(byte[] flags, int ent, uint enc, SyncBatch ubits, bool compressing, uint ncomp, IdPool nprops);
+        public abstract void DecodeEntityUpdates(byte[] flags, int ent, uint enc, SyncBatch ubits, bool compressing, uint ncomp, IdPool nprops);
     }
 }

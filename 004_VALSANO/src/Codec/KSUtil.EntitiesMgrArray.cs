@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using KS;
 using VALSANO.Reactor;
 
 namespace Codec

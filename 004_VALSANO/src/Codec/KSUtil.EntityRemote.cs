@@ -1,5 +1,4 @@
 using System;
-using KS;
 using VALSANO.Reactor;
 using VALSANO.Reactor.Client;
 
@@ -176,7 +175,7 @@ namespace Codec
         /// Adds each nonzero delta into the current value and queues it. It returns true if
         /// anything was queued. The snapshots are not cleared here.
         /// </summary>
-        public bool WriteChanges(SyncBatch dsv, SyncObject dsw)
+        public override bool UpdateDecoder(SyncBatch dsv, SyncObject dsw)
         {
             bool res = false;
             if (HasPositionChange)

@@ -1,4 +1,3 @@
-using KS;
 using VALSANO.Reactor;
 using UnityEngine;
 

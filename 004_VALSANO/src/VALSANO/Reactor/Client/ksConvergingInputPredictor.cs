@@ -1178,6 +1178,43 @@ namespace VALSANO.Reactor.Client
                     m_history.Add(zeroFrame);
                 }
             }
+
+            /// <summary>
+            /// The server has processed the part t of the oldest input frame, so that part of its
+            /// delta leaves the history.
+            /// </summary>
+            public void Advance(float t)
+            {
+                Frame first = m_history[0];
+                first.Delta = m_space.Multiply(first.Delta, 1.0f - t);
+                m_history[0] = first;
+            }
+
+            /// <summary>
+            /// The server's change rate is the step from the last server value to the next one.
+            /// </summary>
+            public void CalculateChangeRate(Vector nextValue, float deltaTime)
+            {
+                m_serverChangeRate = m_space.Multiply(m_space.Subtract(nextValue, m_serverValue), 1.0f / deltaTime);
+            }
+
+            /// <summary>
+            /// Returns how far the server's change rate is from the client's predicted change rate.
+            /// </summary>
+            public float CompareChangeRates()
+            {
+                return m_space.Magnitude(m_space.AddDeltas(ServerChangeRate, m_space.Multiply(ClientChangeRate, -1.0f)));
+            }
+
+            /// <summary>
+            /// Carries the step that the input made from start forward by the converge time, giving
+            /// the value that Interpolate moves the client value towards.
+            /// </summary>
+            public void ExtrapolatePrediction(Vector startValue, Vector controllerValue, float deltaTime, float latency, float convergeMultiplier)
+            {
+                Delta changeRate = m_space.Multiply(m_space.Subtract(controllerValue, startValue), 1.0f / deltaTime);
+                m_extrapolatedPrediction = m_space.Add(controllerValue, m_space.Multiply(changeRate, latency * convergeMultiplier));
+            }
         }
         #endregion
 
