@@ -47,6 +47,16 @@ namespace VALSANO.Reactor
 		//! If you need a query with .NO_BLOCK, that would be:
 		//! var newFlag = ksQueryFlags.DEFAULT | ksQueryFlags.NO_BLOCK;
 
+		// Flags above PHYS_X_FLAGS are read by the client's predictors and filters, not by the physics.
+		IsDynamic = 1 << 8,
+		IsKinematic = 1 << 9,
+		IsTrigger = 1 << 10,
+		NoAutoBlockFilter = 1 << 11,
+		EDGES = 1 << 12,
+		ONLY_STATIC = 1 << 13,
+		PREFER_DYNAMIC = 1 << 14,
+		SORT_HIT_LIST = 1 << 15,
+
 		PHYS_X_FLAGS = (1 << 6) - 1
 	}
 

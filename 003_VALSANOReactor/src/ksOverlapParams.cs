@@ -58,6 +58,18 @@ namespace VALSANO.Reactor
 		public ksShape Shape { get { return m_queryObject as ksShape; } }
 		public ksICollider Collider { get { return m_queryObject as ksICollider; } }
 
+		/// <summary>The query object's type follows what it is: a shape, a collider or an entity.</summary>
+		public object QueryObject
+		{
+			get { return m_queryObject; }
+			set
+			{
+				m_queryObject = value;
+				m_queryObjectType = value is ksShape ? ksQueryObjectTypes.SHAPE : value is ksICollider ? ksQueryObjectTypes.COLLIDER :
+					value is ksIEntity ? ksQueryObjectTypes.ENTITY : ksQueryObjectTypes.NONE;
+			}
+		}
+
 		/// <summary>Setting an entity makes it the query object.</summary>
 		public ksIEntity Entity
 		{

@@ -38,3 +38,12 @@ namespace UnityEngine
     {
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>The running application; outside the engine this is never the editor.</summary>
+    public static class Application
+    {
+        public static bool isEditor => false;
+    }
+}

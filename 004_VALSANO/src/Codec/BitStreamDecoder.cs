@@ -16,7 +16,7 @@ namespace Codec
 			for (; remaining > 0; remaining--)
 			{
 				uint entityId = stream.ReadEncodedUInt();
-				SyncObject entity = SyncObjectRegistry.Get(entityId);
+				SyncObject entity = Model.FindSyncObject(entityId);
 				bool isRemote = stream.ReadBits(1) != 0;
 				uint playerId = stream.ReadEncodedUInt();
 				if (entity != null)
@@ -41,17 +41,17 @@ namespace Codec
 				ServerEventDispatcher.ServerEventKind kind = (ServerEventDispatcher.ServerEventKind)stream.ReadEncodedUInt();
 				switch (kind)
 				{
-					case ServerEventDispatcher.ServerEventKind.DestroyEntity:
+					case ServerEventDispatcher.ServerEventKind.DestroySyncObject:
 					{
 						uint entityId = stream.ReadEncodedUInt();
-						SyncObject entity = SyncObjectRegistry.Get(entityId);
+						SyncObject entity = Model.FindSyncObject(entityId);
 						if (entity != null && ids.Unregister(entityId))
 						{
 							DestroySyncObjectEvent destroyEvent = new DestroySyncObjectEvent();
 							destroyEvent.Order = order;
 							destroyEvent.SyncObject = entity;
 							batch.QueueServerEvent(destroyEvent);
-							SyncObjectRegistry.Remove(entity.Id);
+							Model.QueueDestroyById(entity.Id);
 						}
 						break;
 					}
@@ -108,9 +108,9 @@ namespace Codec
 					case ServerEventDispatcher.ServerEventKind.RemoveFromSyncGroup:
 					{
 						uint entityId = stream.ReadEncodedUInt();
-						if (SyncObjectRegistry.Get(entityId) != null && ids.Unregister(entityId))
+						if (Model.FindSyncObject(entityId) != null && ids.Unregister(entityId))
 						{
-							SyncObjectRegistry.RemoveFromSyncGroup(syncGroup, entityId);
+							Model.QueueMembershipRemoval(syncGroup, entityId);
 						}
 						break;
 					}
@@ -171,7 +171,7 @@ namespace Codec
 					MultiTypeSerializer.Deserialize(value, stream);
 					properties[i] = new KeyValuePair<uint, ksMultiType>(propertyId, value);
 				}
-				entity = SyncObjectRegistry.Get(entityId);
+				entity = Model.FindSyncObject(entityId);
 				if (entity != null)
 				{
 					batch.QueueEntityUpdate(entity, properties);
@@ -215,7 +215,7 @@ namespace Codec
 			batch.SetGravity(gravity);
 			if ((flags & 8) != 0)
 			{
-				batch.FrameDelta(ksFixedDataParser.ParseFromUInt<float>(stream.ReadBits(32)));
+				batch.FrameDelta = ksFixedDataParser.ParseFromUInt<float>(stream.ReadBits(32));
 			}
 			stream.Align();
 		}

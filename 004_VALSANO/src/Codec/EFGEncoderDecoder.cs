@@ -1268,7 +1268,7 @@ namespace Codec
                 byte[] mTypesBitArray = new byte[bitArrayLength];
                 System.Buffer.BlockCopy(data, index, mTypesBitArray, 0, bitArrayLength);
                 index += bitArrayLength;
-                BitArray actualBitArray = new BitArray(mTypesBitArray);
+                System.Collections.BitArray actualBitArray = new System.Collections.BitArray(mTypesBitArray);
                 actualBitArray.Length = (int)numOfMTypesElements;
 
                 previousFlags = new bool[numOfMTypesElements];

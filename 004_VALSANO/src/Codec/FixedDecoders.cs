@@ -45,16 +45,16 @@ namespace Codec {
             TransformDelta util = new TransformDelta();
 
             System.Collections.BitArray bitArray = new System.Collections.BitArray(BitConverter.GetBytes(header.DirtyBits));
-            util.SetPositionAmount(header.PositionPrecision);
+            util.PositionAmount = header.PositionPrecision;
             ksVector3 pos = new ksVector3();
             if (header.PositionPrecision != 0)
             {
-                VectorMath.ApplySigns(header.PosX, header.PosY, header.PosZ, !bitArray[0], !bitArray[1], !bitArray[2], util.Position());
-                pos = VectorMath.ToVector3Scaled(util.Position(), header.PositionPrecision);
+                VectorMath.ApplySigns(header.PosX, header.PosY, header.PosZ, !bitArray[0], !bitArray[1], !bitArray[2], util.Position);
+                pos = VectorMath.ToVector3Scaled(util.Position, header.PositionPrecision);
             }
             else
                 pos = VectorMath.ToVector3Bits(header.PosX, header.PosY, header.PosZ);
-            util.SetRotationAmount(header.RotationPrecision);
+            util.RotationAmount = header.RotationPrecision;
             ksQuaternion quat;
             int shifter = 4;
             int unshifter = shifter + 10;
@@ -63,25 +63,25 @@ namespace Codec {
             if (header.RotationPrecision != 0)
             {
                 divisor = (int)Math.Pow(2, Math.Ceiling(Math.Log(1f / header.RotationPrecision, 2)));
-                VectorMath.ApplySigns(header.RotX, header.RotY, header.RotZ, !bitArray[3], !bitArray[4], !bitArray[5], util.Rotation());
+                VectorMath.ApplySigns(header.RotX, header.RotY, header.RotZ, !bitArray[3], !bitArray[4], !bitArray[5], util.Rotation);
             }
             else
-                VectorMath.BitsToInts(header.RotX, header.RotY, header.RotZ, util.Rotation());
+                VectorMath.BitsToInts(header.RotX, header.RotY, header.RotZ, util.Rotation);
 
-            util.Rotation()[3] = rightShifted;
-            quat = VectorMath.DecodeQuaternion(util.Rotation(), divisor);
+            util.Rotation[3] = rightShifted;
+            quat = VectorMath.DecodeQuaternion(util.Rotation, divisor);
 
-            util.SetScaleAmount(header.ScalePrecision);
+            util.ScaleAmount = header.ScalePrecision;
             ksVector3 scale;
             if (header.ScalePrecision != 0)
             {
-                VectorMath.ApplySigns(header.ScaleX, header.ScaleY, header.ScaleZ, !bitArray[6], !bitArray[6], !bitArray[6], util.Scale());
-                scale = VectorMath.ToVector3Scaled(util.Scale(), header.ScalePrecision);
+                VectorMath.ApplySigns(header.ScaleX, header.ScaleY, header.ScaleZ, !bitArray[6], !bitArray[6], !bitArray[6], util.Scale);
+                scale = VectorMath.ToVector3Scaled(util.Scale, header.ScalePrecision);
             }
             else
                 scale = VectorMath.ToVector3Bits(header.ScaleX, header.ScaleY, header.ScaleZ);
 
-            SyncObject entity = SyncObjectRegistry.GetOrCreate(syncGroup, header.EntityId);
+            SyncObject entity = Model.AcquireSyncObject(syncGroup, header.EntityId);
             entity.DecoderState = util; entity.Type = header.EntityType;
             ksTransformState transform = new ksTransformState();
             transform.Position = pos;
@@ -115,10 +115,10 @@ namespace Codec {
 
         protected void ApplySlotUpdate(SyncBatch room, SlotUpdate header, bool authoritative, uint sg)
         {
-            SyncObject entity = SyncObjectRegistry.Get(header.ObjectId);
+            SyncObject entity = Model.FindSyncObject(header.ObjectId);
             if (entity == null)
             {
-                ksLog.Error("Unable to find object " + header.ObjectId + " SG " + sg + ", Frame=" + room.Frame()); return;
+                ksLog.Error("Unable to find object " + header.ObjectId + " SG " + sg + ", Frame=" + room.Frame); return;
             }
             TransformDelta util = (TransformDelta)entity.DecoderState;
 
@@ -126,48 +126,48 @@ namespace Codec {
             int[] quat = new int[4];
             int[] scale = new int[3];
             System.Collections.BitArray bitArray = new System.Collections.BitArray(BitConverter.GetBytes(header.DirtyMask));
-            util.SetDirty(bitArray[9]);
-            if (util.PositionAmount() != 0)
+            util.IsDirty = bitArray[9];
+            if (util.PositionAmount != 0)
             {
                 VectorMath.ApplySigns(header.FirstX, header.FirstY, header.FirstZ, !bitArray[0], !bitArray[1], !bitArray[2], pos);
-                if (authoritative) { util.SetPositionSnapshot(pos); }
-                else { util.PositionSnapshot()[0] += pos[0]; util.PositionSnapshot()[1] += pos[1]; util.PositionSnapshot()[2] += pos[2]; }
+                if (authoritative) { util.PositionSnapshot = pos; }
+                else { util.PositionSnapshot[0] += pos[0]; util.PositionSnapshot[1] += pos[1]; util.PositionSnapshot[2] += pos[2]; }
             }
             else
             {
                 VectorMath.BitsToInts(header.FirstX, header.FirstY, header.FirstZ, pos);
-                room.QueuePendingTransform(entity, SyncBatch.SyncComponent.Position, pos, util.IsDirty());
+                room.QueuePendingTransform(entity, SyncBatch.SyncComponent.Position, pos, util.IsDirty);
             }
             quat[3] = header.DirtyMask << 4 >> 14;
-            if (util.RotationAmount() != 0)
+            if (util.RotationAmount != 0)
             {
                 VectorMath.ApplySigns(header.SecondX, header.SecondY, header.SecondZ, !bitArray[3], !bitArray[4], !bitArray[5], quat);
-                if (authoritative) { util.SetRotationSnapshot(quat); }
+                if (authoritative) { util.RotationSnapshot = quat; }
                 else
                 {
-                    util.RotationSnapshot()[0] += quat[0]; util.RotationSnapshot()[1] += quat[1]; util.RotationSnapshot()[2] += quat[2]; util.RotationSnapshot()[3] = quat[3];
+                    util.RotationSnapshot[0] += quat[0]; util.RotationSnapshot[1] += quat[1]; util.RotationSnapshot[2] += quat[2]; util.RotationSnapshot[3] = quat[3];
                 }
             }
             else
             {
                 VectorMath.BitsToInts(header.SecondX, header.SecondY, header.SecondZ, quat);
-                room.QueuePendingTransform(entity, SyncBatch.SyncComponent.Rotation, quat, util.IsDirty());
+                room.QueuePendingTransform(entity, SyncBatch.SyncComponent.Rotation, quat, util.IsDirty);
             }
-            if (util.ScaleAmount() != 0)
+            if (util.ScaleAmount != 0)
             {
                 VectorMath.ApplySigns(header.ThirdX, header.ThirdY, header.ThirdZ, !bitArray[6], !bitArray[7], !bitArray[8], scale);
-                if (authoritative) util.SetScaleSnapshot(scale);
-                else { util.ScaleSnapshot()[0] += scale[0]; util.ScaleSnapshot()[1] += scale[1]; util.ScaleSnapshot()[2] += scale[2]; }
+                if (authoritative) util.ScaleSnapshot = scale;
+                else { util.ScaleSnapshot[0] += scale[0]; util.ScaleSnapshot[1] += scale[1]; util.ScaleSnapshot[2] += scale[2]; }
             }
             else
             {
                 VectorMath.BitsToInts(header.ThirdX, header.ThirdY, header.ThirdZ, scale);
-                room.QueuePendingTransform(entity, SyncBatch.SyncComponent.Scale, scale, util.IsDirty());
+                room.QueuePendingTransform(entity, SyncBatch.SyncComponent.Scale, scale, util.IsDirty);
             }
             if (!entity.InDecoderStateUpdateList)
             {
-                if (util.HasPositionChange() || util.HasRotationChange() || util.HasScaleChange())
-                    SyncObjectRegistry.QueueDecoderStateUpdate(entity);
+                if (util.HasPositionChange || util.HasRotationChange || util.HasScaleChange)
+                    Model.AddToDecoderUpdateList(entity);
             }
 
         }

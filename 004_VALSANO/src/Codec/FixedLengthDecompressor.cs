@@ -104,12 +104,12 @@ namespace Codec {
 			data = new byte[0];
 			deserializer.Begin(data, elementSize, count);
 			uint h = i.ReadEncodedUInt();
-			deserializer.EncodedBytes(new byte[h]); // empty header
+			deserializer.EncodedBytes = new byte[h]; // empty header
 			uint ctr = 0;
 			uint temp = 0;
 			for(; ctr < h; ++ctr) {
 				temp = i.ReadBits(8);
-				deserializer.EncodedBytes()[ctr] = (byte)temp;
+				deserializer.EncodedBytes[ctr] = (byte)temp;
 			}
 			deserializer.ReadLegacyHeader(elementSize == Marshal.SizeOf(typeof(SlotUpdate)));
 			uint bufferSize = i.ReadEncodedUInt();

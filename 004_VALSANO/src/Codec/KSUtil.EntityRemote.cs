@@ -51,8 +51,8 @@ namespace Codec
             // the mode bytes. For example, 10 diff bytes and 3 mode bytes give 12 + 13 = 25 bytes.
             byte[] ret = new byte[
                 4 +
-                4 + encoder.EncodedBytes().Length +
-                4 + sorter.Encoded().Count];
+                4 + encoder.EncodedBytes.Length +
+                4 + sorter.Encoded.Count];
 
             // Array len
             int pos = 0;
@@ -60,16 +60,16 @@ namespace Codec
             pos += 4;
 
             // Diffs
-            ksFixedDataWriter.WriteData(ret, ret.Length, pos, encoder.EncodedBytes().Length);
+            ksFixedDataWriter.WriteData(ret, ret.Length, pos, encoder.EncodedBytes.Length);
             pos += 4;
-            Array.Copy(encoder.EncodedBytes(), 0, ret, pos, encoder.EncodedBytes().Length);
-            pos += encoder.EncodedBytes().Length;
+            Array.Copy(encoder.EncodedBytes, 0, ret, pos, encoder.EncodedBytes.Length);
+            pos += encoder.EncodedBytes.Length;
 
             // Modes
-            ksFixedDataWriter.WriteData(ret, ret.Length, pos, sorter.Encoded().Count);
+            ksFixedDataWriter.WriteData(ret, ret.Length, pos, sorter.Encoded.Count);
             pos += 4;
 
-            foreach (byte b in sorter.Encoded())
+            foreach (byte b in sorter.Encoded)
             {
                 ret[pos] = b;
                 ++pos;

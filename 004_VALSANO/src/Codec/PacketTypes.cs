@@ -102,6 +102,15 @@ namespace Codec
 			EventFire = 12289,
 			EventAck = 12290,
 			Sentinel = 47789,
+
+			// The server answers each client packet under the code that the client sent it with,
+			// and sends frames under ObjectSync.
+			HANDSHAKE = ObjectSnapshot,
+			FRAME = ObjectSync,
+			PONG = ObjectRemove,
+			VALIDATE_AUTHENTICATION = EventBase,
+			VALIDATE_MODEL = EventFire,
+			IDLE = EventAck,
 		}
 	}
 }

@@ -72,7 +72,7 @@ namespace Codec
 			{
 				buffer.Write(item.Id);
 				buffer.Write(item.Major);
-				buffer.Write(item.act);
+				buffer.Write(item.Minor);
 			}
 			buffer.Write((uint)payload.Count);
 			if (payload.Count > 0)

@@ -17,7 +17,8 @@ namespace Codec
             PlayerJoin = 3,
             PlayerLeave = 4,
             MultiEntityRpc = 5,
-            Count = 6,
+            RemoveFromSyncGroup = 6,
+            Count = 7,
         }
 
         private ksBaseRoom m_room;

@@ -92,3 +92,29 @@ namespace VALSANO.Reactor.Client
 		#endregion
 	}
 }
+
+namespace VALSANO.Reactor.Client
+{
+	static class ISpaceExtensions
+	{
+		/// <summary>
+		/// Gets the correction that leads from the target to the client value as a unit direction
+		/// and a distance, so that target + direction * distance is the client value. Returns
+		/// false when the two values are equal and there is nothing to correct.
+		/// </summary>
+		public static bool GetCorrection<Vector, Delta>(this ISpace<Vector, Delta> space, Vector clientValue, Vector target,
+			out Delta direction, out float distance)
+		{
+			Delta delta = space.Subtract(clientValue, target);
+			distance = space.Magnitude(delta);
+			if (space.AreEqual(clientValue, target) || distance <= 0)
+			{
+				direction = space.Zero;
+				distance = 0;
+				return false;
+			}
+			direction = space.Multiply(delta, 1.0f / distance);
+			return true;
+		}
+	}
+}

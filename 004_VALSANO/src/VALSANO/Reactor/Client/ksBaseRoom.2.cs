@@ -9,7 +9,7 @@ using System.Reflection;
 using Codec;
 
 namespace VALSANO.Reactor.Client {
-	public abstract class ksBaseRoom<Player, Entity> : ksBaseRoom, ksIRoom<Player, Entity>
+	public abstract partial class ksBaseRoom<Player, Entity> : ksBaseRoom, ksIRoom<Player, Entity>
 		where Player : ksBasePlayer
 		where Entity : ksBaseEntity {
 
@@ -883,7 +883,7 @@ namespace VALSANO.Reactor.Client {
 						// server delta to this total.
 						m_serverTotalDeltaTime = 0;
 						for (int i = 0; i < updates; ++i) {
-							m_roomUpdates.Dequeue().Execute();
+							m_roomUpdates.Dequeue().Flush();
 							// Server state is pushed to sync objects after each frame executes and
 							// before its events are dispatched, so handlers see that frame's
 							// values.
@@ -1148,7 +1148,7 @@ namespace VALSANO.Reactor.Client {
 		/// next ProcessServerFrame.
 		/// </summary>
 		internal sealed override bool ActivateSyncObject(SyncObject syncObject) {
-			if (syncObject.ServerState == null || syncObject.State != SyncObject.States.NEW)
+			if (syncObject.ServerState == null || syncObject.State != SyncObject.States.INVALID)
 				return false;
 
 			syncObject.Initialize(PlayerControllerFactory);

@@ -6,7 +6,7 @@ namespace VALSANO.Reactor.Client
     /// Base for rooms: tracks connection state, holds the per-protocol connection factories, and
     /// declares the hooks for connecting, syncing objects and dispatching RPCs.
     /// </summary>
-    public abstract class ksBaseRoom
+    public abstract partial class ksBaseRoom
     {
         #region Nested Types
         public enum ConnectionStates

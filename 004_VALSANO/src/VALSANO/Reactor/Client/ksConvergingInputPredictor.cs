@@ -182,18 +182,18 @@ namespace VALSANO.Reactor.Client
             slideParams.CollideCallback = null;
 
             ksVector3 position = new ksVector3();
-            entity.BaseRoom.Physics.SweepAndSlide(slideParams, ref position);
+            entity.BaseRoom.Physics.SweepAndSlide(slideParams, out position);
 
             // Perform a recovery overlap check in case the sweep ended with us inside a collider.
             ksVector3 recovery = new ksVector3();
             // Depenetration runs only when the sweep used a query object, not the entity itself.
             // Character controllers can opt out through EnableOverlapRecovery.
-            if (slideParams.ObjectType != ksQueryObjectTypes.Entity)
+            if (slideParams.ObjectType != ksQueryObjectTypes.ENTITY)
             {
                 if (entity.CharacterController == null || entity.CharacterController.EnableOverlapRecovery)
                 {
                     slideParams.Origin = position;
-                    if (entity.BaseRoom.Physics.Depenetrate(slideParams, ref recovery, null, slideParams.SeparationOffset))
+                    if (entity.BaseRoom.Physics.Depenetrate(slideParams, out recovery, null, slideParams.SeparationOffset))
                     {
                         position += recovery;
                     }
@@ -1498,10 +1498,10 @@ namespace VALSANO.Reactor.Client
                         if ((dynamic && (m_predictor.QueryFlags & ksQueryFlags.IsDynamic) != 0) || (!dynamic && (m_predictor.QueryFlags & ksQueryFlags.IsKinematic) != 0))
                         {
                             // Return result.
-                            ksQueryHitTypes result = m_predictor.QueryFilter == null ? ksQueryHitTypes.Touch : m_predictor.QueryFilter.Filter(queryCollider, hitCollider, resultType, args);
+                            ksQueryHitTypes result = m_predictor.QueryFilter == null ? ksQueryHitTypes.TOUCH : m_predictor.QueryFilter.Filter(queryCollider, hitCollider, resultType, args);
                             // A Touch result counts only when auto-blocking is allowed; any other
                             // result falls through to the default rules.
-                            if (result == ksQueryHitTypes.Block || (result == ksQueryHitTypes.Touch && (m_predictor.QueryFlags & ksQueryFlags.NoAutoBlockFilter) == 0))
+                            if (result == ksQueryHitTypes.BLOCK || (result == ksQueryHitTypes.TOUCH && (m_predictor.QueryFlags & ksQueryFlags.NoAutoBlockFilter) == 0))
                             {
                                 return result;
                             }
@@ -1512,17 +1512,17 @@ namespace VALSANO.Reactor.Client
                 // Make sure that the object we are colliding with is dynamic.
                 if (dynamic || (entity.RigidBody != null && entity.RigidBody.IsKinematic) || (entity.RigidBody2D != null && entity.RigidBody2D.IsKinematic))
                 {
-                    return ksQueryHitTypes.None;
+                    return ksQueryHitTypes.NONE;
                 }
 
                 // Handle regular simulation filtering.
-                if (base.Filter(queryCollider, hitCollider, resultType, args) != ksQueryHitTypes.Block)
+                if (base.Filter(queryCollider, hitCollider, resultType, args) != ksQueryHitTypes.BLOCK)
                 {
-                    return ksQueryHitTypes.None;
+                    return ksQueryHitTypes.NONE;
                 }
 
                 // Passes all checks.
-                return ksQueryHitTypes.Block;
+                return ksQueryHitTypes.BLOCK;
             }
         }
         #endregion

@@ -118,7 +118,7 @@ namespace VALSANO.Reactor.Client {
                 sweepSlideParams.CollideCallback = HandleCollision;
             }
 
-            entity.BaseRoom.Physics.SweepAndSlide(sweepSlideParams, ref position);
+            entity.BaseRoom.Physics.SweepAndSlide(sweepSlideParams, out position);
 
             ksVector3 depenePos;
 

@@ -353,7 +353,7 @@ namespace VALSANO.Reactor.Client {
 
             // Clean up session
             if (m_session != null) {
-                if (m_session.IsConnected()) {
+                if (m_session.IsConnected) {
                     m_session.CloseWithError(error);
                 }
 

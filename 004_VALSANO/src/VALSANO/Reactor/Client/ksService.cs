@@ -306,7 +306,7 @@ namespace VALSANO.Reactor.Client {
 
                 // Remove inactive rooms
                 if (stateBeforeUpdate == ksBaseRoom.ConnectionStates.DISCONNECTED ||
-                    stateBeforeUpdate == ksBaseRoom.ConnectionStates.UNINITIALIZED) {
+                    stateBeforeUpdate == ksBaseRoom.ConnectionStates.NOT_CONNECTED) {
                     room.OnStateChange -= OnRoomStateChange;
                     // This undoes the input registration made when the room reached CONNECTED.
                     m_inputMarshaller.RemoveRegistrar(room.InputRegistrar);
