@@ -329,7 +329,7 @@ namespace VALSANO.Reactor.Server
         /// <summary>
         /// Returns true if the current body is grounded (the lower part of the capsule collided last frame), and false otherwise.
         /// </summary>
-        public bool IsGrounded { get { return (m_collisionFlags & ksCharacterControllerCollisionFlags.CollisionBelow) != 0; } }
+        public bool IsGrounded { get { return (m_collisionFlags & ksCharacterControllerCollisionFlags.BELOW) != 0; } }
         /// <summary>
         /// Returns the CollisionFlags from the last call to Move. 
         /// </summary>
@@ -464,7 +464,7 @@ namespace VALSANO.Reactor.Server
             // This controller's overlap recovery setting is applied only for this move. The
             // manager is shared, so line 426 restores it to on.
             m_physXCapsuleController.ControllerManager.SetOverlapRecoveryModule(m_enabledOverlapRecovery);
-            m_collisionFlags = m_physXCapsuleController.Move(delta, m_minMoveDistance, dt);
+            m_collisionFlags = (ksCharacterControllerCollisionFlags)m_physXCapsuleController.Move(delta, m_minMoveDistance, dt);
             // The displacement actually achieved after collisions can differ from the requested
             // delta. This achieved value is used to compute the velocity.
             delta = m_physXCapsuleController.Position - Transform.Position;

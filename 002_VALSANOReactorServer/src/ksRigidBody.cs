@@ -64,8 +64,8 @@ namespace VALSANO.Reactor.Server {
         public ksVector3 AngularVelocity {
             // PhysX works in radians per second; this property exposes degrees, e.g. pi rad/s
             // reads as 180.
-            get { return PhysXRigidBody.AngularVelocity * ksMathUtil.RadToDeg; }
-            set { PhysXRigidBody.AngularVelocity = value * ksMathUtil.DegToRad; }
+            get { return PhysXRigidBody.AngularVelocity * ksMath.RadToDeg; }
+            set { PhysXRigidBody.AngularVelocity = value * ksMath.DegToRad; }
         }
 
 

@@ -58,10 +58,10 @@ namespace VALSANO.Reactor.Server {
         public ksRigidBody2DConstraints Constraints {
             get {
                 PhysX.pxLockFlags l = PhysXRigidBody.LockFlags;
-                ksRigidBody2DConstraints c = ksRigidBody2DConstraints.None;
-                if((l & PhysX.pxLockFlags.LOCK_LINEAR_X) != 0) c |= ksRigidBody2DConstraints.FreezePositionX;
-                if((l & PhysX.pxLockFlags.LOCK_LINEAR_Y) != 0) c |= ksRigidBody2DConstraints.FreezePositionY;
-                if((l & PhysX.pxLockFlags.LOCK_ANGULAR_Z) != 0) c |= ksRigidBody2DConstraints.FreezeRotation;
+                ksRigidBody2DConstraints c = ksRigidBody2DConstraints.NONE;
+                if((l & PhysX.pxLockFlags.LOCK_LINEAR_X) != 0) c |= ksRigidBody2DConstraints.FREEZE_POSITION_X;
+                if((l & PhysX.pxLockFlags.LOCK_LINEAR_Y) != 0) c |= ksRigidBody2DConstraints.FREEZE_POSITION_Y;
+                if((l & PhysX.pxLockFlags.LOCK_ANGULAR_Z) != 0) c |= ksRigidBody2DConstraints.FREEZE_ROTATION;
 
                 return c;
             }
@@ -69,9 +69,9 @@ namespace VALSANO.Reactor.Server {
                 // The three locks for 2D are always put back, so setting Constraints can never
                 // free a body off the XY plane.
                 PhysX.pxLockFlags f = PhysX.pxLockFlags.LOCK_LINEAR_Z | PhysX.pxLockFlags.LOCK_ANGULAR_X | PhysX.pxLockFlags.LOCK_ANGULAR_Y;
-                if((value & ksRigidBody2DConstraints.FreezePositionX) != 0) f |= PhysX.pxLockFlags.LOCK_LINEAR_X;
-                if((value & ksRigidBody2DConstraints.FreezePositionY) != 0) f |= PhysX.pxLockFlags.LOCK_LINEAR_Y;
-                if((value & ksRigidBody2DConstraints.FreezeRotation) != 0) f |= PhysX.pxLockFlags.LOCK_ANGULAR_Z;
+                if((value & ksRigidBody2DConstraints.FREEZE_POSITION_X) != 0) f |= PhysX.pxLockFlags.LOCK_LINEAR_X;
+                if((value & ksRigidBody2DConstraints.FREEZE_POSITION_Y) != 0) f |= PhysX.pxLockFlags.LOCK_LINEAR_Y;
+                if((value & ksRigidBody2DConstraints.FREEZE_ROTATION) != 0) f |= PhysX.pxLockFlags.LOCK_ANGULAR_Z;
 
                 PhysXRigidBody.LockFlags = f;
             }
@@ -87,8 +87,8 @@ namespace VALSANO.Reactor.Server {
 
         public float AngularVelocity {
             // Degrees per second about Z; setting it wipes any X or Y spin.
-            get { return PhysXRigidBody.AngularVelocity.Z * ksMathUtil.RadToDeg; }
-            set { PhysXRigidBody.AngularVelocity = new ksVector3(0f, 0f, value * ksMathUtil.DegToRad); }
+            get { return PhysXRigidBody.AngularVelocity.Z * ksMath.RadToDeg; }
+            set { PhysXRigidBody.AngularVelocity = new ksVector3(0f, 0f, value * ksMath.DegToRad); }
         }
 
         
@@ -108,8 +108,8 @@ namespace VALSANO.Reactor.Server {
 
         public float KinematicRotation {
             // Stored in radians; for example 90 degrees is kept as about 1.5708.
-            get { return KinematicRotationRadians * ksMathUtil.RadToDeg; }
-            set { KinematicRotationRadians = value * ksMathUtil.DegToRad; }
+            get { return KinematicRotationRadians * ksMath.RadToDeg; }
+            set { KinematicRotationRadians = value * ksMath.DegToRad; }
         }
         
         public float KinematicRotationRadians {

@@ -232,17 +232,17 @@ namespace VALSANO.Reactor.Server {
                     if(geom != null) {
                         // Geometry types with no match here read as None.
                         switch(geom.Type) {
-                            case PhysX.pxGeometryTypes.SPHERE: return ksShape.ShapeTypes.Sphere;
-                            case PhysX.pxGeometryTypes.BOX: return ksShape.ShapeTypes.Box;
-                            case PhysX.pxGeometryTypes.CAPSULE: return ksShape.ShapeTypes.Capsule;
-                            case PhysX.pxGeometryTypes.PLANE: return ksShape.ShapeTypes.Plane;
-                            case PhysX.pxGeometryTypes.CONVEXMESH: return ksShape.ShapeTypes.ConvexMesh;
-                            case PhysX.pxGeometryTypes.TRIANGLEMESH: return ksShape.ShapeTypes.TriangleMesh;
-                            case PhysX.pxGeometryTypes.HEIGHTFIELD: return ksShape.ShapeTypes.Terrain;
+                            case PhysX.pxGeometryTypes.SPHERE: return ksShape.ShapeTypes.SPHERE;
+                            case PhysX.pxGeometryTypes.BOX: return ksShape.ShapeTypes.BOX;
+                            case PhysX.pxGeometryTypes.CAPSULE: return ksShape.ShapeTypes.CAPSULE;
+                            case PhysX.pxGeometryTypes.PLANE: return ksShape.ShapeTypes.PLANE;
+                            case PhysX.pxGeometryTypes.CONVEXMESH: return ksShape.ShapeTypes.CONVEX_MESH;
+                            case PhysX.pxGeometryTypes.TRIANGLEMESH: return ksShape.ShapeTypes.TRIANGLE_MESH;
+                            case PhysX.pxGeometryTypes.HEIGHTFIELD: return ksShape.ShapeTypes.HEIGHT_FIELD;
                         }
                     }
                 }
-                return ksShape.ShapeTypes.None;
+                return ksShape.ShapeTypes.NO_COLLIDER;
             }
         }
 

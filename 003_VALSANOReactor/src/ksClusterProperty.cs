@@ -44,7 +44,10 @@ namespace VALSANO.Reactor
       /// </summary>
       STORE = 1,
 
-      HIT = 2
+      HIT = 2,
+
+      /// <summary>Reads the fast lane first.</summary>
+      CacheFirst = CACHE
     }
 
     public enum WriteCache : byte
@@ -57,7 +60,10 @@ namespace VALSANO.Reactor
       /// <summary>
       /// Set was stored and updated in persistant representation.
       /// </summary>
-      STORE = 1
+      STORE = 1,
+
+      /// <summary>Updates the persistant representation.</summary>
+      Update = STORE
     }
 
     public enum DeleteCache : byte
@@ -70,7 +76,10 @@ namespace VALSANO.Reactor
       /// <summary>
       /// Delete was stored and removed from persistant representation.
       /// </summary>
-      STORE = 1
+      STORE = 1,
+
+      /// <summary>Removes from the fast lane, and later from the persistant representation.</summary>
+      CacheRemoved = CACHE
     }
 
     /// <summary>

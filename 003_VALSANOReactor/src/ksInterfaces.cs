@@ -90,7 +90,13 @@ namespace VALSANO.Reactor
 		FORCE,
 		IMPULSE,
 		ACCELERATION,
-		VELOCITY
+		VELOCITY,
+		// Scaled by the body's mass before they reach the physics, as FORCE and IMPULSE.
+		MASS_FORCE,
+		MASS_IMPULSE,
+
+		Impulse = IMPULSE,
+		Acceleration = ACCELERATION
 	}
 
 	public interface ksIBufferable

@@ -21,6 +21,9 @@ namespace VALSANO.Reactor
 		public static float Cos(float radians) { return (float)Math.Cos(radians); }
 		public static float Acos(float value) { return (float)Math.Acos(value); }
 
+		public const float RadToDeg = (float)(180.0 / Math.PI);
+		public const float DegToRad = (float)(Math.PI / 180.0);
+
 		/// <summary>The value at t (0 to 1) between from and to along the given curve.</summary>
 		public static float Interpolate(float from, float to, float t, Interpolation interpolation)
 		{

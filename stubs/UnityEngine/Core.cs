@@ -47,3 +47,13 @@ namespace UnityEngine
         public static bool isEditor => false;
     }
 }
+
+namespace AOT
+{
+    /// <summary>Marks a static method that native code calls back; it changes nothing outside the engine's ahead-of-time compiler.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public class MonoPInvokeCallbackAttribute : Attribute
+    {
+        public MonoPInvokeCallbackAttribute(Type type) { }
+    }
+}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using VALSANO.Reactor.Server.Assets;
 
 namespace VALSANO.Reactor.Server.PhysX
 {

@@ -599,7 +599,7 @@ namespace VALSANO.Reactor.Server.PhysX
             damping = driveDamping;
             forceLimit = driveForceLimit;
             // Force mode is encoded as no flags set; only the acceleration bit is ever added.
-            flags = isAcceleration ? pxD6JointDriveFlag.ACCELERATION : (pxD6JointDriveFlag)0;
+            flags = isAcceleration ? pxD6JointDriveFlag.eACCELERATION : (pxD6JointDriveFlag)0;
         }
     }
 

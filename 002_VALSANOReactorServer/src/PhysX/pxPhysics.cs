@@ -186,7 +186,7 @@ namespace VALSANO.Reactor.Server.PhysX
 		[MonoPInvokeCallback(typeof(LogCallback))]
 		private static void LogWrite(ksLog.Level level, string channel, string message)
 		{
-			ksLog.Log(channel, message, null, level);
+			ksLog.Log(channel, message, null, level, null);
 		}
 
 		#endregion
