@@ -7,7 +7,13 @@ namespace UnityEngine
     public class Object
     {
         public string name { get; set; }
+        public HideFlags hideFlags { get; set; }
+        public static void DestroyImmediate(Object obj) { }
+        public static implicit operator bool(Object obj) => obj is object;
     }
+
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public static class Debug
     {
@@ -45,6 +51,10 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isEditor => false;
+        public static string dataPath { get; set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "Assets");
+        public static string unityVersion => "stand-in";
+        /// <summary>Outside the engine an address is only written to the console.</summary>
+        public static void OpenURL(string url) => Console.WriteLine("OpenURL " + url);
     }
 }
 
