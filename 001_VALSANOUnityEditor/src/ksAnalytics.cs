@@ -236,7 +236,7 @@ namespace VALSANO.Unity.Editor
         /// </summary>
         private System.Collections.IEnumerator GetIPAsync()
         {
-            ksWebRequest request = new ksWebRequest("http://ipv4.icanhazip.com/", null, "GET");
+            ksWebRequest request = new ksWebRequest(IP_URL, null, "GET");
             yield return WaitForWebRequest(request);
 
             if (string.IsNullOrEmpty(request.Response.Error) && request.Response.String != null)
@@ -313,7 +313,15 @@ namespace VALSANO.Unity.Editor
         }
 
         private const string TOKEN = "YOUR_MIXPANEL_TOKEN";
-        private const string URL = "http://api.mixpanel.com/track";
+        // Each address can be pointed elsewhere through an environment variable.
+        private static string URL
+        {
+            get { return System.Environment.GetEnvironmentVariable("VALSANO_ANALYTICS_URL") ?? "http://api.mixpanel.com/track"; }
+        }
+        private static string IP_URL
+        {
+            get { return System.Environment.GetEnvironmentVariable("VALSANO_IP_URL") ?? "http://ipv4.icanhazip.com/"; }
+        }
         private const string PREF_PREFIX = "com.prisato.reactor.analytics.";
         private const string EVENT_DATE_PREFIX = "com.prisato.reactor.analytics.event_date_";
         private const string DISABLE_ANALYTICS = "com.prisato.reactor.analytics.disabled";
