@@ -1,4 +1,9 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Threading;
+using UnityEditor;
+using VALSANO.Reactor;
 using VALSANO.Unity.Editor;
 using Xunit;
 
@@ -62,5 +67,85 @@ namespace VALSANO.Tests
             field.SetValue(7);
             Assert.Equal(7, target.Secret);
         }
-    }
+    
+        [Fact]
+        public void FileWatcherReportsAChangedFile()
+        {
+            string dir = TempDir();
+            string file = Path.Combine(dir, "watched.txt");
+            File.WriteAllText(file, "one");
+            ManualResetEventSlim changed = new ManualResetEventSlim();
+            ksFileWatcher watcher = new ksFileWatcher((sender, e) => { if (e.FullPath == file) changed.Set(); }, "*.txt", dir);
+            watcher.Start();
+            File.WriteAllText(file, "two");
+            Assert.True(changed.Wait(5000));
+            watcher.Stop();
+        }
+
+        /// <summary>A local login service: the right password gets a token, another an error.</summary>
+        private static HttpListener StartLoginService(out string url)
+        {
+            int port = new Random().Next(20000, 40000);
+            url = "http://127.0.0.1:" + port + "/login/";
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    ksJSON request = ksJSON.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
+                    ksJSON reply = new ksJSON();
+                    if ((string)request["password"] == "right")
+                    {
+                        reply["id"] = 4;
+                        reply["token"] = "token-for-" + (string)request["email"];
+                        reply["name"] = "tester";
+                    }
+                    else
+                        reply["err"] = "Wrong password";
+                    byte[] body = System.Text.Encoding.UTF8.GetBytes(reply.Print());
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            return listener;
+        }
+
+        private static string LoginAndWait(string url, string password)
+        {
+            string error = null;
+            bool done = false;
+            ksEditorWebService.RequestCallback callback = (response, e) => { error = e; done = true; };
+            ksEditorWebService.OnLogin += callback;
+            ksEditorWebService.Login(url, "a@b.c", password);
+            for (int i = 0; i < 500 && !done; i++)
+            {
+                EditorApplication.RaiseUpdate();
+                Thread.Sleep(10);
+            }
+            ksEditorWebService.OnLogin -= callback;
+            Assert.True(done);
+            return error;
+        }
+
+        [Fact]
+        public void LoginGetsATokenAndAWrongPasswordGetsTheError()
+        {
+            string url;
+            using (HttpListener listener = StartLoginService(out url))
+            {
+                Assert.Equal("Wrong password", LoginAndWait(url, "wrong"));
+                Assert.False(ksEditorWebService.IsLoggedIn);
+
+                Assert.Null(LoginAndWait(url, "right"));
+                Assert.True(ksEditorWebService.IsLoggedIn);
+                Assert.Equal("token-for-a@b.c", ksEditorWebService.Token);
+                ksEditorWebService.Logout(null);
+                Assert.False(ksEditorWebService.IsLoggedIn);
+            }
+        }
+}
 }
