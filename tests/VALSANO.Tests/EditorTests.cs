@@ -147,5 +147,46 @@ namespace VALSANO.Tests
                 Assert.False(ksEditorWebService.IsLoggedIn);
             }
         }
+
+        [Fact]
+        public void AnalyticsEventReachesTheConfiguredListener()
+        {
+            int port = new Random().Next(40001, 60000);
+            string root = "http://127.0.0.1:" + port + "/";
+            Environment.SetEnvironmentVariable("VALSANO_ANALYTICS_URL", root + "track");
+            Environment.SetEnvironmentVariable("VALSANO_IP_URL", root + "ip");
+            string received = null;
+            using (HttpListener listener = new HttpListener())
+            {
+                listener.Prefixes.Add(root);
+                listener.Start();
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    while (listener.IsListening)
+                    {
+                        HttpListenerContext context;
+                        try { context = listener.GetContext(); } catch (Exception) { return; }
+                        string answer = "127.0.0.1";
+                        if (context.Request.Url.AbsolutePath == "/track")
+                        {
+                            received = new StreamReader(context.Request.InputStream).ReadToEnd();
+                            answer = "1";
+                        }
+                        byte[] body = System.Text.Encoding.UTF8.GetBytes(answer);
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                });
+
+                ksAnalytics.Get().TrackEvent(ksAnalytics.Events.INSTALL);
+                for (int i = 0; i < 500 && received == null; i++)
+                {
+                    EditorApplication.RaiseUpdate();
+                    Thread.Sleep(10);
+                }
+            }
+            Assert.NotNull(received);
+            Assert.Contains("install", received);
+        }
 }
 }
