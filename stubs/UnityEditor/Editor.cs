@@ -420,3 +420,12 @@ namespace UnityEditorInternal
         public static bool isApplicationActive => true;
     }
 }
+
+namespace UnityEditor
+{
+    /// <summary>The editor's window layout; no window is ever maximized outside the editor.</summary>
+    internal static class WindowLayout
+    {
+        internal static EditorWindow GetMaximizedWindow() => null;
+    }
+}
