@@ -212,5 +212,5 @@ namespace VALSANO.Tests
             }
             Assert.Equal(System.Linq.Enumerable.Range(0, 20), received);
         }
-}
+    }
 }

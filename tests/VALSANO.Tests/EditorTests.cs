@@ -82,13 +82,14 @@ namespace VALSANO.Tests
             watcher.Stop();
         }
 
-        /// <summary>A local login service: the right password gets a token, another an error.</summary>
-        private static HttpListener StartLoginService(out string url)
+        /// <summary>
+        /// A local HTTP service on root: each request's path and body are handed to answer, and
+        /// what it returns is the reply.
+        /// </summary>
+        private static HttpListener StartListener(string root, Func<string, string, string> answer)
         {
-            int port = new Random().Next(20000, 40000);
-            url = "http://127.0.0.1:" + port + "/login/";
             HttpListener listener = new HttpListener();
-            listener.Prefixes.Add(url);
+            listener.Prefixes.Add(root);
             listener.Start();
             ThreadPool.QueueUserWorkItem(_ =>
             {
@@ -96,22 +97,39 @@ namespace VALSANO.Tests
                 {
                     HttpListenerContext context;
                     try { context = listener.GetContext(); } catch (Exception) { return; }
-                    ksJSON request = ksJSON.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
-                    ksJSON reply = new ksJSON();
-                    if ((string)request["password"] == "right")
-                    {
-                        reply["id"] = 4;
-                        reply["token"] = "token-for-" + (string)request["email"];
-                        reply["name"] = "tester";
-                    }
-                    else
-                        reply["err"] = "Wrong password";
-                    byte[] body = System.Text.Encoding.UTF8.GetBytes(reply.Print());
+                    string request = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    byte[] body = System.Text.Encoding.UTF8.GetBytes(answer(context.Request.Url.AbsolutePath, request));
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 }
             });
             return listener;
+        }
+
+        /// <summary>Raises the editor's update, as each frame does, until done or five seconds pass.</summary>
+        private static void PumpUpdates(Func<bool> done)
+        {
+            for (int i = 0; i < 500 && !done(); i++)
+            {
+                EditorApplication.RaiseUpdate();
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>The login service's answer: the right password gets a token, another an error.</summary>
+        private static string LoginReply(string path, string body)
+        {
+            ksJSON request = ksJSON.Parse(body);
+            ksJSON reply = new ksJSON();
+            if ((string)request["password"] == "right")
+            {
+                reply["id"] = 4;
+                reply["token"] = "token-for-" + (string)request["email"];
+                reply["name"] = "tester";
+            }
+            else
+                reply["err"] = "Wrong password";
+            return reply.Print();
         }
 
         private static string LoginAndWait(string url, string password)
@@ -121,11 +139,7 @@ namespace VALSANO.Tests
             ksEditorWebService.RequestCallback callback = (response, e) => { error = e; done = true; };
             ksEditorWebService.OnLogin += callback;
             ksEditorWebService.Login(url, "a@b.c", password);
-            for (int i = 0; i < 500 && !done; i++)
-            {
-                EditorApplication.RaiseUpdate();
-                Thread.Sleep(10);
-            }
+            PumpUpdates(() => done);
             ksEditorWebService.OnLogin -= callback;
             Assert.True(done);
             return error;
@@ -134,8 +148,8 @@ namespace VALSANO.Tests
         [Fact]
         public void LoginGetsATokenAndAWrongPasswordGetsTheError()
         {
-            string url;
-            using (HttpListener listener = StartLoginService(out url))
+            string url = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/login/";
+            using (HttpListener listener = StartListener(url, LoginReply))
             {
                 Assert.Equal("Wrong password", LoginAndWait(url, "wrong"));
                 Assert.False(ksEditorWebService.IsLoggedIn);
@@ -151,42 +165,24 @@ namespace VALSANO.Tests
         [Fact]
         public void AnalyticsEventReachesTheConfiguredListener()
         {
-            int port = new Random().Next(40001, 60000);
-            string root = "http://127.0.0.1:" + port + "/";
+            string root = "http://127.0.0.1:" + new Random().Next(40001, 60000) + "/";
             Environment.SetEnvironmentVariable("VALSANO_ANALYTICS_URL", root + "track");
             Environment.SetEnvironmentVariable("VALSANO_IP_URL", root + "ip");
             string received = null;
-            using (HttpListener listener = new HttpListener())
+            Func<string, string, string> answer = (path, body) =>
             {
-                listener.Prefixes.Add(root);
-                listener.Start();
-                ThreadPool.QueueUserWorkItem(_ =>
-                {
-                    while (listener.IsListening)
-                    {
-                        HttpListenerContext context;
-                        try { context = listener.GetContext(); } catch (Exception) { return; }
-                        string answer = "127.0.0.1";
-                        if (context.Request.Url.AbsolutePath == "/track")
-                        {
-                            received = new StreamReader(context.Request.InputStream).ReadToEnd();
-                            answer = "1";
-                        }
-                        byte[] body = System.Text.Encoding.UTF8.GetBytes(answer);
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }
-                });
-
+                if (path != "/track")
+                    return "127.0.0.1";
+                received = body;
+                return "1";
+            };
+            using (HttpListener listener = StartListener(root, answer))
+            {
                 ksAnalytics.Get().TrackEvent(ksAnalytics.Events.INSTALL);
-                for (int i = 0; i < 500 && received == null; i++)
-                {
-                    EditorApplication.RaiseUpdate();
-                    Thread.Sleep(10);
-                }
+                PumpUpdates(() => received != null);
             }
             Assert.NotNull(received);
             Assert.Contains("install", received);
         }
-}
+    }
 }

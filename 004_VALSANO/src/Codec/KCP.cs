@@ -281,11 +281,6 @@ namespace VALSANO.Reactor.Secret
                     seg.fastAck = 0;
                     seg.ts = now;
                     seg.resendAt = now + seg.rto;
-                    if (pos + HEADER + seg.length > m_mtu)
-                    {
-                        m_output(m_buffer, pos);
-                        pos = 0;
-                    }
                     pos = Write(pos, CMD_PUSH, seg.frg, seg.ts, seg.sn, seg.data, seg.length);
                 }
             }
