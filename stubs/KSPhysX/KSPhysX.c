@@ -508,7 +508,7 @@ EXPORT void RigidBody_BuildMassProperties(actor *a, uint8_t flags)
     if (flags & 1) a->vectors[VEC_INERTIA] = v3(a->floats[PROP_MASS], a->floats[PROP_MASS], a->floats[PROP_MASS]);
     if (flags & 2) a->comPosition = v3(0, 0, 0);
 }
-EXPORT void RigidBody_BuildAll(actor **actors, uint8_t *flags, int count)
+EXPORT void RigidBody_BuildAllMassProperties(actor **actors, uint8_t *flags, int count)
 {
     for (int i = 0; i < count; i++) RigidBody_BuildMassProperties(actors[i], flags[i]);
 }

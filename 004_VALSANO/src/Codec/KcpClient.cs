@@ -126,7 +126,8 @@ namespace Codec
             m_remoteEndPoint = a;
             m_socket = new Socket(m_remoteEndPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
             // Clearing IPv6Only allows dual-stack use; this option only applies to IPv6 sockets.
-            m_socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, 0);
+            if (m_remoteEndPoint.AddressFamily == AddressFamily.InterNetworkV6)
+                m_socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, 0);
             m_socket.Connect(m_remoteEndPoint);
             m_state = ConnectionState2.Connecting;
             // The session id is never zero, because HandleControlPacket treats zero as not yet

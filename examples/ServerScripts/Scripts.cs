@@ -1,0 +1,68 @@
+/*
+ * The scripts that a game's author writes for the server part: the room spawns a ball for each
+ * joining player, marks it with the player's id and answers the greeting RPC; the ball is moved by
+ * a rigid body with a sphere collider.
+ */
+using System.Collections.Generic;
+using VALSANO.Reactor;
+using VALSANO.Reactor.Server;
+
+namespace ServerScripts
+{
+    public static class Consts
+    {
+        public const uint OWNER = 0;
+        public const uint GREET = 1;
+        public const uint WELCOME = 2;
+    }
+
+    public class GameRoom : ksServerRoomScript
+    {
+        public override void Initialize()
+        {
+            Physics.Gravity = ksVector3.Zero;
+            Room.OnPlayerJoin += PlayerJoin;
+            Room.OnPlayerLeave += PlayerLeave;
+        }
+
+        private void PlayerJoin(ksIServerPlayer player)
+        {
+            ksIServerEntity ball = Room.SpawnEntity("Ball", new ksVector3(0f, 1f, 0f));
+            ball.Properties[Consts.OWNER] = player.Id;
+        }
+
+        private void PlayerLeave(ksIServerPlayer player)
+        {
+            foreach (ksIServerEntity entity in new List<ksIServerEntity>(Room.Entities))
+            {
+                if (entity.Properties[Consts.OWNER].UInt == player.Id)
+                    entity.Destroy();
+            }
+        }
+
+        [ksRPC(Consts.GREET)]
+        private void Greet(ksIServerPlayer player, string name)
+        {
+            Room.CallRPC(player, Consts.WELCOME, "Welcome, " + name);
+        }
+    }
+
+    public class Ball : ksServerEntityScript
+    {
+        public override void Initialize()
+        {
+            Scripts.Attach(new ksSphereCollider(0.5f));
+            ksRigidBody body = new ksRigidBody();
+            Scripts.Attach(body);
+            body.Velocity = new ksVector3(1f, 0f, 0f);
+        }
+    }
+
+    public class Player : ksServerPlayerScript
+    {
+        public override void Initialize()
+        {
+            Properties[Consts.OWNER] = Player.Id;
+        }
+    }
+}

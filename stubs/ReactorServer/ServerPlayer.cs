@@ -1,0 +1,59 @@
+/*
+ * Part of the game-server stand-in (see Program.cs): a connected player and its link.
+ */
+using System;
+using System.Collections.Generic;
+using VALSANO.Reactor;
+using VALSANO.Reactor.Server;
+
+namespace ReactorServer
+{
+    public class ServerPlayer : ksIServerPlayer
+    {
+        private readonly ServerRoom m_room;
+        internal readonly Link Link;
+        /// <summary>Property ids set since the last frame was sent.</summary>
+        internal readonly HashSet<uint> DirtyProperties = new HashSet<uint>();
+
+        public ServerPlayer(ServerRoom room, uint id, Link link)
+        {
+            m_room = room;
+            Id = id;
+            Link = link;
+            Properties = new ksPropertyMap();
+            Properties.OnSet = (propertyId, value) => DirtyProperties.Add(propertyId);
+            Scripts = new ksScriptList<ksIServerPlayer, ksServerPlayerScript>(this);
+        }
+
+        public uint Id { get; }
+        public string AuthenticatedId { get; internal set; }
+        public string Address { get { return Link.Address; } }
+        public string Port { get { return Link.Port; } }
+        public bool Connected { get; internal set; } = true;
+        public bool IsIdle { get { return false; } }
+        public bool IsVisible { get; set; } = true;
+        public double IdleTime { get { return 0; } }
+        public ksPropertyMap Properties { get; }
+        public ksIServerRoom Room { get { return m_room; } }
+        public ksVirtualInput VirtualInput { get { throw new NotSupportedException(); } }
+        public ksScriptList<ksIServerPlayer, ksServerPlayerScript> Scripts { get; }
+        public ksConstList<ksIServerEntity> ControlledEntities { get; } = new ksConstList<ksIServerEntity>(new List<ksIServerEntity>());
+        public bool IsVirtual { get { return false; } }
+
+        public void Disconnect() { Link.Close(); }
+        public void UpdateControllers(float unscaledDeltaTime = -1.0f, ksInput input = null) { throw new NotSupportedException(); }
+        public void RemoveAllControllers() { throw new NotSupportedException(); }
+        public void DestroyControlledEntities() { throw new NotSupportedException(); }
+        public void AddToSyncGroup(uint syncGroup) { throw new NotSupportedException(); }
+        public void RemoveFromSyncGroup(uint syncGroup) { throw new NotSupportedException(); }
+        public uint[] GetSyncGroups() { throw new NotSupportedException(); }
+
+        internal void Leave()
+        {
+            Connected = false;
+            OnLeave?.Invoke();
+        }
+
+        public event ksServerEvents.LeaveHandler OnLeave;
+    }
+}
