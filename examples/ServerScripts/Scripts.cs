@@ -58,7 +58,7 @@ namespace ServerScripts
         }
     }
 
-    public class Player : ksServerPlayerScript
+    public class GamePlayer : ksServerPlayerScript
     {
         public override void Initialize()
         {
