@@ -1,7 +1,7 @@
 /*
  * The scripts that a game's author writes for the server part: the room spawns a ball for each
- * joining player, marks it with the player's id and answers the greeting RPC; the ball is moved by
- * a rigid body with a sphere collider.
+ * joining player, marks it with the player's id, gives the player its controller and answers the
+ * greeting RPC; the ball is moved by a rigid body with a sphere collider, and by the controller.
  */
 using System.Collections.Generic;
 using VALSANO.Reactor;
@@ -29,6 +29,7 @@ namespace ServerScripts
         {
             ksIServerEntity ball = Room.SpawnEntity("Ball", new ksVector3(0f, 1f, 0f));
             ball.Properties[Consts.OWNER] = player.Id;
+            ball.SetController(new BallController(), player);
         }
 
         private void PlayerLeave(ksIServerPlayer player)
@@ -55,6 +56,32 @@ namespace ServerScripts
             ksRigidBody body = new ksRigidBody();
             Scripts.Attach(body);
             body.Velocity = new ksVector3(1f, 0f, 0f);
+        }
+    }
+
+    /// <summary>
+    /// Moves the ball along X by the horizontal axis. The client runs it too, to predict its own
+    /// ball before the server's frame arrives.
+    /// </summary>
+    public class BallController : ksPlayerController
+    {
+        public const uint HORIZONTAL = 0;
+
+        public override uint Type { get { return 1; } }
+
+        public override void RegisterInputs(ksInputRegistrar registrar)
+        {
+            registrar.RegisterAxes(HORIZONTAL);
+        }
+
+        public override void Initialize()
+        {
+            UseInputPrediction = true;
+        }
+
+        public override void Update()
+        {
+            Transform.Position += new ksVector3(2f * Input.GetAxis(HORIZONTAL) * Time.Delta, 0f, 0f);
         }
     }
 

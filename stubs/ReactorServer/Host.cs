@@ -24,7 +24,7 @@ namespace ReactorServer
             PING = 4101, FRAME = 4102, SESSION = 4103, AUTHENTICATE = 12288, MODEL = 12289, KEEP_ALIVE = 12290;
         // Frame sections and server events.
         private const byte SECTION_ROOM = 0, SECTION_PLAYERS = 1, SECTION_NEW_ENTITIES = 2, SECTION_ENTITY_UPDATES = 3,
-            SECTION_ENTITY_PROPERTIES = 4, SECTION_EVENTS = 6;
+            SECTION_ENTITY_PROPERTIES = 4, SECTION_CONTROLLERS = 5, SECTION_EVENTS = 6;
         private const uint EVENT_ROOM_RPC = 0, EVENT_ENTITY_RPC = 1, EVENT_DESTROY = 2, EVENT_PLAYER_LEAVE = 4, EVENT_BATCH_RPC = 5;
         private const uint STATUS_SUCCESS = 0, STATUS_REFUSED = 3, STATUS_USER_DEFINED = 100;
 
@@ -232,8 +232,12 @@ namespace ReactorServer
                     if (link.Player != null)
                         ReceiveRPC(link.Player, code, new ksBitIStream(body));
                     return;
+                case INPUT:
+                case INPUT_COMPACT:
+                    if (link.Player != null)
+                        ReadInput(link.Player, code, body);
+                    return;
                 default:
-                    // Input goes to player controllers, which this stand-in doesn't run.
                     return;
             }
             link.Send(Packet(code, reply.ToArray()));
@@ -254,6 +258,45 @@ namespace ReactorServer
             ksMultiType[] args = ReadValues(stream);
             foreach (uint entityId in entityIds)
                 Room.ReceiveRPC(player, entityId, rpcId, args);
+        }
+
+        /// <summary>
+        /// A full input names the controller types that the client registered, which fixes the
+        /// order of the buttons and axes after them; a compact one holds the states alone.
+        /// </summary>
+        private static void ReadInput(ServerPlayer player, ushort code, byte[] body)
+        {
+            ksBitIStream stream = new ksBitIStream(body);
+            bool multiState = true;
+            if (code == INPUT)
+            {
+                player.Registrar = new ksInputRegistrar();
+                uint count = stream.ReadEncodedUInt();
+                for (uint i = 0; i < count; i++)
+                {
+                    uint type = stream.ReadEncodedUInt();
+                    ksIServerEntity entity = player.Controlled.Find(controlled => controlled.PlayerController.Type == type);
+                    if (entity != null)
+                        player.Registrar.RegisterController(entity.PlayerController);
+                }
+                player.InputAcks++;
+            }
+            else
+                multiState = stream.ReadBits(1) == 1;
+            foreach (uint button in player.Registrar.Buttons)
+            {
+                if (multiState)
+                    player.Input.SetState(button, (ksInput.State)stream.ReadBits(3));
+                else
+                    player.Input.SetButton(button, stream.ReadBits(1) == 1);
+            }
+            stream.Align();
+            int offset = stream.GetPosition();
+            foreach (uint axis in player.Registrar.Axes)
+            {
+                player.Input.SetAxis(axis, BitConverter.ToSingle(body, offset));
+                offset += 4;
+            }
         }
 
         private static ksMultiType[] ReadValues(ksBitIStream stream)
@@ -426,6 +469,25 @@ namespace ReactorServer
             }
             if (count > 0)
                 sections.Add(Section(SECTION_NEW_ENTITIES, count, spawned.ToArray()));
+
+            // The owner learns its controllers' types, and how many full inputs arrived.
+            ServerPlayer owner = link.Player;
+            if (owner.Controlled.Count > 0 || owner.InputAcks > 0)
+            {
+                List<byte> controllers = new List<byte>();
+                stream = new ksBitOStream(controllers);
+                stream.WriteEncodedValue((uint)owner.InputAcks);
+                owner.InputAcks = 0;
+                foreach (ksIServerEntity entity in owner.Controlled)
+                {
+                    stream.WriteEncodedValue(entity.Id);
+                    stream.WriteBits(0u, 1);
+                    stream.WriteEncodedValue(entity.PlayerController.Type);
+                    stream.Align();
+                }
+                stream.Align();
+                sections.Add(Section(SECTION_CONTROLLERS, (uint)owner.Controlled.Count, controllers));
+            }
 
             MemoryStream slots = new MemoryStream();
             BinaryWriter slotWriter = new BinaryWriter(slots);

@@ -53,8 +53,8 @@ namespace ReactorServer
         public ksPropertyMap Properties { get; }
         public ksCollisionFilter CollisionFilter { get; set; } = ksCollisionFilter.Default;
         public ksPhysicsMaterial PhysicsMaterial { get; set; }
-        public ksPlayerController PlayerController { get { return null; } }
-        public ksIServerPlayer Owner { get; internal set; }
+        public ksPlayerController PlayerController { get; private set; }
+        public ksIServerPlayer Owner { get; private set; }
         public uint SyncGroup { get; set; }
         public ksScriptList<ksIServerEntity, ksServerEntityScript> Scripts { get; }
         public ksEventMap<ksServerEvents.RPCHandler> OnRPC { get; } = new ksEventMap<ksServerEvents.RPCHandler>();
@@ -114,8 +114,32 @@ namespace ReactorServer
             m_transform.Rotation = PhysicsRotation;
         }
 
-        public void SetController(ksPlayerController controller, ksIServerPlayer owner) { throw new NotSupportedException(); }
-        public void RemoveController() { throw new NotSupportedException(); }
+        /// <summary>The controller moves this entity's own transform with its owner's input.</summary>
+        public void SetController(ksPlayerController controller, ksIServerPlayer owner)
+        {
+            RemoveController();
+            ServerPlayer player = (ServerPlayer)owner;
+            controller.Entity = this;
+            controller.Transform = m_transform;
+            controller.Transform2D = m_transform2D;
+            controller.RigidBody = Scripts.Get<ksRigidBody>();
+            controller.Time = m_room.Time;
+            controller.Physics = m_room.Physics;
+            controller.Input = player.Input;
+            PlayerController = controller;
+            Owner = owner;
+            player.Controlled.Add(this);
+            controller.Initialize();
+        }
+
+        public void RemoveController()
+        {
+            if (PlayerController == null)
+                return;
+            ((ServerPlayer)Owner).Controlled.Remove(this);
+            PlayerController = null;
+            Owner = null;
+        }
 
         public void RegisterRPC(uint rpcId, ksServerEvents.RPCHandler rpcHandler) { OnRPC[rpcId] += rpcHandler; }
         public void UnregisterRPC(uint rpcId, ksServerEvents.RPCHandler rpcHandler) { OnRPC[rpcId] -= rpcHandler; }
@@ -131,6 +155,7 @@ namespace ReactorServer
             if (IsDestroyed)
                 return;
             OnDestroy?.Invoke();
+            RemoveController();
             m_room.RemoveEntity(this);
             Scripts.DetachAll();
             PhysXActor = null;

@@ -14,6 +14,12 @@ namespace ReactorServer
         internal readonly Link Link;
         /// <summary>Property ids set since the last frame was sent.</summary>
         internal readonly HashSet<uint> DirtyProperties = new HashSet<uint>();
+        internal readonly ksInput Input = new ksInput();
+        /// <summary>The inputs of the controllers that the client last reported, in its order.</summary>
+        internal ksInputRegistrar Registrar = new ksInputRegistrar();
+        /// <summary>Full input states received since the last frame, acknowledged in the next one.</summary>
+        internal int InputAcks;
+        internal readonly List<ksIServerEntity> Controlled = new List<ksIServerEntity>();
 
         public ServerPlayer(ServerRoom room, uint id, Link link)
         {
@@ -37,13 +43,30 @@ namespace ReactorServer
         public ksIServerRoom Room { get { return m_room; } }
         public ksVirtualInput VirtualInput { get { throw new NotSupportedException(); } }
         public ksScriptList<ksIServerPlayer, ksServerPlayerScript> Scripts { get; }
-        public ksConstList<ksIServerEntity> ControlledEntities { get; } = new ksConstList<ksIServerEntity>(new List<ksIServerEntity>());
+        public ksConstList<ksIServerEntity> ControlledEntities { get { return new ksConstList<ksIServerEntity>(Controlled); } }
         public bool IsVirtual { get { return false; } }
 
         public void Disconnect() { Link.Close(); }
-        public void UpdateControllers(float unscaledDeltaTime = -1.0f, ksInput input = null) { throw new NotSupportedException(); }
-        public void RemoveAllControllers() { throw new NotSupportedException(); }
-        public void DestroyControlledEntities() { throw new NotSupportedException(); }
+        public void UpdateControllers(float unscaledDeltaTime = -1.0f, ksInput input = null)
+        {
+            foreach (ksIServerEntity entity in Controlled.ToArray())
+            {
+                entity.PlayerController.Input = input ?? Input;
+                entity.PlayerController.Update();
+            }
+        }
+
+        public void RemoveAllControllers()
+        {
+            foreach (ksIServerEntity entity in Controlled.ToArray())
+                entity.RemoveController();
+        }
+
+        public void DestroyControlledEntities()
+        {
+            foreach (ksIServerEntity entity in Controlled.ToArray())
+                entity.Destroy();
+        }
         public void AddToSyncGroup(uint syncGroup) { throw new NotSupportedException(); }
         public void RemoveFromSyncGroup(uint syncGroup) { throw new NotSupportedException(); }
         public uint[] GetSyncGroups() { throw new NotSupportedException(); }

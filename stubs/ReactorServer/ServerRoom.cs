@@ -269,6 +269,7 @@ namespace ReactorServer
             m_log("Player " + player.Id + " left");
             player.Leave();
             OnPlayerLeave?.Invoke(player);
+            player.RemoveAllControllers();
             player.Scripts.DetachAll();
         }
 
@@ -280,6 +281,8 @@ namespace ReactorServer
             Time.Time += Time.Delta;
             Time.RealTime += delta;
             Time.Frame++;
+            foreach (ksIServerPlayer player in m_players.ToArray())
+                player.UpdateControllers(delta);
             IList<ksEvent<ksServerEvents.UpdateHandler>> events = OnUpdate.OrderedEvents?.Values ?? new ksEvent<ksServerEvents.UpdateHandler>[0];
             foreach (ksEvent<ksServerEvents.UpdateHandler> updates in new List<ksEvent<ksServerEvents.UpdateHandler>>(events))
             {
