@@ -428,7 +428,7 @@ namespace VALSANO.Reactor
             data["deviceId"] = deviceId;
             data["deviceType"] = deviceType.ToString();
 
-            m_requestHandler(m_APIURL + "/v1/player/linkDeviceID", GenerateHeaders(session), "POST", data, OnUnlink, new ResponseState<GenericCallback>(callback, asyncState));
+            m_requestHandler(m_APIURL + "/v1/player/unlinkDeviceID", GenerateHeaders(session), "POST", data, OnUnlink, new ResponseState<GenericCallback>(callback, asyncState));
         }
 
         internal void UnlinkPassword(Session session, GenericCallback callback = null, object asyncState = null)
@@ -443,7 +443,7 @@ namespace VALSANO.Reactor
 
             ksJSON data = new ksJSON();
 
-            m_requestHandler(m_APIURL + "/v1/player/linkPassword", GenerateHeaders(session), "POST", data, OnUnlink, new ResponseState<GenericCallback>(callback, asyncState));
+            m_requestHandler(m_APIURL + "/v1/player/unlinkPassword", GenerateHeaders(session), "POST", data, OnUnlink, new ResponseState<GenericCallback>(callback, asyncState));
         }
 
         /// <summary>

@@ -11,6 +11,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using VALSANO.Reactor;
 using VALSANO.Reactor.Server;
@@ -59,6 +60,7 @@ namespace ReactorServer
             {
                 m_webApi = new ksServerAPI();
                 m_webApi.Initialize(m_settings.WebApiUrl, m_settings.WebApiKey, m_settings.WebApiSecret);
+                ReportRoom();
             }
             IPAddress address = IPAddress.Parse(m_settings.Host);
             m_tcp = new TcpListener(address, m_settings.TcpPort);
@@ -81,6 +83,21 @@ namespace ReactorServer
             m_udp.Close();
             foreach (Link link in m_links)
                 link.Close();
+        }
+
+        /// <summary>Tells the web API stand-in where the room runs, for its room list.</summary>
+        private void ReportRoom()
+        {
+            ksRoomInfo info = new ksRoomInfo(m_settings.Host, (ushort)m_settings.TcpPort);
+            info.Image = m_settings.Image;
+            info.Id = Room.Id;
+            info.Scene = m_settings.Scene;
+            info.Type = m_settings.RoomType;
+            info.Name = m_settings.RoomType;
+            WebHeaderCollection headers = new WebHeaderCollection();
+            headers.Set(HttpRequestHeader.Authorization, "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(m_settings.WebApiKey + ":" + m_settings.WebApiSecret)));
+            new ksWebRequest(m_settings.WebApiUrl + "/v1/server/rooms", headers, "POST", info.ToJSON(),
+                response => m_log(response.Error == null ? "Room reported to " + m_settings.WebApiUrl : "Room report failed: " + response.Error));
         }
 
         /// <summary>The scripts assembly: the one already loaded under its name, or the file.</summary>

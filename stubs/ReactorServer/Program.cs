@@ -23,6 +23,8 @@ namespace ReactorServer
         public string Assembly;
         public string RoomType = "";
         public string Scene = "";
+        /// <summary>The image id under which the room is listed by the web API.</summary>
+        public uint Image = 1;
         public bool Physics = true;
         public int FramesPerSecond = 50;
         public string WebApiUrl;
@@ -47,6 +49,7 @@ namespace ReactorServer
             json.GetField("assembly", ref settings.Assembly);
             json.GetField("roomType", ref settings.RoomType);
             json.GetField("scene", ref settings.Scene);
+            json.GetField("image", ref settings.Image);
             json.GetField("physics", ref settings.Physics);
             json.GetField("framesPerSecond", ref settings.FramesPerSecond);
             json.GetField("webApiUrl", ref settings.WebApiUrl);
