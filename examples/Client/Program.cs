@@ -3,7 +3,7 @@
  * (examples/ServerScripts on the game-server stand-in) and updates the service at a fixed step,
  * printing what arrives, or runs the player and room-list calls against the web API stand-in.
  *
- * Usage: Client join [--host H] [--port P] [--protocol tcp|rudp] [--session S] [--seconds N]
+ * Usage: Client join [--host H] [--port P] [--protocol tcp|rudp] [--session S] [--seconds N] [--predictor client]
  *        Client register <email> <username> <password> [--web URL]
  *        Client login email|username|device <value> [password] [--web URL]
  *        Client servers [--web URL] [--binding B]
@@ -65,6 +65,9 @@ namespace Client
                     return 0;
                 default:
                     ksPlayerAPI.Session session = options.ContainsKey("session") ? service.PlayerAPI.CreateSession(options["session"]) : null;
+                    // The own ball's input predictor: converging by default, or client-only.
+                    if (options.ContainsKey("predictor") && options["predictor"] == "client")
+                        ksEntity.InputPredictorFactory = () => new ksClientInputPredictor();
                     bool rudp = options["protocol"].ToLower() == "rudp";
                     ushort port = ushort.Parse(options.ContainsKey("port") ? options["port"] : rudp ? "8001" : "8000");
                     return Join(service, options["host"], port, rudp ? ksConnection.Protocols.RUDP : ksConnection.Protocols.TCP, session,

@@ -223,7 +223,7 @@ namespace WebAPI
         private bool Taken(ksJSON request, Player except)
         {
             string email = Field(request, "email"), username = Field(request, "username");
-            return m_players.Exists(p => p != except && ((email != "" && p.Email == email) || (username != "" && p.Username == username)));
+            return m_players.Exists(p => p != except && ((!string.IsNullOrEmpty(email) && p.Email == email) || (!string.IsNullOrEmpty(username) && p.Username == username)));
         }
 
         private Player NewPlayer()
@@ -235,7 +235,7 @@ namespace WebAPI
 
         private void Register(HttpListenerContext context, ksJSON request)
         {
-            if (Field(request, "password") == "" || (Field(request, "email") == "" && Field(request, "username") == ""))
+            if (string.IsNullOrEmpty(Field(request, "password")) || (string.IsNullOrEmpty(Field(request, "email")) && string.IsNullOrEmpty(Field(request, "username"))))
             {
                 Reply(context, 400, "A password and an email or username are needed", null);
                 return;

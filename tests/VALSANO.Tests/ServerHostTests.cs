@@ -18,7 +18,7 @@ namespace VALSANO.Tests
     /// <summary>The game-server stand-in with the example scripts, joined by the client part.</summary>
     public class ServerHostTests
     {
-        private static ushort FreePort(SocketType type, ProtocolType protocol)
+        internal static ushort FreePort(SocketType type, ProtocolType protocol)
         {
             using (Socket socket = new Socket(AddressFamily.InterNetwork, type, protocol))
             {
@@ -27,7 +27,7 @@ namespace VALSANO.Tests
             }
         }
 
-        private static Host StartHost(List<string> log)
+        internal static Host StartHost(List<string> log, Action<Settings> configure = null)
         {
             Settings settings = new Settings
             {
@@ -36,6 +36,7 @@ namespace VALSANO.Tests
                 Assembly = typeof(GameRoom).Assembly.Location,
             };
             settings.EntityScripts["Ball"] = new List<string> { "Ball" };
+            configure?.Invoke(settings);
             Host host = new Host(settings, line => { lock (log) log.Add(line); });
             host.Start();
             ksBaseRoom.RegisterConnectionFactory(ksConnection.Protocols.TCP, () => new ksTCPConnection());
@@ -43,15 +44,15 @@ namespace VALSANO.Tests
             return host;
         }
 
-        private static ksRoom Join(ksService service, ksConnection.Protocols protocol, int port)
+        internal static ksRoom Join(ksService service, ksConnection.Protocols protocol, int port, ksPlayerAPI.Session session = null)
         {
             ksRoom room = new ksRoom(new ksRoomInfo("127.0.0.1", (ushort)port));
             room.Protocol = protocol;
-            service.JoinRoom(room, null);
+            service.JoinRoom(room, session);
             return room;
         }
 
-        private static void Pump(ksService service, Func<bool> until)
+        internal static void Pump(ksService service, Func<bool> until)
         {
             DateTime deadline = DateTime.Now.AddSeconds(10);
             while (!until() && DateTime.Now < deadline)
@@ -62,7 +63,7 @@ namespace VALSANO.Tests
             Assert.True(until());
         }
 
-        private static ksEntity OwnBall(ksRoom room)
+        internal static ksEntity OwnBall(ksRoom room)
         {
             foreach (ksEntity entity in room.Entities)
             {
