@@ -64,6 +64,44 @@ namespace VALSANO.Tests
         }
 
         [Fact]
+        public void LinkedDeviceLogsInUntilItIsUnlinked()
+        {
+            WebService web = StartWeb();
+            try
+            {
+                ksService service = Service(web);
+                string error = "pending";
+                service.PlayerAPI.Register(null, "cy", "secret3", (e, state) => error = e);
+                ServerHostTests.Pump(service, () => error != "pending");
+                ksPlayerAPI.Session session = Login(service, "cy", "secret3", out error);
+                Func<Action<ksPlayerAPI.GenericCallback>, string> call = request =>
+                {
+                    string result = "pending";
+                    request((e, state) => result = e);
+                    ServerHostTests.Pump(service, () => result != "pending");
+                    return result;
+                };
+                Func<ksPlayerAPI.Session> deviceLogin = () =>
+                {
+                    ksPlayerAPI.Session deviceSession = null;
+                    bool done = false;
+                    service.PlayerAPI.LoginWithDeviceID("phone-1", ksPlayerAPI.DeviceTypes.Android, false, (e, s, state) => { deviceSession = s; done = true; });
+                    ServerHostTests.Pump(service, () => done);
+                    return deviceSession;
+                };
+
+                Assert.Null(call(done => session.LinkDeviceID("phone-1", ksPlayerAPI.DeviceTypes.Android, done)));
+                Assert.Equal(session.PlayerId, deviceLogin().PlayerId);
+                Assert.Null(call(done => session.UnlinkDeviceID("phone-1", ksPlayerAPI.DeviceTypes.Android, done)));
+                Assert.Null(deviceLogin());
+            }
+            finally
+            {
+                web.Stop();
+            }
+        }
+
+        [Fact]
         public void RunningRoomIsListedAndOnlyAValidSessionJoinsIt()
         {
             WebService web = StartWeb();
