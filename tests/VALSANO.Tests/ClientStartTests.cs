@@ -28,6 +28,15 @@ namespace VALSANO.Tests
             return service;
         }
 
+        /// <summary>Runs a player API request and returns its error, null on success.</summary>
+        private static string Call(ksService service, Action<ksPlayerAPI.GenericCallback> request)
+        {
+            string error = "pending";
+            request((e, state) => error = e);
+            ServerHostTests.Pump(service, () => error != "pending");
+            return error;
+        }
+
         private static ksPlayerAPI.Session Login(ksService service, string username, string password, out string error)
         {
             ksPlayerAPI.Session session = null;
@@ -46,9 +55,7 @@ namespace VALSANO.Tests
             try
             {
                 ksService service = Service(web);
-                string error = "pending";
-                service.PlayerAPI.Register("ada@example.com", "ada", "secret1", (e, state) => error = e);
-                ServerHostTests.Pump(service, () => error != "pending");
+                string error = Call(service, done => service.PlayerAPI.Register("ada@example.com", "ada", "secret1", done));
                 Assert.Null(error);
 
                 ksPlayerAPI.Session session = Login(service, "ada", "secret1", out error);
@@ -70,17 +77,8 @@ namespace VALSANO.Tests
             try
             {
                 ksService service = Service(web);
-                string error = "pending";
-                service.PlayerAPI.Register(null, "cy", "secret3", (e, state) => error = e);
-                ServerHostTests.Pump(service, () => error != "pending");
+                string error = Call(service, done => service.PlayerAPI.Register(null, "cy", "secret3", done));
                 ksPlayerAPI.Session session = Login(service, "cy", "secret3", out error);
-                Func<Action<ksPlayerAPI.GenericCallback>, string> call = request =>
-                {
-                    string result = "pending";
-                    request((e, state) => result = e);
-                    ServerHostTests.Pump(service, () => result != "pending");
-                    return result;
-                };
                 Func<ksPlayerAPI.Session> deviceLogin = () =>
                 {
                     ksPlayerAPI.Session deviceSession = null;
@@ -90,9 +88,9 @@ namespace VALSANO.Tests
                     return deviceSession;
                 };
 
-                Assert.Null(call(done => session.LinkDeviceID("phone-1", ksPlayerAPI.DeviceTypes.Android, done)));
+                Assert.Null(Call(service, done => session.LinkDeviceID("phone-1", ksPlayerAPI.DeviceTypes.Android, done)));
                 Assert.Equal(session.PlayerId, deviceLogin().PlayerId);
-                Assert.Null(call(done => session.UnlinkDeviceID("phone-1", ksPlayerAPI.DeviceTypes.Android, done)));
+                Assert.Null(Call(service, done => session.UnlinkDeviceID("phone-1", ksPlayerAPI.DeviceTypes.Android, done)));
                 Assert.Null(deviceLogin());
             }
             finally
@@ -123,9 +121,7 @@ namespace VALSANO.Tests
                 });
                 Assert.Equal(host.Settings.TcpPort, rooms[0].Port);
 
-                string error = "pending";
-                service.PlayerAPI.Register(null, "bo", "secret2", (e, state) => error = e);
-                ServerHostTests.Pump(service, () => error != "pending");
+                string error = Call(service, done => service.PlayerAPI.Register(null, "bo", "secret2", done));
                 ksPlayerAPI.Session session = Login(service, "bo", "secret2", out error);
                 ksBaseRoom.ConnectStatus? joined = null, forged = null;
                 ksRoom room = ServerHostTests.Join(service, ksConnection.Protocols.TCP, rooms[0].Port, session);

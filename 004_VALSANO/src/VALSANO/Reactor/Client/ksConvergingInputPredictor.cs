@@ -749,22 +749,7 @@ namespace VALSANO.Reactor.Client
 
             // Each input adds one history frame to every smoother, as ReplayInputs does, so that
             // ServerUpdate can drop one per acknowledged input.
-            if (m_positionSmoother != null)
-            {
-                m_positionSmoother.AddPrediction(m_predictedTransform.Position, frame.UnscaledDeltaTime);
-            }
-            if (m_rotationSmoother != null)
-            {
-                m_rotationSmoother.AddPrediction(m_predictedTransform.Rotation, frame.UnscaledDeltaTime);
-            }
-            if (m_scaleSmoother != null)
-            {
-                m_scaleSmoother.AddPrediction(m_predictedTransform.Scale, frame.UnscaledDeltaTime);
-            }
-            foreach (KeyValuePair<uint, ISmoother> kv in m_propertySmoothers)
-            {
-                kv.Value.AddPrediction(m_entity.Properties[kv.Key], frame.UnscaledDeltaTime);
-            }
+            AddHistoryFrame(frame.UnscaledDeltaTime);
 
             // Extrapolate the smoothing values forward
             if (m_positionSmoother != null)
@@ -940,22 +925,30 @@ namespace VALSANO.Reactor.Client
                 ksPredictorUtils.ApplyRigidBodyMotion(m_entity, m_predictedTransform, frame.UnscaledDeltaTime * frame.TimeScale, m_config.SlideParams);
 
                 // Add history frame to smoothing
-                if (m_positionSmoother != null)
-                {
-                    m_positionSmoother.AddPrediction(m_predictedTransform.Position, frame.UnscaledDeltaTime);
-                }
-                if (m_rotationSmoother != null)
-                {
-                    m_rotationSmoother.AddPrediction(m_predictedTransform.Rotation, frame.UnscaledDeltaTime);
-                }
-                if (m_scaleSmoother != null)
-                {
-                    m_scaleSmoother.AddPrediction(m_predictedTransform.Scale, frame.UnscaledDeltaTime);
-                }
-                foreach (KeyValuePair<uint, ISmoother> kv in m_propertySmoothers)
-                {
-                    kv.Value.AddPrediction(m_entity.Properties[kv.Key], frame.UnscaledDeltaTime);
-                }
+                AddHistoryFrame(frame.UnscaledDeltaTime);
+            }
+        }
+
+        /// <summary>
+        /// Adds the predicted transform and properties as one history frame to every smoother.
+        /// </summary>
+        private void AddHistoryFrame(float unscaledDeltaTime)
+        {
+            if (m_positionSmoother != null)
+            {
+                m_positionSmoother.AddPrediction(m_predictedTransform.Position, unscaledDeltaTime);
+            }
+            if (m_rotationSmoother != null)
+            {
+                m_rotationSmoother.AddPrediction(m_predictedTransform.Rotation, unscaledDeltaTime);
+            }
+            if (m_scaleSmoother != null)
+            {
+                m_scaleSmoother.AddPrediction(m_predictedTransform.Scale, unscaledDeltaTime);
+            }
+            foreach (KeyValuePair<uint, ISmoother> kv in m_propertySmoothers)
+            {
+                kv.Value.AddPrediction(m_entity.Properties[kv.Key], unscaledDeltaTime);
             }
         }
 
