@@ -140,6 +140,18 @@ namespace VALSANO.Tests
         }
 
         [Fact]
+        public void ReliableUdpJoinWhereNothingAnswersReportsItsConnectStatus()
+        {
+            ksService service = new ksService();
+            ksBaseRoom.ConnectStatus? status = null;
+            ksRoom room = ServerHostTests.Join(service, ksConnection.Protocols.RUDP, ServerHostTests.FreePort(SocketType.Dgram, ProtocolType.Udp));
+            room.OnConnect += (result, custom) => status = result;
+            ServerHostTests.Pump(service, () => status != null);
+            Assert.NotNull(status);
+            Assert.NotEqual(ksBaseRoom.ConnectStatus.SUCCESS, status);
+        }
+
+        [Fact]
         public void InputPredictorMovesTheOwnBallBetweenServerFramesAndLeaveRoomDisconnects()
         {
             Host host = ServerHostTests.StartHost(new List<string>(), settings => settings.FramesPerSecond = 10);

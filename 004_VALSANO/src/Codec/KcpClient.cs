@@ -224,6 +224,13 @@ namespace Codec
                 m_kcp = null;
                 CompleteSend(a);
                 CompleteReceive(a);
+                // A connect that ends here hands its error to the pending connect callback once.
+                ConnectCallback c = m_connectCallback;
+                m_connectCallback = null;
+                if (c != null)
+                {
+                    c(this, a);
+                }
             }
         }
 
