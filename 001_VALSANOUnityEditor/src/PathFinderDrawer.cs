@@ -95,7 +95,7 @@ namespace VALSANO.Unity.Editor
                 result = ksPathUtils.Clean(result);
                 if (finderAttribute.DirOnly)
                 {
-                    if (!string.IsNullOrEmpty(m_outPath) && !m_outPath.EndsWith($"{System.IO.Path.DirectorySeparatorChar}") && !m_outPath.EndsWith($"{System.IO.Path.AltDirectorySeparatorChar}"))
+                    if (!string.IsNullOrEmpty(result) && !result.EndsWith($"{System.IO.Path.DirectorySeparatorChar}") && !result.EndsWith($"{System.IO.Path.AltDirectorySeparatorChar}"))
                     {
                         result = result + System.IO.Path.DirectorySeparatorChar;
                     }
