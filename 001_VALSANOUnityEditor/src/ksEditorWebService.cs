@@ -50,7 +50,7 @@ namespace VALSANO.Unity.Editor
                 if (UseStoredCredentials)
                     return EditorPrefs.HasKey(KS_USER_TOKEN_KEY) ? EditorPrefs.GetString(KS_USER_TOKEN_KEY) : null;
                 else
-                    return m_token;
+                    return string.IsNullOrEmpty(m_token) ? null : m_token;
             }
             set
             {
