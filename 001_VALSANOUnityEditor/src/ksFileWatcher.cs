@@ -113,7 +113,8 @@ namespace VALSANO.Unity.Editor
         private FileSystemEventHandler ChangeHandler(FileSystemEventHandler handler)
         {
             // Each call holds the newest change event. The previous pending one is delivered
-            // straight away, and this one only if no other change replaces it during the sleep.
+            // straight away unless it is for the same file, and this one only if no other change
+            // replaces it during the sleep.
             return (sender, args) =>
             {
                 // Change events can be fired multiple times for same event.  De-dupe change events.
@@ -123,7 +124,7 @@ namespace VALSANO.Unity.Editor
                     previousEvent = m_changeEvent;
                     m_changeEvent = args;
                 }
-                if (previousEvent != null)
+                if (previousEvent != null && previousEvent.FullPath != args.FullPath)
                     handler(sender, previousEvent);
 
                 // There is no certainty that we'll receive this event in time, however in testing the following event
