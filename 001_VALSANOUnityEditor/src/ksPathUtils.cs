@@ -171,9 +171,9 @@ namespace VALSANO.Unity.Editor
             Uri baseUri = new Uri(ProjectRoot);
             Uri proxyUri = new Uri(baseUri, relativeTo);
 
-            // MakeRelativeUri returns forward slashes and escapes characters such as spaces. Clean
-            // converts the separators but does not unescape.
-            return Clean(proxyUri.MakeRelativeUri(new Uri(baseUri, path)).ToString());
+            // MakeRelativeUri returns forward slashes and escapes characters such as spaces. The
+            // result is unescaped and Clean converts the separators.
+            return Clean(Uri.UnescapeDataString(proxyUri.MakeRelativeUri(new Uri(baseUri, path)).ToString()));
         }
 
 
