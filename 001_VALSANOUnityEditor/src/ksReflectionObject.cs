@@ -547,14 +547,14 @@ namespace VALSANO.Unity.Editor
                 foreach(ConstructorInfo constructor in m_type.GetConstructors(FLAGS))
                 {
                     ParameterInfo[] parameters = constructor.GetParameters();
-                    if(parameters.Length == args.Length)
+                    if(parameters.Length == args.Length && !constructor.IsStatic)
                     {
                         bool canUse = true;
                         for(int paramIndex = 0; paramIndex < parameters.Length; ++paramIndex)
                         {
                             Type argType = argTypes[paramIndex];
                             Type paramType = parameters[paramIndex].ParameterType;
-                            if((argType != null && !paramType.IsAssignableFrom(argType)) || (argType == null && !IsNullable(paramType)))
+                            if((argType != null && !paramType.IsAssignableFrom(argType)) || (argType == null && paramType.IsValueType && !IsNullable(paramType)))
                             {
                                 canUse = false;
                                 break;
