@@ -12,6 +12,7 @@ namespace VALSANO.Reactor.Server.PhysX
     {
         private static ksAtomicDictionary<IntPtr, WeakReference> m_cache = new ksAtomicDictionary<IntPtr, WeakReference>();
         private static ksAtomicList<KeyValuePair<IntPtr, ReleaseCallback>> m_releases = new ksAtomicList<KeyValuePair<IntPtr, ReleaseCallback>>();
+        private static readonly object m_releaseLock = new object();
 
         /// <summary>
         /// Runs the release callbacks queued by finalizers, then clears the queue.
@@ -20,13 +21,21 @@ namespace VALSANO.Reactor.Server.PhysX
         {
             if (m_releases.Count > 0)
             {
-                m_releases.ForEach(pair =>
+                List<KeyValuePair<IntPtr, ReleaseCallback>> pending = new List<KeyValuePair<IntPtr, ReleaseCallback>>();
+                lock (m_releaseLock)
+                {
+                    m_releases.ForEach(pair =>
+                    {
+                        pending.Add(pair);
+                        return true;
+                    });
+                    m_releases.Clear();
+                }
+                foreach (var pair in pending)
                 {
                     if (pair.Key != IntPtr.Zero && pair.Value != null)
                         pair.Value(pair.Key);
-                    return true;
-                });
-                m_releases.Clear();
+                }
             }
         }
 
@@ -42,9 +51,9 @@ namespace VALSANO.Reactor.Server.PhysX
             {
                 if (m_cache.TryGetValue(key, out var wref))
                 {
-                    if (wref.IsAlive)
+                    UnmanagedPtr unmanagedPtr = wref.Target as UnmanagedPtr;
+                    if (unmanagedPtr != null)
                     {
-                        UnmanagedPtr unmanagedPtr = wref.Target as UnmanagedPtr;
                         if (unmanagedPtr.m_ptr != IntPtr.Zero)
                         {
                             if (unmanagedPtr.m_onRelease != null)
@@ -98,7 +107,10 @@ namespace VALSANO.Reactor.Server.PhysX
             if (m_ptr != IntPtr.Zero)
             {
                 if (m_onRelease != null)
-                    m_releases.Add(new KeyValuePair<IntPtr, ReleaseCallback>(m_ptr, m_onRelease));
+                {
+                    lock (m_releaseLock)
+                        m_releases.Add(new KeyValuePair<IntPtr, ReleaseCallback>(m_ptr, m_onRelease));
+                }
                 m_cache.Remove(m_ptr);
                 m_ptr = IntPtr.Zero;
             }
