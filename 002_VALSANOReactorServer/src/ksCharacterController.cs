@@ -270,6 +270,7 @@ namespace VALSANO.Reactor.Server
                 {
                     m_radius = Math.Abs(value);
                     m_physXCapsuleController.Radius = ScaledRadius;
+                    m_physXCapsuleController.Height = ScaledHeight - ScaledRadius * 2;
                 }
             }
         }
@@ -467,8 +468,9 @@ namespace VALSANO.Reactor.Server
             m_collisionFlags = (ksCharacterControllerCollisionFlags)m_physXCapsuleController.Move(delta, m_minMoveDistance, dt);
             // The displacement actually achieved after collisions can differ from the requested
             // delta. This achieved value is used to compute the velocity.
-            delta = m_physXCapsuleController.Position - Transform.Position;
-            Transform.Position = m_physXCapsuleController.Position;
+            ksVector3 offsetVec = ksVector3.Scale(Transform.Rotation * m_offset, Transform.Scale);
+            delta = m_physXCapsuleController.Position - offsetVec - Transform.Position;
+            Transform.Position = m_physXCapsuleController.Position - offsetVec;
             m_physXCapsuleController.ControllerManager.SetOverlapRecoveryModule(true);
             // A zero time step would divide by zero, so in that case the previous velocity is
             // kept.
