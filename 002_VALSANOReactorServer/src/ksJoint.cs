@@ -94,9 +94,9 @@ namespace VALSANO.Reactor.Server
         /// </summary>
         protected ksVector3 WorldAnchor()
         {
-            // The anchor is added without rotation, so the body's rotation is ignored here.
+            // The anchor is rotated by the body's rotation before it is added to the body's position.
             return m_localBody != null
-                ? m_localBody.Transform.Position + m_localAnchor
+                ? m_localBody.Transform.Position + m_localAnchor * m_localBody.Transform.Rotation
                 : m_localAnchor;
         }
 
