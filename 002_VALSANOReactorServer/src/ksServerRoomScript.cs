@@ -5,26 +5,26 @@ namespace VALSANO.Reactor.Server
     #region Class Enums
     /// <summary>
     /// Bit flags for room activity checks. The ALL_ groups are combined masks: 3 covers bits 0 and
-    /// 1, 28 covers bits 2 to 4, and 992 covers bits 5 to 9. The individual members are all 0 here,
-    /// so testing one of them on its own matches nothing.
+    /// 1, 28 covers bits 2 to 4, and 992 covers bits 5 to 9. Each individual member is a single bit
+    /// within its group, so one activity can be tested on its own.
     /// </summary>
     public enum ActivityFlags : uint
     {
       ALL_CONNECT = 3, //00000003
       CONNECTION = 1, //00000001
-      DISCONNECTION = 0, //00000000
+      DISCONNECTION = 2, //00000002
 
       ALL_RPC = 28, //00011100
-      ROOM_RPC = 0, //00000000
-      ENTITY_RPC = 0, //00000000
-      BATCH_RPC = 0, //00000000
+      ROOM_RPC = 4, //00000100
+      ENTITY_RPC = 8, //00001000
+      BATCH_RPC = 16, //00010000
 
       ALL_PHYSICS = 992,
-      PHYSICS_OVERLAP_START = 0, //00000000000000000000000000000000
-      PHYSICS_OVERLAP_END = 0, //00000000000000000000000000000000
-      PHYSICS_COLLISION = 0, //00000000000000000000000000000000
-      PHYSICS_CONTACT_LOST = 0, //00000000000000000000000000000000
-      PHYSICS_CONTACT_UPDATE = 0, //00000000000000000000000000000000
+      PHYSICS_OVERLAP_START = 32, //00000000000000000000000000100000
+      PHYSICS_OVERLAP_END = 64, //00000000000000000000000001000000
+      PHYSICS_COLLISION = 128, //00000000000000000000000010000000
+      PHYSICS_CONTACT_LOST = 256, //00000000000000000000000100000000
+      PHYSICS_CONTACT_UPDATE = 512, //00000000000000000000001000000000
 
       ALL = 0xFFFFFFFF, //11111111111111111111111111111111
     }
