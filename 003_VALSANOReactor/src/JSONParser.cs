@@ -103,7 +103,11 @@ internal class JSONParser
                     // Consume skips whitespace before the colon; the value after it is parsed
                     // recursively and skips its own leading whitespace.
                     if (!Consume(':', str, ref index))
+                    {
+                        if (index >= str.Length)
+                            throw new Exception("Unfinished object. Expected ':'.");
                         ThrowUnexpectedSymbol(str, index, ":");
+                    }
 
                     json[name] = Parse(str, ref index);
 
