@@ -2044,9 +2044,10 @@ namespace VALSANO.Reactor
 
             /// <summary>
             /// The getter keeps only the low four bits of the stored byte, which cover the array
-            /// flag and the base code. The setter stores the full code.
+            /// flag and the base code, except that UNDEFINED reads back whole. The setter stores
+            /// the full code.
             /// </summary>
-            public Types RealType { get => (Types)(PseudoType & 0x0f); set => PseudoType = (byte)value; }
+            public Types RealType { get => PseudoType == (byte)Types.UNDEFINED ? Types.UNDEFINED : (Types)(PseudoType & 0x0f); set => PseudoType = (byte)value; }
         }
 
         /// <summary>
