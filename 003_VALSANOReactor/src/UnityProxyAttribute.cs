@@ -23,6 +23,7 @@ namespace VALSANO.Reactor
 		public UnityProxyAttribute(string name, bool canInherit = false)
 		{
 			m_name = name;
+			m_canInherit = canInherit;
 		}
 	}
 }
