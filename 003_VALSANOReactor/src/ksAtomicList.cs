@@ -154,7 +154,8 @@ public class ksAtomicList<T>
 		m_lock.EnterWriteLock();
 		try
 		{
-            index = Math.Min(index, m_count - 1);
+            if (index >= m_count)
+                return;
             count = Math.Min(count, m_count - index);
 
             m_list.RemoveRange(index, count);
@@ -191,8 +192,15 @@ public class ksAtomicList<T>
 		m_lock.EnterWriteLock();
 		try
 		{
-            int removed = m_list.RemoveAll(match);
-            m_count -= removed;
+            int removed = 0;
+            for (int i = 0; i < m_list.Count; ++i)
+            {
+                if (match(m_list[i]))
+                {
+                    RemoveIndex(i--);
+                    ++removed;
+                }
+            }
             return removed;
 		}
 		finally
@@ -311,6 +319,7 @@ public class ksAtomicList<T>
 
         public IEnumerator<T> GetEnumerator()
         {
+            m_list.Track(this);
             Index = -1;
             while (Next())
                 yield return Value;
@@ -322,6 +331,19 @@ public class ksAtomicList<T>
         }
 
         ksAtomicList<T> m_list;
+    }
+
+    private void Track(Iterator iter)
+    {
+        lock (m_iterators)
+        {
+            foreach (var weakRef in m_iterators)
+            {
+                if (weakRef.Target == iter)
+                    return;
+            }
+            m_iterators.Add(new WeakReference(iter));
+        }
     }
 
 /// <summary>
