@@ -316,9 +316,9 @@ namespace VALSANO.Reactor
                 firstContactNormal = hit.Normal;
             }
 
-            // Stops after this hit when no iterations remain or when either angle limit is 0, and
-            // the callback then receives ITERATION_LIMIT_REACHED.
-            if (iterations <= 1 || args.MaxSlideAngle == 0 || args.MaxTotalSlideAngle == 0)
+            // Stops after this hit when no iterations remain, and the callback then receives
+            // ITERATION_LIMIT_REACHED.
+            if (iterations <= 1)
             {
                 if (args.CollideCallback != null)
                 {
