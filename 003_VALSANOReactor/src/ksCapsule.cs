@@ -51,14 +51,13 @@ namespace VALSANO.Reactor
 		/// </summary>
 		public float CylinderHalfHeight
 		{
-			// With height 6 and radius 1 this gives 3 - 1 = 2.
-			get { return (m_height * 0.5f) - m_radius; }
+			// With height 6 this gives 3.
+			get { return m_height * 0.5f; }
 			set
 			{
-				// This inverts the getter, so 2 becomes (2 + 1) * 2 = 6. The radius is read at the
-				// moment of setting, so set Radius first; changing Radius later leaves the stored
-				// height alone and shifts CylinderHalfHeight.
-				m_height = ((Math.Abs(value) + m_radius) * 2.0f);
+				// This inverts the getter, so 3 becomes 3 * 2 = 6. The radius is not read, so
+				// changing Radius leaves the stored height and CylinderHalfHeight alone.
+				m_height = (Math.Abs(value) * 2.0f);
 				Geometry = null;
 			}
 		}
