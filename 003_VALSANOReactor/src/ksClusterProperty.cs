@@ -5,8 +5,8 @@
  * ReaderWriterLockSlim and keeps it held while the call recurses into the child, so these
  * operations lock a parent before its child. SetProperty creates missing intermediate nodes on the
  * way down. RemoveProperty(string) detaches a node and then Prune drops nodes left with neither
- * value nor children, and the iterator methods hold a read lock for as long as they are being
- * enumerated.
+ * value nor children, and the child and descendant iterators hold a read lock for as long as they
+ * are being enumerated.
  */
 using System.Collections.Generic;
 using System.Threading;
@@ -412,7 +412,7 @@ namespace VALSANO.Reactor
           // If we are at the end of the keys, return the property, otherwise, check among the children
           // at the next key depth.
 
-          if (keys.Length - 1 == depth)
+          if (IsLastKey(keys, depth))
           {
             // The child was found and this was the last key, so the child itself is the result.
             return result;
@@ -466,6 +466,19 @@ namespace VALSANO.Reactor
       }
 
       return null;
+    }
+
+    private static bool IsLastKey(string[] keys, int depth)
+    {
+      for (int i = depth + 1; i < keys.Length; ++i)
+      {
+        if (!string.IsNullOrEmpty(keys[i]))
+        {
+          return false;
+        }
+      }
+
+      return true;
     }
 
     private bool ParsePath(string path, out List<string> keys)
@@ -646,7 +659,7 @@ namespace VALSANO.Reactor
       }
 
       // Intermediate levels only need a read lock, because nothing changes at these levels.
-      if (keys.Length - 1 > depth)
+      if (!IsLastKey(keys, depth))
       {
         try
         {
@@ -817,28 +830,32 @@ namespace VALSANO.Reactor
     }
 
     /// <summary>
-    /// Yields the parent, then the grandparent, and so on up to the root, taking locks child first,
-    /// the reverse of the order the tree operations use.
+    /// Yields the parent, then the grandparent, and so on up to the root; each node's lock is held
+    /// only while its parent link is read, so no lock is held while moving up.
     /// </summary>
     internal IEnumerable<ksClusterProperty> ForEachAncestor()
     {
+      ksClusterProperty parent = null;
+
       try
       {
         m_lock.EnterReadLock();
 
-        if (m_parent != null)
-        {
-          yield return m_parent;
-
-          foreach (var ancestor in m_parent.ForEachAncestor())
-          {
-            yield return ancestor;
-          }
-        }
+        parent = m_parent;
       }
       finally
       {
         m_lock.ExitReadLock();
+      }
+
+      if (parent != null)
+      {
+        yield return parent;
+
+        foreach (var ancestor in parent.ForEachAncestor())
+        {
+          yield return ancestor;
+        }
       }
     }
   }
