@@ -596,6 +596,7 @@ namespace VALSANO.Reactor
                 m_list = new List<ksJSON>();
                 m_list.Add(value.X);
                 m_list.Add(value.Y);
+                m_constList = null;
 
 				AddModifyHandlerToChildren();
 				InvokeOnModify();
@@ -648,6 +649,7 @@ namespace VALSANO.Reactor
                 m_list.Add(value.X);
                 m_list.Add(value.Y);
                 m_list.Add(value.Z);
+                m_constList = null;
 
 				AddModifyHandlerToChildren();
 				InvokeOnModify();
@@ -703,6 +705,7 @@ namespace VALSANO.Reactor
                 m_list.Add(value.Y);
                 m_list.Add(value.Z);
                 m_list.Add(value.W);
+                m_constList = null;
 
 				AddModifyHandlerToChildren();
 				InvokeOnModify();
@@ -757,6 +760,7 @@ namespace VALSANO.Reactor
                 m_list.Add(value.G);
                 m_list.Add(value.B);
                 m_list.Add(value.A);
+                m_constList = null;
 
 				AddModifyHandlerToChildren();
 				InvokeOnModify();
