@@ -124,6 +124,9 @@ namespace VALSANO.Reactor
 			{
 				node.Next = m_head;
 				m_head = node;
+
+				if(m_current != null && m_previous == null)
+					m_previous = node;
 			}
 			else
 			{
@@ -155,6 +158,9 @@ namespace VALSANO.Reactor
 			{
 				node.Next = m_head;
 				m_head = node;
+
+				if(m_current != null)
+					m_previous = node;
 			}
 			else
 			{
@@ -278,11 +284,17 @@ namespace VALSANO.Reactor
 			// fetched so its Next can be rewired.
 			if (index == 0)
 			{
+				if (m_head == m_previous)
+					m_previous = null;
+
 				Remove(null, m_head);
 				return;
 			}
 
 			var node = GetNodeAt(index - 1);
+			if (node.Next == m_previous)
+				m_previous = node;
+
 			Remove(node, node.Next);
 		}
 
@@ -448,6 +460,8 @@ namespace VALSANO.Reactor
 
 					yield return current.Value;
 
+					previous = m_previous;
+
 					// Checked after the yield because the loop body may have removed this value; a
 					// removed node must not become the predecessor.
 					if (!current.Removed)
@@ -521,7 +535,7 @@ namespace VALSANO.Reactor
 		int IList.Add(object value)
 		{
 			Add((T)value);
-			return Count;
+			return Count - 1;
 		}
 
 		bool IList.Contains(object value)
