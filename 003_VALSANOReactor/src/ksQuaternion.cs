@@ -175,7 +175,7 @@ namespace VALSANO.Reactor
             }
             else if (test < -0.999f)
             {
-                yaw = -2.0f * (float)System.Math.Atan2(Y, W);
+                yaw = 2.0f * (float)System.Math.Atan2(Y, W);
                 pitch = -1.5707964f;
                 roll = 0.0f;
             }
