@@ -30,6 +30,7 @@ namespace VALSANO.Reactor
       /// </summary>
       private Dictionary<uint, Dictionary<Type, HashSet<RPC>>> m_handlers = new Dictionary<uint, Dictionary<Type, HashSet<RPC>>>();
       private HashSet<Type> m_registeredTypes = new HashSet<Type>();
+      private HashSet<RuntimeMethodHandle> m_registeredMethods = new HashSet<RuntimeMethodHandle>();
       /// <summary>
       /// Null or empty means every type is accepted.
       /// </summary>
@@ -123,6 +124,10 @@ namespace VALSANO.Reactor
          var methods = type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
          for (int i = 0; i < methods.Length; i++)
          {
+            // Inherited methods are also returned for derived types; only scan each method once
+            if (!m_registeredMethods.Add(methods[i].MethodHandle))
+               continue;
+
             // Get the actual object to cast to give us our attribute later
             Attribute[] attributes = (Attribute[])methods[i].GetCustomAttributes(typeof(Attribute), false);
             for (int k = 0; k < attributes.Length; k++)
