@@ -205,13 +205,14 @@ namespace VALSANO.Reactor
       /// <param name="allowAttachingScripts">Whether or not to allow script attaching</param>
       public void DetachAll(bool allowAttachingScripts = false)
       {
-         // The loop is capped at the starting count so that scripts reattaching themselves can't
-         // loop forever. With two scripts where the first reattaches itself in Detached, index 0
-         // is tried twice and the loop stops with both still attached.
-         int count = this.Count;
+         // Each script present at the start is tried once, so scripts reattaching themselves can't
+         // loop forever and don't keep the remaining scripts from being detached.
+         List<Script> scripts = new List<Script>();
+         foreach (Script instance in m_scripts)
+            scripts.Add(instance);
          m_canAttach = allowAttachingScripts;
-         for (int i = 0; i < count && this.Count > 0; i++)
-            this.Detach(m_scripts[0]);
+         foreach (Script script in scripts)
+            this.Detach(script);
          m_canAttach = true;
       }
 
