@@ -125,9 +125,9 @@ namespace VALSANO.Reactor
 			get { return m_offset; }
 			set
 			{
-				// Values at or past Count are ignored without error. On an empty stream even 0 is
-				// rejected, and the cursor can never be placed at the end.
-				if (value < m_count)
+				// Values past Count are ignored without error. The cursor may be placed at the end,
+				// so later writes append.
+				if (value <= m_count)
 				{
 					m_offset = value;
 				}
