@@ -296,7 +296,7 @@ namespace VALSANO.Reactor
 		}
 
 		/// <summary>
-		/// Cosine of an angle in degrees. Angles outside [0, 180) give NaN; an angle of 0 gives 0.
+		/// Cosine of an angle in degrees. Angles outside [0, 180) give NaN; an angle of 0 gives 1.
 		/// </summary>
 		private float CosDeg(float degrees)
 		{
@@ -308,7 +308,7 @@ namespace VALSANO.Reactor
 
 			if (degrees == 0f)
 			{
-				return 0f;
+				return 1f;
 			}
 
 			// Multiplies by pi/180, so 60 degrees becomes about 1.0472 radians, giving a cosine of
