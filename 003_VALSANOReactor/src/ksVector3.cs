@@ -510,6 +510,6 @@ namespace VALSANO.Reactor
 		/// </summary>
 		public static bool operator ==(Vector3 lhs, ksVector3 rhs) { return lhs == (Vector3)rhs; }
 		public static bool operator !=(ksVector3 lhs, Vector3 rhs) { return lhs != (ksVector3)rhs; }
-		public static bool operator !=(Vector3 lhs, ksVector3 rhs) { return (ksVector3)lhs != rhs; }
+		public static bool operator !=(Vector3 lhs, ksVector3 rhs) { return !(lhs == rhs); }
 	}
 }
