@@ -13,6 +13,7 @@ using System.Net;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 
 namespace VALSANO.Reactor
 {
@@ -104,17 +105,19 @@ namespace VALSANO.Reactor
 				}
 
 				// Validate server certificates, tolerating an unknown revocation status
-				System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(CertValidation);
+				m_httpWebRequest.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(CertValidation);
 
 				// The comparison is case-sensitive, so "get" takes the request-body path; that
 				// path writes an empty body when there is no JSON.
 				if (method != "GET")
 				{
-					m_httpWebRequest.BeginGetRequestStream(OnGetRequestStream, (object)this);
+					IAsyncResult result = m_httpWebRequest.BeginGetRequestStream(OnGetRequestStream, (object)this);
+					ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, OnTimeout, m_httpWebRequest, TIMEOUT, true);
 				}
 				else
 				{
-					m_httpWebRequest.BeginGetResponse(OnGetResponse, (object)this);
+					IAsyncResult result = m_httpWebRequest.BeginGetResponse(OnGetResponse, (object)this);
+					ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, OnTimeout, m_httpWebRequest, TIMEOUT, true);
 				}
 			}
 			catch (Exception ex)
@@ -145,7 +148,7 @@ namespace VALSANO.Reactor
 				m_httpWebRequest.ContentType = "multipart/form-data; boundary=" + m_mpBoundary;
 
 				// Validate server certificates, tolerating an unknown revocation status
-				System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(CertValidation);
+				m_httpWebRequest.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(CertValidation);
 
 				m_httpWebRequest.BeginGetRequestStream(OnGetFileRequestStream, (object)this);
 			}
@@ -210,10 +213,11 @@ namespace VALSANO.Reactor
 		static private void OnGetFileRequestStream(IAsyncResult asyncResult)
 		{
 			ksWebRequest webRequest = (ksWebRequest)asyncResult.AsyncState;
+			Stream postStream = null;
 
 			try
 			{
-				Stream postStream = webRequest.HttpWebRequest.EndGetRequestStream(asyncResult);
+				postStream = webRequest.HttpWebRequest.EndGetRequestStream(asyncResult);
 
 				const string crlf = "\r\n";
 				// Each delimiter is CRLF, then "--" and the boundary, then CRLF; a leading CRLF
@@ -241,10 +245,19 @@ namespace VALSANO.Reactor
 			}
 			catch (Exception e)
 			{
+				if (postStream != null) { webRequest.HttpWebRequest.Abort(); }
 				webRequest.Response.Error = e.Message;
 				webRequest.IsDone = true;
 				if (webRequest.OnComplete != null) { webRequest.OnComplete(webRequest.Response); }
 				return;
+			}
+		}
+
+		static private void OnTimeout(object state, bool timedOut)
+		{
+			if (timedOut)
+			{
+				((HttpWebRequest)state).Abort();
 			}
 		}
 
@@ -273,7 +286,8 @@ namespace VALSANO.Reactor
 					postStream.Close();
 				}
 
-				webRequest.HttpWebRequest.BeginGetResponse(OnGetResponse, (object)webRequest);
+				IAsyncResult result = webRequest.HttpWebRequest.BeginGetResponse(OnGetResponse, (object)webRequest);
+				ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, OnTimeout, webRequest.HttpWebRequest, TIMEOUT, true);
 			}
 			catch (Exception e)
 			{
