@@ -1422,9 +1422,8 @@ namespace Codec
             {
                 useSaved = useSavedMidModel;
                 EncodeRowHeaders();
-                // Unlike the decoder, this gives a fresh all-zero array each block, so pair
-                // history from the last block is dropped before rows are coded.
-                previousPairs = new ushort[rowCount];
+                // Keeps earlier pair values and fills any new entries with zero.
+                Array.Resize<ushort>(ref previousPairs, rowCount);
             }
             uint[,] pairProbs;
             if (useDefaultModel || (useSaved && loadedModel == null))
@@ -1674,17 +1673,28 @@ namespace Codec
         {
             uint[] flagProbs = null;
             uint[] midProbs = null;
-            // Encoder and decoder choose tables differently here; the decoder uses the adaptive
-            // tables when no saved model is in use.
-            if (useDefaultModel || !useSavedMidModel)
+            // Tables are chosen the same way as in the decoder.
+            if (useDefaultModel || (useSavedMidModel && loadedModel == null))
             {
                 flagProbs = defaultModel.FlagProbs;
+                if (loadedModel == null)
+                {
+                    midProbs = defaultModel.MidProbs;
+                }
+                else
+                {
+                    midProbs = loadedModel.MidProbs;
+                }
+            }
+            else if (useSavedMidModel)
+            {
+                flagProbs = loadedModel.FlagProbs;
                 midProbs = loadedModel.MidProbs;
             }
             else
             {
-                flagProbs = loadedModel.FlagProbs;
-                midProbs = loadedModel.MidProbs;
+                flagProbs = adaptiveModel.FlagProbs;
+                midProbs = adaptiveModel.MidProbs;
             }
             if (!useDefaultModel && !useSavedMidModel)
             {
@@ -1738,11 +1748,12 @@ namespace Codec
                         // bit holds the masked value 1 << k, not 0 or 1. EncodeBit only checks
                         // whether it is greater than zero.
                         bit = (int)(headers[headerOffset] & (1 << k));
-                        encoder.EncodeBit(bit, loadedModel.MidProbs[probIndex]);
+                        encoder.EncodeBit(bit, midProbs[probIndex]);
                         if (bit != 0)
                         {
                             midStats.Ones[probIndex] += 1L;
                         }
+                        midStats.Totals[probIndex] += 1L;
                         probIndex++;
                         if (bit == 0)
                         {
@@ -1777,7 +1788,7 @@ namespace Codec
             int present = (int)(value & 128);
             if (!implied)
             {
-                encoder.EncodeBit(present, loadedModel.MidProbs[probIndex]);
+                encoder.EncodeBit(present, probs[probIndex]);
                 if (present != 0)
                 {
                     midStats.Ones[probIndex] += 1L;
@@ -1795,7 +1806,7 @@ namespace Codec
             for (int i = 0; i < 5; i++)
             {
                 int bit = (int)(magnitude >> i & 1);
-                encoder.EncodeBit(bit, loadedModel.MidProbs[probIndex]);
+                encoder.EncodeBit(bit, probs[probIndex]);
                 if (bit != 0)
                 {
                     midStats.Ones[probIndex] += 1L;
