@@ -43,9 +43,8 @@ namespace Codec
 
         public void Begin(byte[] data, int width, int rows)
         {
-            // Compares width against a table that holds width * 8 entries, so a matching length
-            // only occurs when the width changes by a factor of eight.
-            if (frequencies == null || width != frequencies.Length)
+            // The table holds width * 8 entries, so it is reused only when that length matches.
+            if (frequencies == null || width * 8 != frequencies.Length)
             {
                 frequencies = new uint[width * 8];
             }
@@ -254,9 +253,9 @@ namespace Codec
             }
             else throw new Exception(
                 "The number of bits in the object is wrong: " + bitCount);
-            // The header is a two-byte count, a one-byte width and count * width bytes; the Max
-            // keeps at least 3 bytes when the table is empty.
-            encodedBytes = new byte[Math.Max(3 * (int)count * (int)width, 3 + (int)count * (int)width)];
+            // The header is a two-byte count, a one-byte width and count * width bytes; an empty
+            // table still takes 3 bytes.
+            encodedBytes = new byte[3 + (int)count * (int)width];
             int offset = 0;
             WriteValue(encodedBytes, count, 2, ref offset);
             encodedBytes[offset] = (byte)width;
