@@ -19,7 +19,7 @@ namespace Codec
             {
                 // One allocation per element, freed straight after the copy.
                 IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(s);
-                System.Runtime.InteropServices.Marshal.StructureToPtr(values[i], ptr, true);
+                System.Runtime.InteropServices.Marshal.StructureToPtr(values[i], ptr, false);
                 System.Runtime.InteropServices.Marshal.Copy(ptr, buf, s * i, s);
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
             }
