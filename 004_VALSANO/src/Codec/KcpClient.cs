@@ -135,6 +135,13 @@ namespace Codec
             m_sessionId = (uint)new Random().Next(1, int.MaxValue);
             m_timeoutAt = System.DateTime.Now.Ticks + m_timeoutTicks;
             m_socketBuffer = new byte[BUFFER_SIZE];
+            if (m_timer == null)
+            {
+                m_timer = new System.Timers.Timer();
+                m_timer.Interval = 10;
+                m_timer.AutoReset = true;
+                m_timer.Elapsed += OnTimerElapsed;
+            }
             m_timer.Enabled = true;
             m_connectCallback = b;
             BeginReceive();
@@ -323,6 +330,10 @@ namespace Codec
                         {
                             m_streamLength = 0;
                             m_streamReadOffset = 0;
+                            if (IsReceiving)
+                            {
+                                ProcessReceive();
+                            }
                         }
                     }
                 }
@@ -529,7 +540,10 @@ namespace Codec
                 return;
             }
             Input(e.Buffer, 0, e.BytesTransferred);
-            BeginReceive();
+            if (m_socket != null)
+            {
+                BeginReceive();
+            }
         }
 
         private void SendRaw(byte[] a, int b)
