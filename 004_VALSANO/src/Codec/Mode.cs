@@ -177,8 +177,11 @@ namespace Codec
             {
                 // Each row is read whole, so the stream stays aligned even when the header is zero
                 // and the row is skipped.
-                byte[] rowData = new byte[rowSize];
-                reader.Read(rowData, 0, rowSize);
+                byte[] rowData = reader.ReadBytes(rowSize);
+                if (rowData.Length != rowSize)
+                {
+                    throw new System.IO.EndOfStreamException();
+                }
                 uint header = System.BitConverter.ToUInt32(rowData, 0);
                 int offset = 4;
                 // A zero header marks the row as empty and leaves its position maxima untouched.
