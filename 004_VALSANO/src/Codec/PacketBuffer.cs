@@ -463,6 +463,7 @@ namespace Codec
             byte[] dst = new byte[num];
             Array.Copy(this.data, this.readIndex, dst, 0, num);
             this.data = dst;
+            this.capacity = num;
             this.writeIndex -= this.readIndex;
             this.readMark -= this.readIndex;
             if (this.readMark < 0)
@@ -579,7 +580,7 @@ namespace Codec
                 case LengthPrefix.ThreeBytes:
                     return this.ReadInt32();
                 case LengthPrefix.FourBytes:
-                    return (int)this.ReadInt64();
+                    return this.ReadInt32();
                 default:
                     return -1;
             }
@@ -674,7 +675,7 @@ namespace Codec
         {
             for (int i = 0; i < this.Available; i++)
             {
-                action(this.data[i]);
+                action(this.data[this.readIndex + i]);
             }
         }
 
