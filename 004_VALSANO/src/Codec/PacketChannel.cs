@@ -155,6 +155,11 @@ namespace Codec
 			{
 				segment.Release();
 			}
+			if (error != 0)
+			{
+				ksLog.Warning(this, "Packet write failed: " + error);
+				Stop();
+			}
 			if (state is SendContext context && context.Callback != null)
 			{
 				context.Callback(connection, context.Buffer);
