@@ -197,8 +197,8 @@ namespace Codec
 
         /// <summary>
         /// The order of steps matters: time first, then players, controllers, new-object
-        /// properties, transforms, room, entity and player properties, events, group cleanup, then
-        /// predictors and the input ack.
+        /// properties, transforms, room, entity and player properties, events, group removal, then
+        /// predictors, stale member cleanup and the input ack.
         /// </summary>
         public void Flush()
         {
@@ -321,6 +321,9 @@ namespace Codec
                 m_removedSyncGroups.Clear();
             }
 
+            // Runs before the stale check, so transforms applied here also set LastUpdateFrame.
+            ApplyEntityPredictors();
+
             // A group member that still claims this group but got no update this frame is
             // destroyed as no longer present on the server.
             foreach (KeyValuePair<uint, HashSet<SyncObject>> syncGroupItr in m_syncGroupMembers)
@@ -338,9 +341,6 @@ namespace Codec
 
             m_syncGroupMembers.Clear();
 
-            // Runs after group cleanup, so transforms applied here also set LastUpdateFrame only
-            // after the stale check.
-            ApplyEntityPredictors();
             m_room.AcknowledgeInput(m_inputAcks);
         }
 
