@@ -113,9 +113,11 @@ namespace Codec
                     ResultBuffer[rowOffset + targetByte] |= (byte)(1 << targetBit);
                     if (Counters != null)
                     {
-                        // The counters are incremented without synchronization, so concurrent jobs
-                        // can lose counts.
-                        Counters[(int)IndexList[i]]++;
+                        // The counters are shared by concurrent jobs, so increments are locked.
+                        lock (Counters)
+                        {
+                            Counters[(int)IndexList[i]]++;
+                        }
                     }
                 }
             }
