@@ -169,11 +169,11 @@ namespace VALSANO.Reactor.Client
             var delta = ksVector2.DeltaDegrees(start, target);
             var radii = (target.Magnitude() - start.Magnitude()) * DELTA_MAGNITUDE_WEIGHT;
 
-            // Distance uses the same degree-plus-weighted-length measure as Magnitude. If start
-            // equals target, distance is zero and amount / distance is not finite.
+            // Distance uses the same degree-plus-weighted-length measure as Magnitude. A distance
+            // within amount, zero included, goes straight to the target.
             var distance = (float)Math.Sqrt(delta * delta + radii * radii);
             // Clamped so the step never passes the target.
-            var amount01 = Math.Min(amount / distance, 1f);
+            var amount01 = (distance <= amount) ? 1f : Math.Min(amount / distance, 1f);
 
             return ksVector2.Slerp(start, target, amount01, true);
         }
