@@ -660,7 +660,7 @@ namespace VALSANO.Reactor.Client
       // asset id, so 0/0 means no controller.
       uint assetId = m_entity.PlayerController != null ? m_entity.PlayerController.AssetId : 0;
       uint type = assetId == 0 && m_entity.PlayerController != null ? m_entity.PlayerController.Type : 0;
-      if(type != m_controllerType || assetId != m_controllerAssetId)
+      if(assetId != m_controllerAssetId || (assetId == 0 && type != m_controllerType))
       {
         bool oldInputPrediction = m_entity.PlayerController != null && m_entity.PlayerController.UseInputPrediction;
         ksPlayerController controller = null;
