@@ -73,9 +73,9 @@ namespace VALSANO.Reactor.Client
         }
         catch (System.Exception e)
         {
-          // A parse failure ends without calling the callback.
+          // A parse failure passes an empty list and the exception message to the callback.
           ksLog.Error(LOG_CHANNEL, "Exception caught parsing server list. Please contact support.", e);
-          yield break;
+          error = e.Message;
         }
 
         // A body that is not an array still yields an empty list and no error.
