@@ -46,6 +46,11 @@ namespace VALSANO.Reactor.Client
                 if (m_transform != value)
                 {
                     m_transform = value;
+                    m_transform2D = null;
+                    if (m_syncObject == null)
+                    {
+                        m_serverTransform2D = null;
+                    }
 
                     // Assigning a new transform turns off controller-transform mode, so the getter
                     // reads the value just assigned and not the controller's copy.
@@ -73,8 +78,8 @@ namespace VALSANO.Reactor.Client
                     return m_playerController.Transform2D;
                 }
 
-                // The 2D view is created once and cached. It is cleared only in CleanUp, so a
-                // transform swapped in later keeps the view built over the earlier one.
+                // The 2D view is created once and cached. It is cleared in CleanUp and whenever a
+                // new transform is assigned.
                 if (m_transform2D == null && m_transform != null)
                 {
                     m_transform2D = new ksReadOnlyTransform2D(m_transform);
@@ -94,11 +99,11 @@ namespace VALSANO.Reactor.Client
         {
             get
             {
-                // Cached on first read. When there is no sync object, this fixes the current
-                // Transform2D view, which may be the controller's.
+                // Cached on first read. When there is no sync object, this wraps the entity's own
+                // transform.
                 if (m_serverTransform2D == null)
                 {
-                    m_serverTransform2D = m_syncObject != null ? new ksReadOnlyTransform2D(m_syncObject.ServerState) : Transform2D;
+                    m_serverTransform2D = m_syncObject != null ? new ksReadOnlyTransform2D(m_syncObject.ServerState) : (m_transform != null ? new ksReadOnlyTransform2D(m_transform) : null);
                 }
 
                 return m_serverTransform2D;
