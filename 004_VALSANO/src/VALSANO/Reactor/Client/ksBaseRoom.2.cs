@@ -429,7 +429,7 @@ namespace VALSANO.Reactor.Client {
 			// When a fixed delta is given, the time values are overridden only while predictors
 			// run and restored afterwards. The adjusted delta is scaled by the same ratio.
 			// Example: an adjusted 0.018 over an unscaled 0.02, with deltaTime 0.01, gives 0.009.
-			float oldDelta = Time.Delta;
+			float oldDelta = Time.UnscaledDelta;
 			float oldUnscaledDelta = Time.AdjustedUnscaledDelta;
 			float oldRealDelta = Time.RealDelta;
 			if (deltaTime >= 0) {
@@ -459,8 +459,7 @@ namespace VALSANO.Reactor.Client {
 				}
 			}
 
-			// Restores the unscaled delta from the Delta value saved above, not from the previous
-			// UnscaledDelta.
+			// Restores the unscaled delta from the UnscaledDelta value saved above.
 			Time.UnscaledDelta = oldDelta;
 			Time.AdjustedUnscaledDelta = oldUnscaledDelta;
 			Time.RealDelta = oldRealDelta;
@@ -504,6 +503,7 @@ namespace VALSANO.Reactor.Client {
 			m_roomUpdates.Clear();
 			m_dynamicEntities.Clear();
 			m_objectMap.Clear();
+			m_activeSyncObjects.Clear();
 			m_permanentEntities.Clear();
 			m_permanentEntityMap.Clear();
 			m_players.Clear();
