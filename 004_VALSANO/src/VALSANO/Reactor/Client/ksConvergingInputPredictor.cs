@@ -302,6 +302,7 @@ namespace VALSANO.Reactor.Client
                 frame.Input.CleanUp();
             }
             m_inputFrames.Clear();
+            m_newInputs.Clear();
             foreach (ISmoother smoother in IterateSmoothers())
             {
                 smoother.ClearHistory();
