@@ -16,8 +16,9 @@ namespace VALSANO.Reactor.Client
         public void RegisterFromAssembly(Assembly assembly)
         {
             // Only subclasses of ksPlayerController are picked up. Abstract ones, or ones without
-            // a public parameterless constructor, make Activator throw during Register.
-            foreach (var type in assembly.GetTypes().Where(type => type.IsSubclassOf(typeof(ksPlayerController))))
+            // a public parameterless constructor, are skipped.
+            foreach (var type in assembly.GetTypes().Where(type => type.IsSubclassOf(typeof(ksPlayerController))
+                && !type.IsAbstract && type.GetConstructor(System.Type.EmptyTypes) != null))
             {
                 Register(type);
             }
