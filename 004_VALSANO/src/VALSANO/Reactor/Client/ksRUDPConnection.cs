@@ -203,8 +203,9 @@ namespace VALSANO.Reactor.Client {
             m_readOp = null;
 
             if (result != SocketError.Success) {
+                // Disconnect fails every queued operation, this one included; after an earlier
+                // disconnect it has already been failed.
                 Disconnect(result);
-                op.Callback(this, op.Segment, result, op.AsyncState);
                 return;
             }
 
@@ -277,8 +278,9 @@ namespace VALSANO.Reactor.Client {
             m_writeOp = null;
 
             if (result != SocketError.Success) {
+                // Disconnect fails every queued operation, this one included; after an earlier
+                // disconnect it has already been failed.
                 Disconnect(result);
-                op.Callback(this, op.Segment, result, op.AsyncState);
                 return;
             }
 
