@@ -223,10 +223,16 @@ namespace VALSANO.Reactor.Client {
             // Another equal room object blocks the join only while it is connected or connecting.
             // An inactive one is left for Update to remove.
             if (!HasConnection(room)) {
-                m_rooms.Add(room);
+                if (ContainsRoom(room)) {
+                    // Still listed from its previous connection; its old input registration is
+                    // dropped so CONNECTED registers it once.
+                    m_inputMarshaller.RemoveRegistrar(room.InputRegistrar);
+                } else {
+                    m_rooms.Add(room);
 
-                // Connect events
-                room.OnStateChange += OnRoomStateChange;
+                    // Connect events
+                    room.OnStateChange += OnRoomStateChange;
+                }
 
                 ksLog.Debug(this, "Connecting to session");
 
@@ -249,6 +255,17 @@ namespace VALSANO.Reactor.Client {
                     if (r.IsConnected || r.IsConnecting) {
                         return true;
                     }
+                }
+            }
+
+            return false;
+        }
+
+        // Check if this exact room object is already listed
+        private bool ContainsRoom(ksBaseRoom room) {
+            foreach (ksBaseRoom r in m_rooms) {
+                if (ReferenceEquals(r, room)) {
+                    return true;
                 }
             }
 
