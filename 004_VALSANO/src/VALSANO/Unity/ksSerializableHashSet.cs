@@ -183,7 +183,7 @@ namespace VALSANO.Unity
             if (!UnityEngine.Application.isEditor)
                 mList.Clear();
 
-            mListDirty = false;
+            mListDirty = !UnityEngine.Application.isEditor;
         }
     }
 }
