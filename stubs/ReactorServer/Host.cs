@@ -422,7 +422,10 @@ namespace ReactorServer
             ksBitOStream stream = new ksBitOStream(room);
             uint count = WriteProperties(stream, Room.Properties, link.RoomSent ? Room.DirtyProperties : null);
             link.RoomSent = true;
-            ksVector3 gravity = Room.Physics == null ? ksVector3.Zero : Room.Physics.Gravity;
+            // The client adds what it gets to its gravity, so only the change since the last frame
+            // is sent.
+            ksVector3 gravity = (Room.Physics == null ? ksVector3.Zero : Room.Physics.Gravity) - link.Gravity;
+            link.Gravity += gravity;
             float[] components = { gravity.X, gravity.Y, gravity.Z };
             uint flags = 0;
             for (int i = 0; i < 3; i++)

@@ -29,6 +29,7 @@ namespace ReactorServer
         internal readonly List<uint> Slots = new List<uint>();
         internal readonly HashSet<uint> KnownPlayers = new HashSet<uint>();
         internal bool RoomSent;
+        internal VALSANO.Reactor.ksVector3 Gravity;
         internal uint EventOrder;
 
         protected Link(EndPoint remote)
