@@ -32,5 +32,52 @@ namespace VALSANO.Tests
             Assert.Equal("hi", input.ReadEncodedString());
             Assert.Equal(0x123456789AUL, input.ReadBits64(40));
         }
+
+        [Fact]
+        public void LinkedListStaysWholeWhenEditedDuringAWalk()
+        {
+            ksLinkedList<string> list = new ksLinkedList<string>(new[] { "a", "b", "c" });
+            foreach (string value in list)
+            {
+                if (value == "b")
+                {
+                    list.InsertPrevious("x");
+                    list.RemoveCurrent();
+                }
+                else if (value == "c")
+                    list.RemoveCurrent();
+            }
+            Assert.Equal(new[] { "a", "x" }, list);
+
+            list = new ksLinkedList<string>(new[] { "a", "b" });
+            foreach (string value in list)
+            {
+                if (value == "a")
+                {
+                    list.Insert(0, "x");
+                    list.RemoveCurrent();
+                }
+            }
+            Assert.Equal(1, list.IndexOf("b"));
+        }
+
+        [Fact]
+        public void AtomicListRemovesOnlyWhatIsInRange()
+        {
+            ksAtomicList<int> list = new ksAtomicList<int>();
+            list.RemoveRange(0, 1);
+            list.Add(1);
+            list.Add(2);
+            list.RemoveRange(5, 1);
+            Assert.Equal(new[] { 1, 2 }, list.ToArray());
+        }
+
+        [Fact]
+        public void EulerAnglesReadBackWithThePitchStraightDown()
+        {
+            ksVector3 euler = ksQuaternion.FromEuler(new ksVector3(-90, 30, 0)).ToEuler();
+            Assert.Equal(-90f, euler.X, 3);
+            Assert.Equal(30f, euler.Y, 3);
+        }
     }
 }

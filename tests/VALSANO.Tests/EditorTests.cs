@@ -17,6 +17,14 @@ namespace VALSANO.Tests
             public int Secret { get { return m_secret; } }
         }
 
+        private class Named
+        {
+            private static readonly string s_default = "none";
+            public string Name = s_default;
+            public Named() { }
+            public Named(string name) { Name = name; }
+        }
+
         private static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "valsano-" + Path.GetRandomFileName());
@@ -56,6 +64,8 @@ namespace VALSANO.Tests
             Assert.True(ksPathUtils.Move(Path.Combine(to, "a.txt"), moved));
             Assert.False(File.Exists(Path.Combine(to, "a.txt")));
             Assert.Equal("a", File.ReadAllText(moved));
+
+            Assert.Equal(Path.Combine("My Scripts", "a.cs"), ksPathUtils.MakeRelative("Assets/My Scripts/a.cs", "Assets/"));
         }
 
         [Fact]
@@ -66,6 +76,11 @@ namespace VALSANO.Tests
             Assert.Equal(3, (int)field.GetValue());
             field.SetValue(7);
             Assert.Equal(7, target.Secret);
+
+            // A type initializer is no candidate, and null fits a reference-type parameter.
+            Assert.IsType<Named>(new ksReflectionObject(typeof(Named)).Construct().GetValue());
+            Named named = (Named)new ksReflectionObject(typeof(Named)).Construct(new object[] { null }).GetValue();
+            Assert.Null(named.Name);
         }
     
         [Fact]

@@ -102,6 +102,34 @@ namespace VALSANO.Tests
         }
 
         [Fact]
+        public void RudpDisconnectFailsAPendingReadOnce()
+        {
+            Host host = StartHost(new List<string>());
+            try
+            {
+                ksRUDPConnection connection = new ksRUDPConnection();
+                SocketError connected = SocketError.SocketError;
+                connection.Connect("127.0.0.1", (ushort)host.Settings.RudpPort, (c, error, state) => connected = error);
+                DateTime deadline = DateTime.Now.AddSeconds(10);
+                while (connected == SocketError.SocketError && DateTime.Now < deadline)
+                    Thread.Sleep(20);
+                Assert.Equal(SocketError.Success, connected);
+
+                int failures = 0;
+                ksStreamBuffer buffer = ksStreamBuffer.Create();
+                buffer.ResizeBuffer(1 << 20);
+                Assert.True(buffer.TryGetSegment(out ksStreamBuffer.Segment segment));
+                connection.Read(segment, (c, s, error, state) => { if (error != SocketError.Success) failures++; });
+                connection.Disconnect(true);
+                Assert.Equal(1, failures);
+            }
+            finally
+            {
+                host.Stop();
+            }
+        }
+
+        [Fact]
         public void PlayerLeavingDestroysItsBall()
         {
             List<string> log = new List<string>();
