@@ -463,7 +463,7 @@ namespace VALSANO.Reactor.Server
             UpdateTransform();
             float dt = Entity.Room.Time.Delta;
             // This controller's overlap recovery setting is applied only for this move. The
-            // manager is shared, so line 426 restores it to on.
+            // manager is shared, so it is turned back on after the move.
             m_physXCapsuleController.ControllerManager.SetOverlapRecoveryModule(m_enabledOverlapRecovery);
             m_collisionFlags = (ksCharacterControllerCollisionFlags)m_physXCapsuleController.Move(delta, m_minMoveDistance, dt);
             // The displacement actually achieved after collisions can differ from the requested
