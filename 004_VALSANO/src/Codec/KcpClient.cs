@@ -24,7 +24,7 @@ namespace Codec
         /// </summary>
         private const int BUFFER_SIZE = 1500;
 
-        private enum ConnectionState2
+        private enum ConnectionState
         {
             Idle,
             Opening,
@@ -64,7 +64,7 @@ namespace Codec
         private bool m_externalSocket;
         private uint m_conversationId;
         private uint m_sessionId;
-        private ConnectionState2 m_state;
+        private ConnectionState m_state;
         private KCP m_kcp;
         /// <summary>
         /// DateTime ticks are 100 ns each, so this is 5 s, the heartbeat is 1 s and control retries
@@ -91,12 +91,12 @@ namespace Codec
 
         public bool IsConnected
         {
-            get => m_state == ConnectionState2.Connected;
+            get => m_state == ConnectionState.Connected;
         }
 
         public bool IsConnecting
         {
-            get => m_state == ConnectionState2.Connecting || m_state == ConnectionState2.Confirming;
+            get => m_state == ConnectionState.Connecting || m_state == ConnectionState.Confirming;
         }
 
         public EndPoint RemoteEndPoint
@@ -115,21 +115,21 @@ namespace Codec
         /// <summary>
         /// Calling again while a socket exists reports IsConnected and does nothing.
         /// </summary>
-        public void Connect(EndPoint a, ConnectCallback b)
+        public void Connect(EndPoint remoteEndPoint, ConnectCallback callback)
         {
-            if (b == null) throw new ArgumentNullException("connectCallback cannot be null.");
+            if (callback == null) throw new ArgumentNullException("connectCallback cannot be null.");
             if (m_socket != null)
             {
-                b(this, SocketError.IsConnected);
+                callback(this, SocketError.IsConnected);
                 return;
             }
-            m_remoteEndPoint = a;
+            m_remoteEndPoint = remoteEndPoint;
             m_socket = new Socket(m_remoteEndPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
             // Clearing IPv6Only allows dual-stack use; this option only applies to IPv6 sockets.
             if (m_remoteEndPoint.AddressFamily == AddressFamily.InterNetworkV6)
                 m_socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, 0);
             m_socket.Connect(m_remoteEndPoint);
-            m_state = ConnectionState2.Connecting;
+            m_state = ConnectionState.Connecting;
             // The session id is never zero, because HandleControlPacket treats zero as not yet
             // assigned.
             m_sessionId = (uint)new Random().Next(1, int.MaxValue);
@@ -143,38 +143,38 @@ namespace Codec
                 m_timer.Elapsed += OnTimerElapsed;
             }
             m_timer.Enabled = true;
-            m_connectCallback = b;
+            m_connectCallback = callback;
             BeginReceive();
         }
 
         /// <summary>
-        /// Only one receive may be pending; it completes once exactly c bytes are copied, possibly
+        /// Only one receive may be pending; it completes once exactly size bytes are copied, possibly
         /// across several Input calls.
         /// </summary>
-        public void ReceiveAsync(byte[] a, int b, int c, ReceiveCallback l)
+        public void ReceiveAsync(byte[] buffer, int offset, int size, ReceiveCallback callback)
         {
-            if (m_state != ConnectionState2.Connected)
+            if (m_state != ConnectionState.Connected)
             {
-                l(this, SocketError.NotConnected);
+                callback(this, SocketError.NotConnected);
             }
             else
             {
                 if (!IsReceiving)
                 {
-                    m_receiveBuffer = a;
-                    m_receiveOffset = b;
-                    m_receiveSize = c;
+                    m_receiveBuffer = buffer;
+                    m_receiveOffset = offset;
+                    m_receiveSize = size;
                     m_received = 0;
-                    m_receiveCallback = l;
+                    m_receiveCallback = callback;
 
                     lock (m_kcp)
                     {
                         ProcessReceive();
                     }
                 }
-                else if (l != null)
+                else if (callback != null)
                 {
-                    l(this, SocketError.AlreadyInProgress);
+                    callback(this, SocketError.AlreadyInProgress);
                 }
             }
         }
@@ -182,29 +182,29 @@ namespace Codec
         /// <summary>
         /// KCP takes the data at once and flushes, so the callback runs before this method returns.
         /// </summary>
-        public void SendAsync(byte[] a, int b, int c, SendCallback l)
+        public void SendAsync(byte[] buffer, int offset, int size, SendCallback callback)
         {
-            if (m_state != ConnectionState2.Connected)
+            if (m_state != ConnectionState.Connected)
             {
-                l(this, SocketError.NotConnected);
+                callback(this, SocketError.NotConnected);
             }
             else
             {
                 if (!IsSending)
                 {
-                    m_sendBuffer = a;
-                    m_sendOffset = b;
-                    m_sendSize = c;
-                    m_sendCallback = l;
+                    m_sendBuffer = buffer;
+                    m_sendOffset = offset;
+                    m_sendSize = size;
+                    m_sendCallback = callback;
 
                     lock (m_kcp)
                     {
                         ProcessSend();
                     }
                 }
-                else if (l != null)
+                else if (callback != null)
                 {
-                    l(this, SocketError.AlreadyInProgress);
+                    callback(this, SocketError.AlreadyInProgress);
                 }
             }
         }
@@ -213,11 +213,11 @@ namespace Codec
         /// The Reset is sent before the socket is closed; the state change guards against running
         /// twice.
         /// </summary>
-        public void CloseWithError(SocketError a)
+        public void CloseWithError(SocketError error)
         {
-            if (m_state != ConnectionState2.Closed)
+            if (m_state != ConnectionState.Closed)
             {
-                m_state = ConnectionState2.Closed;
+                m_state = ConnectionState.Closed;
                 SendControl(ControlFlag.Reset);
                 m_timer.Enabled = false;
                 m_timer.Close();
@@ -229,14 +229,14 @@ namespace Codec
 
                 m_socket = null;
                 m_kcp = null;
-                CompleteSend(a);
-                CompleteReceive(a);
+                CompleteSend(error);
+                CompleteReceive(error);
                 // A connect that ends here hands its error to the pending connect callback once.
-                ConnectCallback c = m_connectCallback;
+                ConnectCallback callback = m_connectCallback;
                 m_connectCallback = null;
-                if (c != null)
+                if (callback != null)
                 {
-                    c(this, a);
+                    callback(this, error);
                 }
             }
         }
@@ -244,11 +244,11 @@ namespace Codec
         /// <summary>
         /// Any valid packet pushes back the inactivity timeout.
         /// </summary>
-        internal void Input(byte[] d, int a, int s)
+        internal void Input(byte[] data, int offset, int size)
         {
-            if (IsControlPacket(d, a, s))
+            if (IsControlPacket(data, offset, size))
             {
-                if (HandleControlPacket(d, a, s))
+                if (HandleControlPacket(data, offset, size))
                 {
                     m_timeoutAt = System.DateTime.Now.Ticks + m_timeoutTicks;
                 }
@@ -257,7 +257,7 @@ namespace Codec
             {
                 lock (m_kcp)
                 {
-                    int r = m_kcp.Input(d, a, s, true, false);
+                    int r = m_kcp.Input(data, offset, size, true, false);
                     if (r >= 0)
                     {
                         m_timeoutAt = System.DateTime.Now.Ticks + m_timeoutTicks;
@@ -277,16 +277,16 @@ namespace Codec
             get => m_receiveBuffer != null;
         }
 
-        private void CompleteReceive(SocketError a)
+        private void CompleteReceive(SocketError error)
         {
             m_receiveBuffer = null;
             m_receiveSize = 0;
             m_received = 0;
-            ReceiveCallback c = m_receiveCallback;
+            ReceiveCallback callback = m_receiveCallback;
             m_receiveCallback = null;
-            if (c != null)
+            if (callback != null)
             {
-                c(this, a);
+                callback(this, error);
             }
         }
 
@@ -346,13 +346,13 @@ namespace Codec
             get => m_sendBuffer != null;
         }
 
-        private void CompleteSend(SocketError a)
+        private void CompleteSend(SocketError error)
         {
             m_sendBuffer = null;
             m_sendSize = 0;
-            SendCallback c = m_sendCallback;
+            SendCallback callback = m_sendCallback;
             m_sendCallback = null;
-            if (c != null) c(this, a);
+            if (callback != null) callback(this, error);
         }
 
         private void ProcessSend()
@@ -372,62 +372,62 @@ namespace Codec
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private bool IsControlPacket(byte[] a, int i, int s)
+        private bool IsControlPacket(byte[] data, int offset, int size)
         {
             // The low bit of the first byte marks a control packet; KCP data must leave it clear.
-            return (a[i] & 0x01) == 0x01;
+            return (data[offset] & 0x01) == 0x01;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private bool HandleControlPacket(byte[] a, int i, int s)
+        private bool HandleControlPacket(byte[] data, int offset, int size)
         {
             // Control packets are a flag byte plus a 4-byte session id, with 4 more bytes for the
             // conversation id in the request-accept reply.
-            if (s < 5)
+            if (size < 5)
             {
                 return false;
             }
-            bool j = (a[i] & (0x02)) != 0;
-            bool k = (a[i] & (0x04)) != 0;
-            bool l = (a[i] & (0x08)) != 0;
-            var v = BitConverter.ToUInt32(a, i + 1);
+            bool request = (data[offset] & (0x02)) != 0;
+            bool accept = (data[offset] & (0x04)) != 0;
+            bool reset = (data[offset] & (0x08)) != 0;
+            var sessionId = BitConverter.ToUInt32(data, offset + 1);
             if (m_sessionId == 0)
             {
-                m_sessionId = v;
+                m_sessionId = sessionId;
             }
             // Packets for another session are ignored and do not push back the timeout.
-            if (v != m_sessionId)
+            if (sessionId != m_sessionId)
             {
                 return false;
             }
-            if (l)
+            if (reset)
             {
                 CloseWithError(SocketError.ConnectionReset);
                 return true;
             }
-            if (j && !k)
+            if (request && !accept)
             {
-                if (m_state == ConnectionState2.Opening)
+                if (m_state == ConnectionState.Opening)
                 {
-                    m_state = ConnectionState2.Confirming;
+                    m_state = ConnectionState.Confirming;
                 }
                 return true;
             }
             // The reply carries the conversation id; Accept is resent on each copy so a lost ack
             // can be retried.
-            if (j && k && s == 9)
+            if (request && accept && size == 9)
             {
-                if (m_state == ConnectionState2.Connecting)
+                if (m_state == ConnectionState.Connecting)
                 {
-                    m_conversationId = BitConverter.ToUInt32(a, i + 5);
+                    m_conversationId = BitConverter.ToUInt32(data, offset + 5);
                     OnConnected();
                 }
                 SendControl(ControlFlag.Accept);
                 return true;
             }
-            if (!j && k)
+            if (!request && accept)
             {
-                if (m_state == ConnectionState2.Confirming)
+                if (m_state == ConnectionState.Confirming)
                 {
                     OnConnected();
                 }
@@ -440,7 +440,7 @@ namespace Codec
         {
             if (m_kcp == null)
             {
-                m_state = ConnectionState2.Connected;
+                m_state = ConnectionState.Connected;
                 m_kcp = new KCP(m_conversationId, SendRaw);
                 // Turns nodelay off with a 20 ms interval, fast resend after 2 duplicate acks, and
                 // congestion control off.
@@ -458,24 +458,24 @@ namespace Codec
         {
             if (m_socket != null)
             {
-                long d = System.DateTime.Now.Ticks;
-                if (m_timeoutAt <= d)
+                long now = System.DateTime.Now.Ticks;
+                if (m_timeoutAt <= now)
                 {
                     CloseWithError(SocketError.TimedOut);
                     return;
                 }
                 // Handshake packets are resent every retry interval until the state changes.
-                if (m_state == ConnectionState2.Connecting && m_controlRetryAt < d)
+                if (m_state == ConnectionState.Connecting && m_controlRetryAt < now)
                 {
                     SendControl(ControlFlag.Request);
                 }
-                if (m_state == ConnectionState2.Confirming && m_controlRetryAt < d)
+                if (m_state == ConnectionState.Confirming && m_controlRetryAt < now)
                 {
                     SendControl(ControlFlag.Disconnect);
                 }
-                if (m_state == ConnectionState2.Connected)
+                if (m_state == ConnectionState.Connected)
                 {
-                    if (m_heartbeatAt <= d)
+                    if (m_heartbeatAt <= now)
                     {
                         SendControl(ControlFlag.Heartbeat);
                     }
@@ -496,27 +496,27 @@ namespace Codec
             }
         }
 
-        private void SendControl(ControlFlag t)
+        private void SendControl(ControlFlag flag)
         {
             // Session and conversation ids are written little-endian, matching BitConverter on the
             // receive side.
-            byte[] b = new byte[9];
-            int l = 5;
-            b[0] = (byte)(0x01 + (int)t);
-            b[1] = (byte)m_sessionId;
-            b[2] = (byte)(m_sessionId >> 8);
-            b[3] = (byte)(m_sessionId >> 16);
-            b[4] = (byte)(m_sessionId >> 24);
-            if (t == ControlFlag.Disconnect)
+            byte[] packet = new byte[9];
+            int length = 5;
+            packet[0] = (byte)(0x01 + (int)flag);
+            packet[1] = (byte)m_sessionId;
+            packet[2] = (byte)(m_sessionId >> 8);
+            packet[3] = (byte)(m_sessionId >> 16);
+            packet[4] = (byte)(m_sessionId >> 24);
+            if (flag == ControlFlag.Disconnect)
             {
-                l = 9;
-                b[5] = (byte)m_conversationId;
-                b[6] = (byte)(m_conversationId >> 8);
-                b[7] = (byte)(m_conversationId >> 16);
-                b[8] = (byte)(m_conversationId >> 24);
+                length = 9;
+                packet[5] = (byte)m_conversationId;
+                packet[6] = (byte)(m_conversationId >> 8);
+                packet[7] = (byte)(m_conversationId >> 16);
+                packet[8] = (byte)(m_conversationId >> 24);
             }
             m_controlRetryAt = System.DateTime.Now.Ticks + m_controlRetryTicks;
-            SendRaw(b, l);
+            SendRaw(packet, length);
         }
 
         private void BeginReceive()
@@ -532,7 +532,7 @@ namespace Codec
             }
         }
 
-        private void OnReceiveCompleted(object s, SocketAsyncEventArgs e)
+        private void OnReceiveCompleted(object sender, SocketAsyncEventArgs e)
         {
             if (e.SocketError != SocketError.Success)
             {
@@ -546,17 +546,17 @@ namespace Codec
             }
         }
 
-        private void SendRaw(byte[] a, int b)
+        private void SendRaw(byte[] data, int length)
         {
             // Any outgoing packet, data included, delays the next heartbeat.
             m_heartbeatAt = System.DateTime.Now.Ticks + m_heartbeatTicks;
             if (m_socket != null)
             {
-                m_socket.SendTo(a, b, SocketFlags.None, m_remoteEndPoint);
+                m_socket.SendTo(data, length, SocketFlags.None, m_remoteEndPoint);
             }
         }
 
-        private void OnTimerElapsed(object s, ElapsedEventArgs e)
+        private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
             Tick();
         }
