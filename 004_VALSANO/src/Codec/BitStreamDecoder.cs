@@ -153,7 +153,7 @@ namespace Codec
 			}
 		}
 
-		public override void Decode(byte[] data, int pos, uint count, SyncBatch batch)
+		public override void DecodeEntityProperties(byte[] data, int pos, uint count, SyncBatch batch)
 		{
 			uint remaining = count;
 			ksBitIStream stream = new ksBitIStream(data);
@@ -180,7 +180,7 @@ namespace Codec
 			}
 		}
 
-		public override void Skip(byte[] data, int pos, uint count, SyncBatch batch)
+		public override void DecodeRoomProperties(byte[] data, int pos, uint count, SyncBatch batch)
 		{
 			uint remaining = count;
 			ksBitIStream stream = new ksBitIStream(data);

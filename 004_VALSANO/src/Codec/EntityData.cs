@@ -109,11 +109,11 @@ namespace Codec
         {
             switch (kind)
             {
-                case Section.Room: m_streams.Skip(data, 0, count, batch); break;
+                case Section.Room: m_streams.DecodeRoomProperties(data, 0, count, batch); break;
                 case Section.Players: m_streams.DecodeClientProperties(data, 0, count, true, batch); break;
                 case Section.NewEntities: m_transforms.DecodeWithIds(data, 0, count, batch, syncGroup, Ids(syncGroup)); break;
                 case Section.EntityUpdates: m_transforms.DecodeEntityUpdates(data, 0, count, batch, true, syncGroup, Ids(syncGroup)); break;
-                case Section.EntityProperties: m_streams.Decode(data, 0, count, batch); break;
+                case Section.EntityProperties: m_streams.DecodeEntityProperties(data, 0, count, batch); break;
                 case Section.Controllers: m_streams.DecodePlayerController(data, 0, count, batch); break;
                 case Section.Events: m_streams.DecodeServerEvents(data, 0, count, batch, syncGroup, Ids(syncGroup)); break;
                 default: ksLog.Warning(this, "Unknown frame section " + kind); break;

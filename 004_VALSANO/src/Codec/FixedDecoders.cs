@@ -8,39 +8,39 @@ namespace Codec {
 	internal class FixedLengthDecoder : EncodingStage
 	{
 
-		public override void DecodeClientProperties(byte[] b, int pos, uint count, bool notifyJoins, SyncBatch f) {
+		public override void DecodeClientProperties(byte[] data, int pos, uint count, bool notifyJoins, SyncBatch batch) {
 			ksLog.Error("FixedLengthDecoder.DecodeClientProperties() is not supported at this time. Client properties lost.");
 		}
 
-		public override void Decode(byte[] b, int pos, uint count, SyncBatch t) {
+		public override void DecodeEntityProperties(byte[] data, int pos, uint count, SyncBatch batch) {
 			ksLog.Error("FixedLengthDecoder.DecodeEntityProperties() is not supported at this time. Entity properties lost.");
 		}
 
-		public override void Skip(byte[] b, int pos, uint count, SyncBatch t) {
+		public override void DecodeRoomProperties(byte[] data, int pos, uint count, SyncBatch batch) {
 			ksLog.Error("FixedLengthDecoder.DecodeRoomProperties() is not supported at this time. Room properties lost.");
 		}
 
-		public override void DecodeServerEvents(byte[] b, int pos, uint count, SyncBatch t, uint syncGroup, IdPool model) {
+		public override void DecodeServerEvents(byte[] data, int pos, uint count, SyncBatch batch, uint syncGroup, IdPool ids) {
 			ksLog.Error("FixedLengthDecoder.DecodeServerEvents() is not supported at this time. Server events lost.");
 		}
 
-		public override void DecodePlayerController(byte[] b, int pos, uint count, SyncBatch t) {
+		public override void DecodePlayerController(byte[] data, int pos, uint count, SyncBatch batch) {
 			ksLog.Error("FixedLengthDecoder.DecodePlayerController() is not supported at this time. Player controllers lost.");
 		}
 
-		public override void DecodeWithIds(byte[] b, int pos, uint count, SyncBatch room, uint syncGroup, IdPool model)
+		public override void DecodeWithIds(byte[] data, int pos, uint count, SyncBatch batch, uint syncGroup, IdPool ids)
 		{
             int size = Marshal.SizeOf(typeof(EntityTransformUpdate));
             for (int i = 0; i < count; i++)
             {
-                EntityTransformUpdate header = ksFixedDataParser.ParseFromBytes<EntityTransformUpdate>(b, pos + i * size);
-                if (header.EntityId == 0) { model.AddEntry(); continue; } // mapping not in packet
-                model.Register(header.EntityId);
-                ApplyEntityTransform(room, ref header, syncGroup);
+                EntityTransformUpdate header = ksFixedDataParser.ParseFromBytes<EntityTransformUpdate>(data, pos + i * size);
+                if (header.EntityId == 0) { ids.AddEntry(); continue; } // mapping not in packet
+                ids.Register(header.EntityId);
+                ApplyEntityTransform(batch, ref header, syncGroup);
             }
         }
 
-        protected void ApplyEntityTransform(SyncBatch room, ref EntityTransformUpdate header, uint syncGroup)
+        protected void ApplyEntityTransform(SyncBatch batch, ref EntityTransformUpdate header, uint syncGroup)
         {
             TransformDelta util = new TransformDelta();
 
@@ -87,10 +87,10 @@ namespace Codec {
             transform.Position = pos;
             transform.Rotation = quat;
             transform.Scale = scale;
-            room.QueueTransformState(entity, transform);
+            batch.QueueTransformState(entity, transform);
         }
 
-        public override void DecodeEntityUpdates(byte[] b, int pos, uint count, SyncBatch t, bool authoritative, uint syncGroup, IdPool model)
+        public override void DecodeEntityUpdates(byte[] data, int pos, uint count, SyncBatch batch, bool authoritative, uint syncGroup, IdPool ids)
         {
             int size = Marshal.SizeOf(typeof(SlotUpdate));
             for (int i = 0; i < count; i++)
@@ -99,26 +99,26 @@ namespace Codec {
                 int k = 0;
                 for (; k < size; k++)
                 {
-                    if (b[pos + i * size + k] != 0) break;
+                    if (data[pos + i * size + k] != 0) break;
                 }
                 if (k == size) continue;
 
-                SlotUpdate update = ksFixedDataParser.ParseFromBytes<SlotUpdate>(b, pos + i * size);
-                update.ObjectId = model.GetValue(i);
+                SlotUpdate update = ksFixedDataParser.ParseFromBytes<SlotUpdate>(data, pos + i * size);
+                update.ObjectId = ids.GetValue(i);
                 if (update.ObjectId == 0)
                 {
                     ksLog.Error(this, "Empty slot at " + i.ToString() + " SG " + syncGroup.ToString()); continue;
                 }
-                ApplySlotUpdate(t, update, authoritative, syncGroup);
+                ApplySlotUpdate(batch, update, authoritative, syncGroup);
             }
         }
 
-        protected void ApplySlotUpdate(SyncBatch room, SlotUpdate header, bool authoritative, uint sg)
+        protected void ApplySlotUpdate(SyncBatch batch, SlotUpdate header, bool authoritative, uint syncGroup)
         {
             SyncObject entity = Model.FindSyncObject(header.ObjectId);
             if (entity == null)
             {
-                ksLog.Error("Unable to find object " + header.ObjectId + " SG " + sg + ", Frame=" + room.Frame); return;
+                ksLog.Error("Unable to find object " + header.ObjectId + " SG " + syncGroup + ", Frame=" + batch.Frame); return;
             }
             TransformDelta util = (TransformDelta)entity.DecoderState;
 
@@ -136,7 +136,7 @@ namespace Codec {
             else
             {
                 VectorMath.BitsToInts(header.FirstX, header.FirstY, header.FirstZ, pos);
-                room.QueuePendingTransform(entity, SyncBatch.SyncComponent.Position, pos, util.IsDirty);
+                batch.QueuePendingTransform(entity, SyncBatch.SyncComponent.Position, pos, util.IsDirty);
             }
             quat[3] = header.DirtyMask << 4 >> 14;
             if (util.RotationAmount != 0)
@@ -151,7 +151,7 @@ namespace Codec {
             else
             {
                 VectorMath.BitsToInts(header.SecondX, header.SecondY, header.SecondZ, quat);
-                room.QueuePendingTransform(entity, SyncBatch.SyncComponent.Rotation, quat, util.IsDirty);
+                batch.QueuePendingTransform(entity, SyncBatch.SyncComponent.Rotation, quat, util.IsDirty);
             }
             if (util.ScaleAmount != 0)
             {
@@ -162,7 +162,7 @@ namespace Codec {
             else
             {
                 VectorMath.BitsToInts(header.ThirdX, header.ThirdY, header.ThirdZ, scale);
-                room.QueuePendingTransform(entity, SyncBatch.SyncComponent.Scale, scale, util.IsDirty);
+                batch.QueuePendingTransform(entity, SyncBatch.SyncComponent.Scale, scale, util.IsDirty);
             }
             if (!entity.InDecoderStateUpdateList)
             {
@@ -175,19 +175,19 @@ namespace Codec {
 
 	internal class EntityFrameDecoder : FixedLengthDecoder
 	{
-		public override void DecodeWithIds(byte[] b, int pos, uint count, SyncBatch room, uint syncGroup, IdPool model)
+		public override void DecodeWithIds(byte[] data, int pos, uint count, SyncBatch batch, uint syncGroup, IdPool ids)
 		{
             int size = Marshal.SizeOf(typeof(EntityTransformUpdate));
             for (int i = 0; i < count; i++)
             {
-                EntityTransformUpdate header = ksFixedDataParser.ParseFromBytes<EntityTransformUpdate>(b, pos + i * size);
-                if (header.EntityId == 0) { model.AddEntry(); continue; } // mapping not in packet
-                model.Register(header.EntityId);
-                ApplyEntityTransform(room, ref header, syncGroup);
+                EntityTransformUpdate header = ksFixedDataParser.ParseFromBytes<EntityTransformUpdate>(data, pos + i * size);
+                if (header.EntityId == 0) { ids.AddEntry(); continue; } // mapping not in packet
+                ids.Register(header.EntityId);
+                ApplyEntityTransform(batch, ref header, syncGroup);
             }
         }
 
-        public override void DecodeEntityUpdates(byte[] b, int pos, uint count, SyncBatch t, bool authoritative, uint syncGroup, IdPool model)
+        public override void DecodeEntityUpdates(byte[] data, int pos, uint count, SyncBatch batch, bool authoritative, uint syncGroup, IdPool ids)
         {
             int size = Marshal.SizeOf(typeof(SlotUpdate));
             for (int i = 0; i < count; i++)
@@ -196,17 +196,17 @@ namespace Codec {
                 int k = 0;
                 for (; k < size; k++)
                 {
-                    if (b[pos + i * size + k] != 0) break;
+                    if (data[pos + i * size + k] != 0) break;
                 }
                 if (k == size) continue;
 
-                SlotUpdate update = ksFixedDataParser.ParseFromBytes<SlotUpdate>(b, pos + i * size);
-                update.ObjectId = model.GetValue(i);
+                SlotUpdate update = ksFixedDataParser.ParseFromBytes<SlotUpdate>(data, pos + i * size);
+                update.ObjectId = ids.GetValue(i);
                 if (update.ObjectId == 0)
                 {
                     ksLog.Error(this, "Empty slot at " + i.ToString() + " SG " + syncGroup.ToString()); continue;
                 }
-                ApplySlotUpdate(t, update, authoritative, syncGroup);
+                ApplySlotUpdate(batch, update, authoritative, syncGroup);
             }
         }
 	}

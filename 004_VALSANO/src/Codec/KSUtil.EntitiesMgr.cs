@@ -30,15 +30,15 @@ namespace Codec
             set { model = value; }
         }
 
-        public abstract void DecodePlayerController(byte[] flags, int ent, uint enc, SyncBatch ubits);
+        public abstract void DecodePlayerController(byte[] data, int pos, uint count, SyncBatch batch);
         /// <summary>
         /// The ServerEvents and WithIds variants take an IdPool for id mapping alongside the batch.
         /// </summary>
-        public abstract void DecodeServerEvents(byte[] flags, int ent, uint enc, SyncBatch ubits, uint ncomp, IdPool nprops);
-        public abstract void DecodeClientProperties(byte[] flags, int ent, uint enc, bool trans, SyncBatch ubits);
-        public abstract void Decode(byte[] flags, int ent, uint enc, SyncBatch ubits);
-        public abstract void Skip(byte[] flags, int ent, uint enc, SyncBatch ubits);
-        public abstract void DecodeWithIds(byte[] flags, int ent, uint enc, SyncBatch ubits, uint ncomp, IdPool nprops);
-        public abstract void DecodeEntityUpdates(byte[] flags, int ent, uint enc, SyncBatch ubits, bool compressing, uint ncomp, IdPool nprops);
+        public abstract void DecodeServerEvents(byte[] data, int pos, uint count, SyncBatch batch, uint syncGroup, IdPool ids);
+        public abstract void DecodeClientProperties(byte[] data, int pos, uint count, bool notifyJoins, SyncBatch batch);
+        public abstract void DecodeEntityProperties(byte[] data, int pos, uint count, SyncBatch batch);
+        public abstract void DecodeRoomProperties(byte[] data, int pos, uint count, SyncBatch batch);
+        public abstract void DecodeWithIds(byte[] data, int pos, uint count, SyncBatch batch, uint syncGroup, IdPool ids);
+        public abstract void DecodeEntityUpdates(byte[] data, int pos, uint count, SyncBatch batch, bool authoritative, uint syncGroup, IdPool ids);
     }
 }

@@ -175,14 +175,14 @@ namespace Codec
         /// Adds each nonzero delta into the current value and queues it. It returns true if
         /// anything was queued. The snapshots are not cleared here.
         /// </summary>
-        public override bool UpdateDecoder(SyncBatch dsv, SyncObject dsw)
+        public override bool UpdateDecoder(SyncBatch batch, SyncObject syncOb)
         {
             bool res = false;
             if (HasPositionChange)
             {
                 res = true;
                 VectorMath.AddInto(Position, PositionSnapshot);
-                dsv.QueuePendingTransform(dsw, SyncBatch.SyncComponent.Position, Position, IsDirty);
+                batch.QueuePendingTransform(syncOb, SyncBatch.SyncComponent.Position, Position, IsDirty);
             }
             if (HasRotationChange)
             {
@@ -191,13 +191,13 @@ namespace Codec
                 // After the add, component 3 is overwritten with the snapshot value instead of
                 // summed.
                 Rotation[3] = RotationSnapshot[3];
-                dsv.QueuePendingTransform(dsw, SyncBatch.SyncComponent.Rotation, Rotation, IsDirty);
+                batch.QueuePendingTransform(syncOb, SyncBatch.SyncComponent.Rotation, Rotation, IsDirty);
             }
             if (HasScaleChange)
             {
                 res = true;
                 VectorMath.AddInto(Scale, ScaleSnapshot);
-                dsv.QueuePendingTransform(dsw, SyncBatch.SyncComponent.Scale, Scale, IsDirty);
+                batch.QueuePendingTransform(syncOb, SyncBatch.SyncComponent.Scale, Scale, IsDirty);
             }
             return res;
         }
