@@ -12,9 +12,9 @@ namespace Codec
         private uint[] probabilities;
         private int[] mismatchCounts;
         private int columnCount = 1;
-        public delegate void PlaneCombiner(BinaryReader p, BinaryReader t, BinaryWriter ah, int ad);    // >> orig, prev, res, bsize
-        public delegate void ModelUpdater(RangeEncoder r, uint[] p, int[] ac,    // >> rc, probs, counts
-                                BinaryReader bp, BinaryReader t, int ad); // >> xor, prev xor
+        public delegate void PlaneCombiner(BinaryReader original, BinaryReader previous, BinaryWriter result, int size);
+        public delegate void ModelUpdater(RangeEncoder encoder, uint[] probabilities, int[] counts,
+                                BinaryReader xor, BinaryReader previousXor, int size);
 
         public class CodingParams
         {
@@ -39,7 +39,7 @@ namespace Codec
                 Updater = ModelUpdaters.UpdateModelBits;
             }
 
-            public CodingParams(byte[] data, int rowCount, int colCount, int bytesPerCell, int bytesPerXor, int bitsPerCell, PlaneCombiner cmpxor, ModelUpdater cmprc)
+            public CodingParams(byte[] data, int rowCount, int colCount, int bytesPerCell, int bytesPerXor, int bitsPerCell, PlaneCombiner combiner, ModelUpdater updater)
             {
                 Bits = data;
                 Planes = rowCount;
@@ -47,8 +47,8 @@ namespace Codec
                 Width = bytesPerCell;
                 ByteWidth = bytesPerXor;
                 ModelCount = bitsPerCell;
-                Combiner = cmpxor;
-                Updater = cmprc;
+                Combiner = combiner;
+                Updater = updater;
             }
         }
 
@@ -56,23 +56,23 @@ namespace Codec
          * Compress the given array by xoring each cell against the cell
          * before it.
          */
-        public byte[] Encode(CodingParams a)
+        public byte[] Encode(CodingParams parameters)
         {
             // Rejects null or mis-sized input by returning null, e.g. 4 planes of 10 rows of 6
             // bytes must be exactly 240 bytes.
-            int expectedLength = a.Planes * a.Rows * a.Width;
-            if (a.Bits == null || a.Bits.Length != expectedLength)
+            int expectedLength = parameters.Planes * parameters.Rows * parameters.Width;
+            if (parameters.Bits == null || parameters.Bits.Length != expectedLength)
                 return null;
 
             // The probability tables are reused across calls while ModelCount is unchanged, so
             // every entry is reset to its starting value of 1073741824 and every count to zero
             // before encoding starts.
-            if (probabilities == null || probabilities.Length != a.ModelCount)
+            if (probabilities == null || probabilities.Length != parameters.ModelCount)
             {
-                probabilities = new uint[a.ModelCount];
+                probabilities = new uint[parameters.ModelCount];
                 for (int i = 0; i < probabilities.Length; ++i)
                     probabilities[i] = 1073741824u;
-                mismatchCounts = new int[a.ModelCount];
+                mismatchCounts = new int[parameters.ModelCount];
             }
             else
             {
@@ -83,7 +83,7 @@ namespace Codec
                 }
             }
             // Kept for the adapt step, which divides by this value, so Rows must not be zero.
-            columnCount = a.Rows;
+            columnCount = parameters.Rows;
             MemoryStream output = new MemoryStream();
             BinaryWriter outputWriter = new BinaryWriter(output);
 
@@ -91,10 +91,10 @@ namespace Codec
             // Sized by ByteWidth rather than Width, because a combiner may write a different
             // number of bytes than it reads, e.g. CombineSplitDeltas writes 7 bytes per 4 it
             // reads.
-            xorBuffer = new byte[a.ByteWidth * a.Planes * a.Rows];
+            xorBuffer = new byte[parameters.ByteWidth * parameters.Planes * parameters.Rows];
             xorStream = new MemoryStream(xorBuffer);
 
-            ComputeXor(a);
+            ComputeXor(parameters);
 
             BinaryReader xor = new BinaryReader(xorStream);
             // A second stream over the same xor buffer, so the current cell and the cell before it
@@ -103,7 +103,7 @@ namespace Codec
             BinaryReader previous = new BinaryReader(previousStream);
 
             // Write the data.
-            for (int i = 0; i < a.Planes; ++i)
+            for (int i = 0; i < parameters.Planes; ++i)
             {
                 // The first cell of plane 0 has no earlier cell, so it is written as raw bits with
                 // a fixed probability.
@@ -111,9 +111,9 @@ namespace Codec
                 {
                     // No reference point for the first line. Store in
                     // binary.
-                    for (int j = 0; j < a.Width; j++)
+                    for (int j = 0; j < parameters.Width; j++)
                     {
-                        byte b = a.Bits[j];
+                        byte b = parameters.Bits[j];
                         for (int k = 0; k < 8; k++)
                             encoder.EncodeBit((b >> k) & 1, 1073741824u);
                     }
@@ -122,16 +122,16 @@ namespace Codec
                 {
                     // The first cell of a later plane is compared with the first cell of the plane
                     // before it.
-                    xorStream.Position = i * a.Rows * a.ByteWidth;
-                    previousStream.Position = (i - 1) * a.Rows * a.ByteWidth;
-                    a.Updater(encoder, probabilities, mismatchCounts, xor, previous, a.ByteWidth);
+                    xorStream.Position = i * parameters.Rows * parameters.ByteWidth;
+                    previousStream.Position = (i - 1) * parameters.Rows * parameters.ByteWidth;
+                    parameters.Updater(encoder, probabilities, mismatchCounts, xor, previous, parameters.ByteWidth);
                 }
 
-                for (int j = 1; j < a.Rows; ++j)
+                for (int j = 1; j < parameters.Rows; ++j)
                 {
-                    xorStream.Position = (i * a.Rows + j) * a.ByteWidth;
-                    previousStream.Position = (i * a.Rows + j - 1) * a.ByteWidth;
-                    a.Updater(encoder, probabilities, mismatchCounts, xor, previous, a.ByteWidth);  // Compress.
+                    xorStream.Position = (i * parameters.Rows + j) * parameters.ByteWidth;
+                    previousStream.Position = (i * parameters.Rows + j - 1) * parameters.ByteWidth;
+                    parameters.Updater(encoder, probabilities, mismatchCounts, xor, previous, parameters.ByteWidth);  // Compress.
                 }
 
                 // After each plane, each bit's probability becomes 2147483648 / Rows * mismatches,
@@ -158,17 +158,17 @@ namespace Codec
         /// Fills xorBuffer with each cell combined with the cell before it. The layout and order
         /// match the reads in Encode.
         /// </summary>
-        private void ComputeXor(CodingParams a)
+        private void ComputeXor(CodingParams parameters)
         {
-            MemoryStream original = new MemoryStream(a.Bits);
+            MemoryStream original = new MemoryStream(parameters.Bits);
             BinaryReader orig = new BinaryReader(original);
 
-            MemoryStream currentOriginal = new MemoryStream(a.Bits);
+            MemoryStream currentOriginal = new MemoryStream(parameters.Bits);
             BinaryReader currentOrig = new BinaryReader(currentOriginal);
 
             BinaryWriter xor = new BinaryWriter(xorStream);
 
-            for (int i = 0; i < a.Planes; ++i)
+            for (int i = 0; i < parameters.Planes; ++i)
             {
                 if (i == 0)
                 {
@@ -176,23 +176,23 @@ namespace Codec
                     byte g = 0;
                     // Writes zeros for plane 0, cell 0. Encode writes that cell raw from Bits and
                     // never reads these bytes.
-                    for (int j = 0; j < a.ByteWidth; ++j)
+                    for (int j = 0; j < parameters.ByteWidth; ++j)
                         xor.Write(g);
                 }
                 else
                 {
-                    currentOriginal.Position = i * a.Rows * a.Width;
-                    original.Position = (i - 1) * a.Rows * a.Width;
-                    xorStream.Position = i * a.Rows * a.ByteWidth;
-                    a.Combiner(currentOrig, orig, xor, a.Width);
+                    currentOriginal.Position = i * parameters.Rows * parameters.Width;
+                    original.Position = (i - 1) * parameters.Rows * parameters.Width;
+                    xorStream.Position = i * parameters.Rows * parameters.ByteWidth;
+                    parameters.Combiner(currentOrig, orig, xor, parameters.Width);
                 }
 
-                for (int j = 1; j < a.Rows; ++j)
+                for (int j = 1; j < parameters.Rows; ++j)
                 {
-                    currentOriginal.Position = (i * a.Rows + j) * a.Width;
-                    original.Position = (i * a.Rows + j - 1) * a.Width;
-                    xorStream.Position = (i * a.Rows + j) * a.ByteWidth;
-                    a.Combiner(currentOrig, orig, xor, a.Width);
+                    currentOriginal.Position = (i * parameters.Rows + j) * parameters.Width;
+                    original.Position = (i * parameters.Rows + j - 1) * parameters.Width;
+                    xorStream.Position = (i * parameters.Rows + j) * parameters.ByteWidth;
+                    parameters.Combiner(currentOrig, orig, xor, parameters.Width);
                 }
             }
         }
@@ -200,34 +200,34 @@ namespace Codec
 
     class PlaneCombiners
     {
-        public static void CombineXor(BinaryReader p, BinaryReader t, BinaryWriter ah, int ad)
+        public static void CombineXor(BinaryReader original, BinaryReader previous, BinaryWriter result, int size)
         {
-            for (int i = 0; i < ad; ++i)
-                ah.Write((byte)(p.ReadByte() ^ t.ReadByte()));
+            for (int i = 0; i < size; ++i)
+                result.Write((byte)(original.ReadByte() ^ previous.ReadByte()));
         }
 
         /// <summary>
-        /// Reads one int per 4 bytes of ad and writes 7 bytes for it: a 4-byte mantissa difference,
+        /// Reads one int per 4 bytes of size and writes 7 bytes for it: a 4-byte mantissa difference,
         /// a 2-byte exponent difference and a 1-byte sign xor.
         /// </summary>
-        public static void CombineSplitDeltas(BinaryReader p, BinaryReader t, BinaryWriter ah, int ad)
+        public static void CombineSplitDeltas(BinaryReader original, BinaryReader previous, BinaryWriter result, int size)
         {
-            int count = ad / 4;
+            int count = size / 4;
             for (int i = 0; i < count; ++i)
             {
                 // Split into mantissa (23 bits), exponent and sign.
-                int n = p.ReadInt32();
+                int n = original.ReadInt32();
                 int mantissa = n & 0x7FFFFF;                //  8 388 607
                 int exponent = (n & 0x7F800000) >> 23;      //  2 139 095 040
                 int sign = (n >> 31) & 1;
-                int xor = t.ReadInt32();
+                int xor = previous.ReadInt32();
                 int mantissa_xor = xor & 0x7FFFFF;                //  8 388 607
                 int exponent_xor = (xor & 0x7F800000) >> 23;      //  2 139 095 040
                 int sign_xor = (xor >> 31) & 1;
 
-                ah.Write(mantissa - mantissa_xor);
-                ah.Write((short)(exponent - exponent_xor));
-                ah.Write((byte)(sign ^ sign_xor));
+                result.Write(mantissa - mantissa_xor);
+                result.Write((short)(exponent - exponent_xor));
+                result.Write((byte)(sign ^ sign_xor));
             }
         }
     }
@@ -235,17 +235,17 @@ namespace Codec
     class ModelUpdaters
     {
         /// <summary>
-        /// Each bit goes through its own model slot, which is ad * 8 slots in all. The probability
+        /// Each bit goes through its own model slot, which is size * 8 slots in all. The probability
         /// is flipped when the reference bit is 1, and every bit that differs from the reference is
         /// counted.
         /// </summary>
-        public static void UpdateModelBits(RangeEncoder r, uint[] p, int[] c, BinaryReader bp, BinaryReader t, int ad)
+        public static void UpdateModelBits(RangeEncoder encoder, uint[] probabilities, int[] counts, BinaryReader xor, BinaryReader previousXor, int size)
         {
             int pos = 0;
-            for (int i = 0; i < ad; ++i)
+            for (int i = 0; i < size; ++i)
             {
-                byte bo = bp.ReadByte();
-                byte x = t.ReadByte();
+                byte bo = xor.ReadByte();
+                byte x = previousXor.ReadByte();
                 int b = 0;
                 int xb = 0;
 
@@ -254,8 +254,8 @@ namespace Codec
                     b = (bo >> j) & 1;
                     xb = (x >> j) & 1;
                     if (b != xb)
-                        ++c[pos];
-                    r.EncodeBit(b, xb == 0 ? p[pos] : 2147483648u - p[pos]);
+                        ++counts[pos];
+                    encoder.EncodeBit(b, xb == 0 ? probabilities[pos] : 2147483648u - probabilities[pos]);
                     ++pos;
                 }
             }
@@ -265,55 +265,55 @@ namespace Codec
         /// Reads the 7-byte groups written by CombineSplitDeltas and uses 36 model slots per group:
         /// 1 + 24 + 1 + 9 + 1.
         /// </summary>
-        public static void UpdateModelInts(RangeEncoder r, uint[] p, int[] c, BinaryReader bp, BinaryReader t, int ad)
+        public static void UpdateModelInts(RangeEncoder encoder, uint[] probabilities, int[] counts, BinaryReader xor, BinaryReader previousXor, int size)
         {
             int pos = 0;
             int i = 0;
-            while (i < ad)
+            while (i < size)
             {
                 int xa = 0, xb = 0;
-                int fa = bp.ReadInt32();
-                int fb = t.ReadInt32();
+                int fa = xor.ReadInt32();
+                int fb = previousXor.ReadInt32();
                 i += 4;
                 if (fa < 0) { xa = 1; fa = -fa; }
                 if (fb < 0) { xb = 1; fb = -fb; }
 
-                c[pos] += xa ^ xb;
-                r.EncodeBitWith(xa, xb, p[pos++]);            // sign
+                counts[pos] += xa ^ xb;
+                encoder.EncodeBitWith(xa, xb, probabilities[pos++]);            // sign
 
                 for (int j = 0; j < 24; ++j)     // significand
                 {
                     xa = (fa >> j) & 1;
                     xb = (fb >> j) & 1;
-                    c[pos] += xa ^ xb;
-                    r.EncodeBitWith(xa, xb, p[pos++]);
+                    counts[pos] += xa ^ xb;
+                    encoder.EncodeBitWith(xa, xb, probabilities[pos++]);
                 }
 
-                int sa = bp.ReadInt16();
-                int sb = t.ReadInt16();
+                int sa = xor.ReadInt16();
+                int sb = previousXor.ReadInt16();
                 i += 2;
                 // xa and xb still hold the last significand bits here. They are only reset when a
                 // value is negative.
                 if (sa < 0) { xa = 1; sa = -sa; }
                 if (sb < 0) { xb = 1; sb = -sb; }
 
-                c[pos] += xa ^ xb;
-                r.EncodeBitWith(xa, xb, p[pos++]);            // sign
+                counts[pos] += xa ^ xb;
+                encoder.EncodeBitWith(xa, xb, probabilities[pos++]);            // sign
 
                 for (int j = 0; j < 9; ++j)      // exponent
                 {
                     xa = (sa >> j) & 1;
                     xb = (sb >> j) & 1;
-                    c[pos] += xa ^ xb;
-                    r.EncodeBitWith(xa, xb, p[pos++]);
+                    counts[pos] += xa ^ xb;
+                    encoder.EncodeBitWith(xa, xb, probabilities[pos++]);
                 }
 
-                byte ba = bp.ReadByte();     // mode
-                byte bb = t.ReadByte();
+                byte ba = xor.ReadByte();     // mode
+                byte bb = previousXor.ReadByte();
                 ++i;
                 // The whole mode byte is used as a bit, so this assumes it holds 0 or 1.
-                c[pos] += ba ^ bb;
-                r.EncodeBitWith(ba, bb, p[pos++]);
+                counts[pos] += ba ^ bb;
+                encoder.EncodeBitWith(ba, bb, probabilities[pos++]);
             }
         }
     }
