@@ -23,7 +23,7 @@ namespace Codec
                 {
                     // 1073741824 is half of 2147483648, the probability scale used by the decoder,
                     // so every context starts at even odds.
-                    probabilities[i] = 1073741824u;
+                    probabilities[i] = RangeCoderBase.InitialProb;
                 }
                 errorCounts = new int[parameters.ContextCount];
             }
@@ -31,7 +31,7 @@ namespace Codec
             {
                 for (int i = 0; i < probabilities.Length; i++)
                 {
-                    probabilities[i] = 1073741824u;
+                    probabilities[i] = RangeCoderBase.InitialProb;
                     errorCounts[i] = 0;
                 }
             }
@@ -55,7 +55,7 @@ namespace Codec
                         int value = 0;
                         for (int bit = 0; bit < 8; bit++)
                         {
-                            if (decoder.DecodeBit(1073741824u) != 0)
+                            if (decoder.DecodeBit(RangeCoderBase.InitialProb) != 0)
                             {
                                 value |= (1 << bit);
                             }

@@ -851,7 +851,7 @@ namespace Codec
                                 pairBits |= (ushort)(1 << i);
                                 continue;
                             }
-                            else if (decoder.DecodeBit((uint)(1 << 30)) != 0)
+                            else if (decoder.DecodeBit(RangeCoderBase.InitialProb) != 0)
                             {
                                 pairBits |= (ushort)(1 << i);
                                 continue;
@@ -906,7 +906,7 @@ namespace Codec
                     uint value = 0;
                     for (int bit = 0; bit < bitCount; bit++)
                     {
-                        if (decoder.DecodeBit((uint)(1 << 30)) != 0)
+                        if (decoder.DecodeBit(RangeCoderBase.InitialProb) != 0)
                         {
                             value |= (uint)(1 << bit);
                         }
@@ -1041,7 +1041,7 @@ namespace Codec
                 byte rleSkip = 0;
                 for (int j = 0; j < 6; j++)
                 {
-                    if (decoder.DecodeBit((uint)(1 << 30)) == 1)
+                    if (decoder.DecodeBit(RangeCoderBase.InitialProb) == 1)
                         rleSkip |= (byte)(1 << j);
                 }
                 state.PackedRowBytes[i] = rleSkip;
@@ -1092,7 +1092,7 @@ namespace Codec
                     }
                     else
                     {
-                        midProbs[i] = 1 << 30;
+                        midProbs[i] = RangeCoderBase.InitialProb;
                     }
                 }
             }
@@ -1478,7 +1478,7 @@ namespace Codec
             {
                 if (isLuma)
                 {
-                    encoder.EncodeBit(0, 1073741824u);
+                    encoder.EncodeBit(0, RangeCoderBase.InitialProb);
                 }
                 // The bytes are read into a scratch buffer and discarded.
                 reader.Read(skipped, 4, rowSize - 4);
@@ -1487,7 +1487,7 @@ namespace Codec
             activeRows += 1u;
             if (isLuma)
             {
-                encoder.EncodeBit(1, 1073741824u);
+                encoder.EncodeBit(1, RangeCoderBase.InitialProb);
             }
             int offset = isLuma ? 0 : 4;
             while (offset < rowSize)
@@ -1517,7 +1517,7 @@ namespace Codec
                             {
                                 if (j >= 9 || !state.IsBitClear(row, 4 * (j + 2)))
                                 {
-                                    encoder.EncodeBit(pairBits >> j & 1, 1073741824u);
+                                    encoder.EncodeBit(pairBits >> j & 1, RangeCoderBase.InitialProb);
                                 }
                             }
                         }
@@ -1557,7 +1557,7 @@ namespace Codec
                         uint value = ((offset == 0) ? firstWord : reader.ReadUInt32());
                         for (int l = 0; l < bitCount; l++)
                         {
-                            encoder.EncodeBit((int)((value >> l) & 1u), 1073741824u);
+                            encoder.EncodeBit((int)((value >> l) & 1u), RangeCoderBase.InitialProb);
                         }
                     }
                     offset += 4;
@@ -1664,7 +1664,7 @@ namespace Codec
                 for (int j = 0; j < 6; j++)
                 {
                     int bit = (int)(skip >> j & 1);
-                    encoder.EncodeBit(bit, 1073741824u);
+                    encoder.EncodeBit(bit, RangeCoderBase.InitialProb);
                 }
             }
         }
@@ -1706,7 +1706,7 @@ namespace Codec
                     }
                     else
                     {
-                        midProbs[j] = 1 << 30;
+                        midProbs[j] = RangeCoderBase.InitialProb;
                     }
                 }
             }

@@ -71,14 +71,14 @@ namespace Codec
             {
                 probabilities = new uint[parameters.ModelCount];
                 for (int i = 0; i < probabilities.Length; ++i)
-                    probabilities[i] = 1073741824u;
+                    probabilities[i] = RangeCoderBase.InitialProb;
                 mismatchCounts = new int[parameters.ModelCount];
             }
             else
             {
                 for (int i = 0; i < probabilities.Length; ++i)
                 {
-                    probabilities[i] = 1073741824u;
+                    probabilities[i] = RangeCoderBase.InitialProb;
                     mismatchCounts[i] = 0;
                 }
             }
@@ -115,7 +115,7 @@ namespace Codec
                     {
                         byte b = parameters.Bits[j];
                         for (int k = 0; k < 8; k++)
-                            encoder.EncodeBit((b >> k) & 1, 1073741824u);
+                            encoder.EncodeBit((b >> k) & 1, RangeCoderBase.InitialProb);
                     }
                 }
                 else
@@ -255,7 +255,7 @@ namespace Codec
                     xb = (x >> j) & 1;
                     if (b != xb)
                         ++counts[pos];
-                    encoder.EncodeBit(b, xb == 0 ? probabilities[pos] : 2147483648u - probabilities[pos]);
+                    encoder.EncodeBit(b, xb == 0 ? probabilities[pos] : RangeCoderBase.HalfRange - probabilities[pos]);
                     ++pos;
                 }
             }

@@ -20,7 +20,7 @@ namespace Codec
                 for (int shift = 0; shift < 8; shift++)
                 {
                     bit = (value >> shift) & 1;
-                    int result = decoder.DecodeBit((bit == 0 ? probabilities[context] : (2147483648u - probabilities[context])));
+                    int result = decoder.DecodeBit((bit == 0 ? probabilities[context] : (RangeCoderBase.HalfRange - probabilities[context])));
                     if (result != bit) errors[context]++;
                     if (result != 0) decoded |= (1 << shift);
                     context++;
