@@ -111,12 +111,12 @@ namespace VALSANO.Reactor
 				// path writes an empty body when there is no JSON.
 				if (method != "GET")
 				{
-					IAsyncResult result = m_httpWebRequest.BeginGetRequestStream(OnGetRequestStream, (object)this);
+					IAsyncResult result = m_httpWebRequest.BeginGetRequestStream(OnGetRequestStream, this);
 					ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, OnTimeout, m_httpWebRequest, TIMEOUT, true);
 				}
 				else
 				{
-					IAsyncResult result = m_httpWebRequest.BeginGetResponse(OnGetResponse, (object)this);
+					IAsyncResult result = m_httpWebRequest.BeginGetResponse(OnGetResponse, this);
 					ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, OnTimeout, m_httpWebRequest, TIMEOUT, true);
 				}
 			}
@@ -150,7 +150,7 @@ namespace VALSANO.Reactor
 				// Validate server certificates, tolerating an unknown revocation status
 				m_httpWebRequest.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(CertValidation);
 
-				m_httpWebRequest.BeginGetRequestStream(OnGetFileRequestStream, (object)this);
+				m_httpWebRequest.BeginGetRequestStream(OnGetFileRequestStream, this);
 			}
 			catch (Exception ex)
 			{
@@ -241,7 +241,7 @@ namespace VALSANO.Reactor
 				postStream.Close();
 
 				// The response is only requested after the body stream is closed.
-				webRequest.HttpWebRequest.BeginGetResponse(OnGetResponse, (object)webRequest);
+				webRequest.HttpWebRequest.BeginGetResponse(OnGetResponse, webRequest);
 			}
 			catch (Exception e)
 			{
@@ -286,7 +286,7 @@ namespace VALSANO.Reactor
 					postStream.Close();
 				}
 
-				IAsyncResult result = webRequest.HttpWebRequest.BeginGetResponse(OnGetResponse, (object)webRequest);
+				IAsyncResult result = webRequest.HttpWebRequest.BeginGetResponse(OnGetResponse, webRequest);
 				ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, OnTimeout, webRequest.HttpWebRequest, TIMEOUT, true);
 			}
 			catch (Exception e)
