@@ -471,10 +471,10 @@ namespace Codec
             public uint ControllerType;
             public uint ControllerAssetId;
 
-            public ControllerUpdate(uint c, uint a)
+            public ControllerUpdate(uint controllerType, uint controllerAssetId)
             {
-                ControllerType = c;
-                ControllerAssetId = a;
+                ControllerType = controllerType;
+                ControllerAssetId = controllerAssetId;
             }
         }
     }
