@@ -21,14 +21,10 @@ namespace VALSANO.Reactor.Server.PhysX
         {
             if (m_releases.Count > 0)
             {
-                List<KeyValuePair<IntPtr, ReleaseCallback>> pending = new List<KeyValuePair<IntPtr, ReleaseCallback>>();
+                KeyValuePair<IntPtr, ReleaseCallback>[] pending;
                 lock (m_releaseLock)
                 {
-                    m_releases.ForEach(pair =>
-                    {
-                        pending.Add(pair);
-                        return true;
-                    });
+                    pending = m_releases.ToArray();
                     m_releases.Clear();
                 }
                 foreach (var pair in pending)
