@@ -106,6 +106,11 @@ namespace Codec
 
         public KcpClient()
         {
+            CreateTimer();
+        }
+
+        private void CreateTimer()
+        {
             m_timer = new System.Timers.Timer();
             m_timer.Interval = 10;
             m_timer.AutoReset = true;
@@ -136,12 +141,7 @@ namespace Codec
             m_timeoutAt = System.DateTime.Now.Ticks + m_timeoutTicks;
             m_socketBuffer = new byte[BUFFER_SIZE];
             if (m_timer == null)
-            {
-                m_timer = new System.Timers.Timer();
-                m_timer.Interval = 10;
-                m_timer.AutoReset = true;
-                m_timer.Elapsed += OnTimerElapsed;
-            }
+                CreateTimer();
             m_timer.Enabled = true;
             m_connectCallback = callback;
             BeginReceive();
