@@ -140,7 +140,7 @@ namespace VALSANO.Reactor.Server.PhysX
             m_rows = rows;
             
             // Allocate the heightfield
-            SetUnmanagedPtr(pxPhysics.CreateHeightField(m_samples, m_columns, m_rows), pxPhysics.ReleaseConvexMesh);
+            SetUnmanagedPtr(pxPhysics.CreateHeightField(m_samples, m_columns, m_rows), pxPhysics.ReleaseHeightField);
         }
 
         public ksConstList<pxHeightFieldSample> Samples
