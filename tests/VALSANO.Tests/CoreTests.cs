@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using VALSANO.Reactor;
 using Xunit;
@@ -31,6 +32,21 @@ namespace VALSANO.Tests
             Assert.Equal(-70000, input.ReadEncodedInt());
             Assert.Equal("hi", input.ReadEncodedString());
             Assert.Equal(0x123456789AUL, input.ReadBits64(40));
+
+            // An array or string length past the data is refused before anything is allocated.
+            foreach (ksMultiType.Types type in new[] { ksMultiType.Types.INT_ARRAY, ksMultiType.Types.STRING })
+            {
+                List<byte> bad = new List<byte>();
+                output = new ksBitOStream(bad);
+                output.WriteBits((uint)type, 4);
+                if (type == ksMultiType.Types.STRING)
+                    output.WriteEncodedValue(1u << 24);
+                else
+                    output.WriteEncodedValue(1 << 24);
+                long allocated = GC.GetAllocatedBytesForCurrentThread();
+                Assert.Throws<ArgumentOutOfRangeException>(() => new ksBitIStream(bad.ToArray()).ReadMultiType());
+                Assert.True(GC.GetAllocatedBytesForCurrentThread() - allocated < 1 << 20);
+            }
         }
 
         [Fact]
