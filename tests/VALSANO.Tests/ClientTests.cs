@@ -174,6 +174,17 @@ namespace VALSANO.Tests
             Assert.Equal(-2f, spawned.Position.Y);
             Assert.Equal(42, spawned.Properties[7].Int);
             Assert.Equal(11, rpcArgs[0].Int);
+
+            // A header whose body length is past the limit closes the connection.
+            List<byte> tooLong = new List<byte>(BitConverter.GetBytes((ushort)PropertyHeader.PropertyCode.FRAME));
+            tooLong.AddRange(BitConverter.GetBytes(uint.MaxValue));
+            ksBaseRoom.RegisterConnectionFactory(ksConnection.Protocols.TCP, () => new MemoryConnection { Reply = code => new List<byte[]> { tooLong.ToArray() } });
+            room = new ksRoom();
+            bool disconnected = false;
+            room.OnDisconnect += s => disconnected = true;
+            room.Connect(null, null, null);
+            room.Update(0.02f, 0.02f);
+            Assert.True(disconnected);
         }
     
         [Fact]

@@ -12,6 +12,9 @@ namespace Codec
 
 		public delegate void PacketHandler(ksConnection connection, ksStreamBuffer buffer);
 
+		/// <summary>A longer body in a header is refused before the buffer is sized for it.</summary>
+		private const uint MAX_BODY_LENGTH = 64 * 1024 * 1024;
+
 		private PropertyHeader header;
 
 		private ksStreamBuffer readBuffer;
@@ -114,6 +117,12 @@ namespace Codec
 			if (header.Sequence == 0)
 			{
 				OnBodyRead(source, null, error, state);
+				return;
+			}
+			if (header.Sequence > MAX_BODY_LENGTH)
+			{
+				Stop();
+				connection.Disconnect(true);
 				return;
 			}
 			readBuffer.ResizeBuffer((int)(header.Sequence + 6));
