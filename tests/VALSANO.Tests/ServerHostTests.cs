@@ -130,6 +130,35 @@ namespace VALSANO.Tests
         }
 
         [Fact]
+        public void TcpResetFailsAPendingReadOnce()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ksTCPConnection connection = new ksTCPConnection();
+            SocketError connected = SocketError.SocketError;
+            connection.Connect("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port, (c, error, state) => connected = error);
+            Socket server = listener.AcceptSocket();
+            listener.Stop();
+            DateTime deadline = DateTime.Now.AddSeconds(10);
+            while (connected == SocketError.SocketError && DateTime.Now < deadline)
+                Thread.Sleep(20);
+            Assert.Equal(SocketError.Success, connected);
+
+            int failures = 0;
+            ksStreamBuffer buffer = ksStreamBuffer.Create();
+            buffer.ResizeBuffer(16);
+            Assert.True(buffer.TryGetSegment(out ksStreamBuffer.Segment segment));
+            connection.Read(segment, (c, s, error, state) => { if (error != SocketError.Success) Interlocked.Increment(ref failures); });
+            // Closing with a zero linger resets the connection, which fails the read in flight.
+            server.LingerState = new LingerOption(true, 0);
+            server.Close();
+            while (failures == 0 && DateTime.Now < deadline)
+                Thread.Sleep(20);
+            Thread.Sleep(100);
+            Assert.Equal(1, failures);
+        }
+
+        [Fact]
         public void PlayerLeavingDestroysItsBall()
         {
             List<string> log = new List<string>();

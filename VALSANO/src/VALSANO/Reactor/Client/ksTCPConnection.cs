@@ -84,6 +84,9 @@ namespace VALSANO.Reactor.Client
         /// state after all pending write operations are completed.</remarks>
         private bool        m_disconnecting;
 
+        /// <summary>Makes the check and clearing of <see cref="m_connected"/> on disconnect one step.</summary>
+        private readonly object m_disconnectLock = new object();
+
         /// <summary>Use synchronization for the read I/O queue.</summary>
         private ReaderWriterLockSlim m_readQueueLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
@@ -427,12 +430,11 @@ namespace VALSANO.Reactor.Client
         private void IOComplete(object socket, SocketAsyncEventArgs args)
         {
             IOOperation op      = (args.UserToken as IOOperation);
-            // Any socket error tears the whole connection down; Disconnect also fails every queued
-            // operation, including possibly this one, before its own callback fires.
+            // Any socket error tears the whole connection down; Disconnect fails every queued
+            // operation, this one included, and after an earlier disconnect it has already failed.
             if (args.SocketError != SocketError.Success)
             {
                 Disconnect(args.SocketError);
-                op.Callback(this, op.Segment, args.SocketError, op.AsyncState);
                 args.Dispose();
                 return;
             }
@@ -519,13 +521,15 @@ namespace VALSANO.Reactor.Client
         private void Disconnect(SocketError error)
         {
             // Guards against running twice, since both an I/O error and an explicit disconnect can
-            // reach this.
-            if (m_connected == false)
-                return;
-
+            // reach this, from the read and the write completions at once.
             // Flags are cleared before callbacks run so that any Read or Write issued from
             // OnDisconnect or an I/O callback is rejected as not connected.
-            m_connected     = false;
+            lock (m_disconnectLock)
+            {
+                if (m_connected == false)
+                    return;
+                m_connected = false;
+            }
             m_disconnecting = false;
             if (OnDisconnect != null)
                 OnDisconnect(this, error);
