@@ -131,6 +131,7 @@ namespace VALSANO.Tests
                 ServerHostTests.Pump(service, () => joined != null && forged != null);
                 Assert.Equal(ksBaseRoom.ConnectStatus.SUCCESS, joined);
                 Assert.Equal(ksBaseRoom.ConnectStatus.REFUSED, forged);
+                Assert.False(other.IsConnected);
             }
             finally
             {

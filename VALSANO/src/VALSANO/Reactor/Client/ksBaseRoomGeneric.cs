@@ -730,7 +730,8 @@ namespace VALSANO.Reactor.Client {
 	   private void ReceiveAuthentication(ksConnection connection, ksStreamBuffer buffer) {
 			var args = m_decoder.ReadRef(buffer);
 			buffer.Release();
-			ConnectionState = ConnectionStates.CONNECTED;
+			// Only a successful reply connects; a refused player is left disconnected.
+			ConnectionState = (ConnectStatus)args.Kind == ConnectStatus.SUCCESS ? ConnectionStates.CONNECTED : ConnectionStates.DISCONNECTED;
 			LocalPlayerId = args.AltId;
 			SetConnectEvent((ConnectStatus)args.Kind, args.Id);
 		}
