@@ -122,8 +122,9 @@ namespace VALSANO.Reactor.Client {
 
             ksVector3 depenePos;
 
-            // After sliding, any correction returned by Depenetrate is added before the pose is
-            // stored.
+            // After sliding, any correction that Depenetrate measures at the slid position is
+            // added before the pose is stored.
+            sweepSlideParams.Origin = position;
             if (entity.BaseRoom.Physics.Depenetrate(sweepSlideParams, out depenePos, null,
                 sweepSlideParams.SeparationOffset)) {
                 position += depenePos;
