@@ -141,12 +141,13 @@ namespace VALSANO.Reactor.Server {
                 ksVector3 position = Offset;
                 ksQuaternion rotation = ksQuaternion.Identity;
                 // Without a live entity the bounds use the raw offset with no rotation; otherwise
-                // the scaled offset is turned by entity and collider rotation.
+                // the scaled offset is turned by the entity rotation, and the shape by entity and
+                // collider rotation.
                 if(Entity != null && !Entity.IsDestroyed) {
                     position = Transform.Position;
                     rotation = Transform.Rotation;
                     rotation *= Rotation;
-                    position += rotation * ksVector3.Scale(Offset, Transform.Scale);
+                    position += Transform.Rotation * ksVector3.Scale(Offset, Transform.Scale);
                 }
                 ksBounds bounds = default(ksBounds);
                 PhysX.pxGeometry.GetWorldBounds(PhysXShape.Geometry.Ptr, ref position, ref rotation, ref bounds);
