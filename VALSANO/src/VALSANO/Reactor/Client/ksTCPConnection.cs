@@ -621,15 +621,22 @@ namespace VALSANO.Reactor.Client
             }
 
             // Lookup the hostname or IP address
-            IPHostEntry hostEntry = Dns.GetHostEntry(host);
-            string address = "";
-            foreach (IPAddress addr in hostEntry.AddressList)
+            try
             {
-                if (address.Length > 0)
-                    address += ", ";
-                address += addr.ToString();
+                IPHostEntry hostEntry = Dns.GetHostEntry(host);
+                string address = "";
+                foreach (IPAddress addr in hostEntry.AddressList)
+                {
+                    if (address.Length > 0)
+                        address += ", ";
+                    address += addr.ToString();
+                }
+                advisory += host + " resolves to " + address + "\n";
             }
-            advisory += host + " resolves to " + address + "\n";
+            catch
+            {
+                advisory += "Unable to resolve " + host + "\n";
+            }
 
             // Create an outbound connection on port 21312
             try
