@@ -253,6 +253,9 @@ namespace Codec
             }
             else throw new Exception(
                 "The number of bits in the object is wrong: " + bitCount);
+            // The count is written in two bytes, so a longer table can't be told to a reader.
+            if (count > 65535)
+                throw new Exception("Too many symbols for the table: " + count);
             // The header is a two-byte count, a one-byte width and count * width bytes; an empty
             // table still takes 3 bytes.
             encodedBytes = new byte[3 + (int)count * (int)width];
