@@ -169,7 +169,7 @@ namespace VALSANO.Reactor
 					multiType.Int = (int) input.ReadEncodedInt();
 					break;
 				case ksMultiType.Types.INT_ARRAY:
-					length = CheckLength(input, input.ReadEncodedInt(), 1);
+					length = input.CheckLength(input.ReadEncodedInt(), 1);
 
 					if (length == -1)
 					{
@@ -194,7 +194,7 @@ namespace VALSANO.Reactor
 					multiType.Data = value;
 					break;
 				case ksMultiType.Types.FLOAT_ARRAY:
-					length = CheckLength(input, input.ReadEncodedInt(), 1);
+					length = input.CheckLength(input.ReadEncodedInt(), 1);
 
 					if (length == -1)
 					{
@@ -216,7 +216,7 @@ namespace VALSANO.Reactor
 					}
 					break;
 				case ksMultiType.Types.STRING:
-					uint stringLength = (uint)CheckLength(input, input.ReadEncodedUInt(), 8);
+					uint stringLength = (uint)input.CheckLength(input.ReadEncodedUInt(), 8);
 					int size1 = System.Runtime.InteropServices.Marshal.SizeOf(typeof(int));
 					value = new byte[stringLength + size1];
 					ksFixedDataWriter.WriteData<int>(value, value.Length, 0, (int)stringLength);
@@ -231,7 +231,7 @@ namespace VALSANO.Reactor
 
 					break;
 				case ksMultiType.Types.STRING_ARRAY:
-					length = CheckLength(input, input.ReadEncodedInt(), 1);
+					length = input.CheckLength(input.ReadEncodedInt(), 1);
 
 					if (length == -1)
 					{
@@ -245,7 +245,7 @@ namespace VALSANO.Reactor
 
 						for (int i = 0; i < length; i++)
 						{
-							_length = (uint)CheckLength(input, input.ReadEncodedUInt(), 8);
+							_length = (uint)input.CheckLength(input.ReadEncodedUInt(), 8);
 
 							System.Array.Resize<byte>(ref value, value.Length + 4 + (int) _length);
 							ksFixedDataWriter.WriteData<int>(value, value.Length, index, (int) _length);
@@ -270,7 +270,7 @@ namespace VALSANO.Reactor
 					multiType.Data = value;
 					break;
 				case ksMultiType.Types.BOOL_ARRAY:
-					length = CheckLength(input, input.ReadEncodedInt(), 1);
+					length = input.CheckLength(input.ReadEncodedInt(), 1);
 
 					if (length == -1)
 					{
@@ -294,7 +294,7 @@ namespace VALSANO.Reactor
 					multiType.UInt = input.ReadEncodedUInt();
 					break;
 				case ksMultiType.Types.UINT_ARRAY:
-					length = CheckLength(input, input.ReadEncodedInt(), 1);
+					length = input.CheckLength(input.ReadEncodedInt(), 1);
 
 					if (length == -1)
 					{
@@ -320,7 +320,7 @@ namespace VALSANO.Reactor
 					multiType.Long = (long) input.ReadEncodedLong();
 					break;
 				case ksMultiType.Types.LONG_ARRAY:
-					length = CheckLength(input, input.ReadEncodedInt(), 1);
+					length = input.CheckLength(input.ReadEncodedInt(), 1);
 
 					if (length == -1)
 					{
@@ -339,7 +339,7 @@ namespace VALSANO.Reactor
 					}
 					break;
 				default:
-					length = CheckLength(input, input.ReadEncodedInt(), 1);
+					length = input.CheckLength(input.ReadEncodedInt(), 1);
 
 					if (length == -1)
 					{
@@ -361,19 +361,6 @@ namespace VALSANO.Reactor
 			}
 
 			multiType.ArrayLength = length;
-		}
-
-		/// <summary>
-		/// A length read from the stream is refused before anything is allocated when it is below
-		/// -1 (a null array) or needs more bits than the stream has left.
-		/// </summary>
-		private static int CheckLength(ksBitIStream input, long length, int bitsPerItem)
-		{
-			if (length < -1 || length * bitsPerItem > (long)input.GetRemaining() * 8)
-			{
-				throw new ArgumentOutOfRangeException(nameof(length), "Length exceeds the remaining stream data.");
-			}
-			return (int)length;
 		}
 	}
 }

@@ -220,17 +220,9 @@ namespace VALSANO.Reactor
 
         public string ReadEncodedString()
         {
-            uint length = ReadEncodedUInt();
             // The length is checked against the whole bytes left after the cursor before
             // allocating, so a length that is too large throws ArgumentOutOfRangeException.
-            long remainingBits = (long)m_data.Count * 8 - GetBitPosition();
-            if (length > remainingBits / 8)
-            {
-                throw new ArgumentOutOfRangeException(nameof(length),
-                    "String length exceeds the remaining stream data.");
-            }
-
-            byte[] data = new byte[length];
+            byte[] data = new byte[CheckLength(ReadEncodedUInt(), 8)];
 
             for (int i = 0; i < data.Length; i++)
             {
@@ -238,6 +230,21 @@ namespace VALSANO.Reactor
             }
 
             return Encoding.UTF8.GetString(data);
+        }
+
+        /// <summary>
+        /// A length read from the stream is refused before anything is allocated when it is below
+        /// -1 (a null array) or needs more bits than the stream has left after the cursor.
+        /// </summary>
+        internal int CheckLength(long length, int bitsPerItem)
+        {
+            long remainingBits = (long)m_data.Count * 8 - GetBitPosition();
+            if (length < -1 || length * bitsPerItem > remainingBits)
+            {
+                throw new ArgumentOutOfRangeException(nameof(length),
+                    "Length exceeds the remaining stream data.");
+            }
+            return (int)length;
         }
 
         public ksMultiType ReadMultiType()
